@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace HaldorWagonMod
+{
+    public sealed class NomadSnowExempt : MonoBehaviour
+    {
+    }
+}
