@@ -30,7 +30,7 @@ namespace HaldorWagonMod
             anchor.transform.localPosition = data.swing ? ExpeditionStructure.V(data.anchor) : center;
             var prefab = ExpeditionGeometry.Find("Lantern", "dvergrprops_lantern");
             var model = g.Fit("NativeDvergrLantern_" + data.id, ExpeditionGeometry.ItemVisual(prefab), center,
-                ExpeditionStructure.V(data.size), ExpeditionStructure.V(data.angles));
+                ExpeditionStructure.V(data.size), ExpeditionStructure.V(data.angles), false);
             MatteBlack(model);
             NomadMaterials.RigidProp(model);
             foreach (var renderer in model.GetComponentsInChildren<Renderer>(true))

@@ -1,11 +1,576 @@
 // Stand-in for the Unity engine's physics (UnityEngine): colliders, rigidbodies, joints and
 // queries. No dynamics: bodies keep what is set on them; queries are computed from the shapes.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UnityEngine
 {
-    public partial class Collider : Component {}
-    public partial class Collision {}
-    public partial class ConfigurableJoint : Component {}
-    public partial class Rigidbody : Component {}
-    public partial struct RaycastHit {}
-    public static partial class Physics { internal static void Step(float dt) {} }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ConfigurableJointMotion { Locked, Limited, Free }
+    public enum JointProjectionMode { None, PositionAndRotation }
+
+    public partial class PhysicMaterial : Object { }
+
+    /// <summary>A convex piece of a collider in world space: the hull of its points grown by a radius.</summary>
+    internal struct Hull
+    {
+        public Vector3[] p; public float r;
+        public Hull(float r, params Vector3[] p) { this.p = p; this.r = r; }
+        public Bounds Box { get { var b = new Bounds(p[0], Vector3.zero); foreach (Vector3 v in p) b.Encapsulate(v); b.Expand(2 * r); return b; } }
+        public Vector3 Sup(Vector3 d)
+        {
+            Vector3 best = p[0]; float bd = Vector3.Dot(best, d);
+            for (int i = 1; i < p.Length; i++) { float x = Vector3.Dot(p[i], d); if (x > bd) { bd = x; best = p[i]; } }
+            float m = d.magnitude;
+            return r > 0 && m > 1e-20f ? best + d * (r / m) : best;
+        }
+    }
+
+    public partial class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public PhysicMaterial sharedMaterial { get; set; }
+        internal bool Active => Alive && enabled && go != null && go.activeInHierarchy;
+        /// <summary>The nearest Rigidbody on this object or up its parent chain.</summary>
+        public Rigidbody attachedRigidbody
+        {
+            get { for (Transform t = transform; t != null; t = t.parent) { Rigidbody r = t.gameObject.GetComponent<Rigidbody>(); if (r != null) return r; } return null; }
+        }
+        /// <summary>World-space box around the shape; empty while disabled or inactive.</summary>
+        public Bounds bounds => Active ? WorldBounds(transform.position, transform.rotation) : default;
+        /// <summary>The point of the shape nearest to <paramref name="position"/> (the position itself when inside).</summary>
+        public Vector3 ClosestPoint(Vector3 position) => Closest(position);
+
+        internal virtual IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot) { yield break; }
+        internal virtual Bounds WorldBounds(Vector3 pos, Quaternion rot)
+        {
+            Bounds? b = null;
+            foreach (Hull h in Pieces(pos, rot)) { Bounds x = h.Box; if (b == null) b = x; else { Bounds u = b.Value; u.Encapsulate(x); b = u; } }
+            return b ?? new Bounds(pos, Vector3.zero);
+        }
+        /// <summary>Ray (unit direction) against the shape: entry distance and surface normal; no hit from inside.</summary>
+        internal virtual bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n) { t = 0; n = Vector3.zero; return false; }
+        internal virtual Vector3 Closest(Vector3 p) => p;
+        internal Vector3 W(Vector3 local, Vector3 pos, Quaternion rot) => pos + rot * Vector3.Scale(transform.lossyScale, local);
+        internal static Vector3 Abs(Vector3 v) => new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
+        internal static bool RaySphere(Vector3 o, Vector3 d, Vector3 c, float r, out float t)
+        {
+            Vector3 m = o - c; float b = Vector3.Dot(m, d), cc = Vector3.Dot(m, m) - r * r, disc = b * b - cc;
+            t = disc < 0 ? -1 : -b - (float)Math.Sqrt(disc);
+            return cc > 0 && t >= 0;
+        }
+    }
+
+    public partial class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        void Frame(Vector3 pos, Quaternion rot, out Vector3 c, out Vector3 h) { c = W(center, pos, rot); h = Abs(Vector3.Scale(transform.lossyScale, size)) * 0.5f; }
+        internal override IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot)
+        {
+            Frame(pos, rot, out Vector3 c, out Vector3 h);
+            var p = new Vector3[8];
+            for (int i = 0; i < 8; i++) p[i] = c + rot * new Vector3((i & 1) != 0 ? h.x : -h.x, (i & 2) != 0 ? h.y : -h.y, (i & 4) != 0 ? h.z : -h.z);
+            yield return new Hull(0, p);
+        }
+        internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
+        {
+            Frame(transform.position, transform.rotation, out Vector3 c, out Vector3 h);
+            Quaternion inv = Quaternion.Inverse(transform.rotation);
+            Vector3 lo = inv * (o - c), ld = inv * d;
+            float near = float.NegativeInfinity, far = float.PositiveInfinity; int axis = -1;
+            n = Vector3.zero; t = 0;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(ld[i]) < 1e-12f) { if (Math.Abs(lo[i]) > h[i]) return false; continue; }
+                float a = (-h[i] - lo[i]) / ld[i], b = (h[i] - lo[i]) / ld[i];
+                if (a > b) (a, b) = (b, a);
+                if (a > near) { near = a; axis = i; }
+                far = Math.Min(far, b);
+            }
+            if (axis < 0 || near > far || near < 0) return false;
+            Vector3 ln = Vector3.zero; ln[axis] = ld[axis] > 0 ? -1 : 1;
+            t = near; n = transform.rotation * ln;
+            return true;
+        }
+        internal override Vector3 Closest(Vector3 p)
+        {
+            Frame(transform.position, transform.rotation, out Vector3 c, out Vector3 h);
+            Vector3 l = Quaternion.Inverse(transform.rotation) * (p - c);
+            if (Math.Abs(l.x) <= h.x && Math.Abs(l.y) <= h.y && Math.Abs(l.z) <= h.z) return p;
+            return c + transform.rotation * Vector3.Max(-h, Vector3.Min(h, l));
+        }
+    }
+
+    public partial class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        float R => radius * Mathf.Max(Abs(transform.lossyScale).x, Abs(transform.lossyScale).y, Abs(transform.lossyScale).z);
+        internal override IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot) { yield return new Hull(R, W(center, pos, rot)); }
+        internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
+        {
+            Vector3 c = W(center, transform.position, transform.rotation);
+            bool hit = RaySphere(o, d, c, R, out t);
+            n = hit ? (o + d * t - c).normalized : Vector3.zero;
+            return hit;
+        }
+        internal override Vector3 Closest(Vector3 p)
+        {
+            Vector3 c = W(center, transform.position, transform.rotation), v = p - c;
+            return v.magnitude <= R ? p : c + v.normalized * R;
+        }
+    }
+
+    public partial class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        /// <summary>The axis the capsule runs along: 0 = x, 1 = y, 2 = z.</summary>
+        public int direction { get; set; } = 1;
+        void Segment(Vector3 pos, Quaternion rot, out Vector3 a, out Vector3 b, out float r)
+        {
+            Vector3 s = Abs(transform.lossyScale), e = Vector3.zero; e[direction] = 1;
+            r = radius * Math.Max(s[(direction + 1) % 3], s[(direction + 2) % 3]);
+            float half = Math.Max(height * s[direction] * 0.5f - r, 0);
+            Vector3 c = W(center, pos, rot), axis = rot * e * half;
+            a = c - axis; b = c + axis;
+        }
+        internal override IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot) { Segment(pos, rot, out Vector3 a, out Vector3 b, out float r); yield return new Hull(r, a, b); }
+        static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p) { Vector3 ab = b - a; float l = ab.sqrMagnitude; return l < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l); }
+        internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
+        {
+            Segment(transform.position, transform.rotation, out Vector3 a, out Vector3 b, out float r);
+            t = float.MaxValue; n = Vector3.zero;
+            if ((OnSegment(a, b, o) - o).magnitude <= r) return false;
+            foreach (Vector3 c in new[] { a, b })
+                if (RaySphere(o, d, c, r, out float ts) && ts < t) { t = ts; n = (o + d * ts - c).normalized; }
+            Vector3 ab = b - a; float len = ab.magnitude;
+            if (len > 1e-6f)
+            {
+                Vector3 ax = ab / len, m = o - a, dp = d - ax * Vector3.Dot(d, ax), mp = m - ax * Vector3.Dot(m, ax);
+                float A = dp.sqrMagnitude, B = 2 * Vector3.Dot(mp, dp), C = mp.sqrMagnitude - r * r, disc = B * B - 4 * A * C;
+                if (A > 1e-12f && disc >= 0)
+                {
+                    float tc = (-B - (float)Math.Sqrt(disc)) / (2 * A), along = Vector3.Dot(m + d * tc, ax);
+                    if (tc >= 0 && tc < t && along >= 0 && along <= len) { t = tc; n = (mp + dp * tc).normalized; }
+                }
+            }
+            return t < float.MaxValue;
+        }
+        internal override Vector3 Closest(Vector3 p)
+        {
+            Segment(transform.position, transform.rotation, out Vector3 a, out Vector3 b, out float r);
+            Vector3 q = OnSegment(a, b, p), v = p - q;
+            return v.magnitude <= r ? p : q + v.normalized * r;
+        }
+    }
+
+    public partial class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        Vector3[] Verts(Vector3 pos, Quaternion rot) => sharedMesh == null ? new Vector3[0] : sharedMesh.Positions.Select(v => W(v, pos, rot)).ToArray();
+        int[] Tris => sharedMesh == null ? new int[0] : sharedMesh.AllIndices;
+        internal override IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot)
+        {
+            Vector3[] v = Verts(pos, rot);
+            if (v.Length == 0) yield break;
+            if (convex) { yield return new Hull(0, v); yield break; }
+            int[] t = Tris;
+            for (int i = 0; i + 2 < t.Length; i += 3) yield return new Hull(0, v[t[i]], v[t[i + 1]], v[t[i + 2]]);
+        }
+        internal override Bounds WorldBounds(Vector3 pos, Quaternion rot) => Verts(pos, rot).Length == 0 ? new Bounds(pos, Vector3.zero) : new Hull(0, Verts(pos, rot)).Box;
+        bool Inside(Vector3 p) => convex && Pieces(transform.position, transform.rotation).Any(h => Physics.Gjk(new Hull(0, p), h, new List<Vector3>()));
+        internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
+        {
+            t = float.MaxValue; n = Vector3.zero;
+            Vector3[] v = Verts(transform.position, transform.rotation); int[] tri = Tris;
+            if (v.Length == 0 || Inside(o)) return false;
+            for (int i = 0; i + 2 < tri.Length; i += 3)
+            {
+                Vector3 a = v[tri[i]], e1 = v[tri[i + 1]] - a, e2 = v[tri[i + 2]] - a, pv = Vector3.Cross(d, e2);
+                float det = Vector3.Dot(e1, pv);
+                if (Math.Abs(det) < 1e-12f) continue;
+                Vector3 tv = o - a, qv = Vector3.Cross(tv, e1);
+                float u = Vector3.Dot(tv, pv) / det, w = Vector3.Dot(d, qv) / det, th = Vector3.Dot(e2, qv) / det;
+                if (u < 0 || w < 0 || u + w > 1 || th < 0 || th >= t) continue;
+                t = th; n = Vector3.Cross(e1, e2).normalized;
+                if (Vector3.Dot(n, d) > 0) n = -n;
+            }
+            return t < float.MaxValue;
+        }
+        internal override Vector3 Closest(Vector3 p)
+        {
+            if (Inside(p)) return p;
+            Vector3[] v = Verts(transform.position, transform.rotation); int[] tri = Tris;
+            Vector3 best = p; float bd = float.MaxValue;
+            for (int i = 0; i + 2 < tri.Length; i += 3)
+            {
+                Vector3 q = OnTriangle(p, v[tri[i]], v[tri[i + 1]], v[tri[i + 2]]);
+                float dd = (q - p).sqrMagnitude;
+                if (dd < bd) { bd = dd; best = q; }
+            }
+            return best;
+        }
+        static Vector3 OnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+        {
+            Vector3 ab = b - a, ac = c - a, ap = p - a;
+            float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
+            if (d1 <= 0 && d2 <= 0) return a;
+            Vector3 bp = p - b; float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
+            if (d3 >= 0 && d4 <= d3) return b;
+            float vc = d1 * d4 - d3 * d2;
+            if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * (d1 / (d1 - d3));
+            Vector3 cp = p - c; float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
+            if (d6 >= 0 && d5 <= d6) return c;
+            float vb = d5 * d2 - d1 * d6;
+            if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * (d2 / (d2 - d6));
+            float va = d3 * d6 - d5 * d4;
+            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
+            float den = 1 / (va + vb + vc);
+            return a + ab * (vb * den) + ac * (vc * den);
+        }
+    }
+
+    public partial class Rigidbody : Component
+    {
+        Vector3? com, tensor;
+        public float mass { get; set; } = 1f;
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public int solverIterations { get; set; } = 6;
+        public int solverVelocityIterations { get; set; } = 1;
+        public float maxDepenetrationVelocity { get; set; } = 1e32f;
+        public float maxAngularVelocity { get; set; } = 7f;
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        /// <summary>Local centre of mass; unless set, the centre of the attached solid colliders' box.</summary>
+        public Vector3 centerOfMass { get => com ?? Auto().center; set => com = value; }
+        /// <summary>Principal moments; unless set, those of a solid box of this mass around the attached colliders.</summary>
+        public Vector3 inertiaTensor { get => tensor ?? Tensor(Auto().size); set => tensor = value; }
+        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
+        public Vector3 worldCenterOfMass => position + rotation * centerOfMass;
+        public void ResetInertiaTensor() { tensor = null; inertiaTensorRotation = Quaternion.identity; }
+        public void MovePosition(Vector3 p) => position = p;
+        public void MoveRotation(Quaternion q) => rotation = q;
+        /// <summary>Nothing simulates, so nothing falls asleep; waking has nothing to do.</summary>
+        public void WakeUp() { }
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
+
+        // Forces act for one fixed step: they change the velocities, never the pose.
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            float dt = Time.fixedDeltaTime;
+            linearVelocity += mode == ForceMode.Force ? force / mass * dt : mode == ForceMode.Acceleration ? force * dt : mode == ForceMode.Impulse ? force / mass : force;
+        }
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            float dt = Time.fixedDeltaTime;
+            Vector3 dw = mode == ForceMode.Force ? InvInertia(torque) * dt : mode == ForceMode.Acceleration ? torque * dt : mode == ForceMode.Impulse ? InvInertia(torque) : torque;
+            angularVelocity = Vector3.ClampMagnitude(angularVelocity + dw, maxAngularVelocity);
+        }
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
+        }
+        Vector3 InvInertia(Vector3 torque)
+        {
+            Quaternion r = rotation * inertiaTensorRotation; Vector3 l = Quaternion.Inverse(r) * torque, i = inertiaTensor;
+            return r * new Vector3(i.x > 1e-9f ? l.x / i.x : 0, i.y > 1e-9f ? l.y / i.y : 0, i.z > 1e-9f ? l.z / i.z : 0);
+        }
+        Vector3 Tensor(Vector3 s) => s == Vector3.zero ? Vector3.one : new Vector3(s.y * s.y + s.z * s.z, s.x * s.x + s.z * s.z, s.x * s.x + s.y * s.y) * (mass / 12f);
+        Bounds Auto()
+        {
+            Bounds? b = null; Quaternion inv = Quaternion.Inverse(rotation); Vector3 p = position;
+            foreach (Collider c in GetComponentsInChildren<Collider>())
+            {
+                if (!c.Active || c.isTrigger || c.attachedRigidbody != this) continue;
+                Bounds w = c.bounds;
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 l = inv * (w.center + Vector3.Scale(w.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1)) - p);
+                    if (b == null) b = new Bounds(l, Vector3.zero); else { Bounds u = b.Value; u.Encapsulate(l); b = u; }
+                }
+            }
+            return b ?? new Bounds(Vector3.zero, Vector3.zero);
+        }
+    }
+
+    public partial struct JointDrive { public float positionSpring, positionDamper, maximumForce; }
+    public partial struct SoftJointLimit { public float limit, bounciness, contactDistance; }
+    public partial struct SoftJointLimitSpring { public float spring, damper; }
+
+    [RequireComponent(typeof(Rigidbody))]
+    public partial class Joint : Component
+    {
+        Rigidbody body; Vector3 anchorField, connected; bool auto = true;
+        public Rigidbody connectedBody { get => body; set { body = value; Configure(); } }
+        public Vector3 anchor { get => anchorField; set { anchorField = value; Configure(); } }
+        public Vector3 connectedAnchor { get => connected; set => connected = value; }
+        /// <summary>While on, the connected anchor follows the anchor's current place whenever the joint is set up.</summary>
+        public bool autoConfigureConnectedAnchor { get => auto; set { auto = value; Configure(); } }
+        public Vector3 axis { get; set; } = Vector3.right;
+        public float breakForce { get; set; } = float.PositiveInfinity;
+        public float breakTorque { get; set; } = float.PositiveInfinity;
+        public bool enableCollision { get; set; }
+        public bool enablePreprocessing { get; set; } = true;
+        internal override void OnAdded() => Configure();
+        void Configure()
+        {
+            if (!auto || go == null) return;
+            Vector3 w = transform.TransformPoint(anchorField);
+            connected = body != null ? body.transform.InverseTransformPoint(w) : w;
+        }
+    }
+
+    public partial class ConfigurableJoint : Joint
+    {
+        public Vector3 secondaryAxis { get; set; } = Vector3.up;
+        public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularXMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularYMotion { get; set; } = ConfigurableJointMotion.Free;
+        public ConfigurableJointMotion angularZMotion { get; set; } = ConfigurableJointMotion.Free;
+        public SoftJointLimit linearLimit { get; set; }
+        public SoftJointLimitSpring linearLimitSpring { get; set; }
+        public SoftJointLimit lowAngularXLimit { get; set; }
+        public SoftJointLimit highAngularXLimit { get; set; }
+        public JointDrive angularXDrive { get; set; }
+        public JointProjectionMode projectionMode { get; set; }
+        public float projectionDistance { get; set; } = 0.1f;
+        public float projectionAngle { get; set; } = 180f;
+    }
+
+    public partial struct RaycastHit
+    {
+        internal Collider hitCollider;
+        public Vector3 point, normal;
+        public float distance;
+        public Collider collider => hitCollider;
+        public Rigidbody rigidbody => hitCollider != null ? hitCollider.attachedRigidbody : null;
+        /// <summary>The hit body's transform, or the collider's when it has no body.</summary>
+        public Transform transform { get { Rigidbody r = rigidbody; return r != null ? r.transform : hitCollider != null ? hitCollider.transform : null; } }
+    }
+
+    public partial struct ContactPoint
+    {
+        public ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider, Collider otherCollider, float separation = 0)
+        { this.point = point; this.normal = normal; this.thisCollider = thisCollider; this.otherCollider = otherCollider; this.separation = separation; }
+        public Vector3 point { get; }
+        public Vector3 normal { get; }
+        public Collider thisCollider { get; }
+        public Collider otherCollider { get; }
+        public float separation { get; }
+    }
+
+    /// <summary>What a collision message carries. Nothing simulates, so the host or a test builds one.</summary>
+    public partial class Collision
+    {
+        public Collision(Collider collider, Vector3 relativeVelocity, params ContactPoint[] contacts) { this.collider = collider; this.relativeVelocity = relativeVelocity; this.contacts = contacts ?? new ContactPoint[0]; }
+        public Collider collider { get; }
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public GameObject gameObject => collider != null ? collider.gameObject : null;
+        public Transform transform => collider != null ? collider.transform : null;
+        public Vector3 relativeVelocity { get; }
+        public ContactPoint[] contacts { get; }
+        public int contactCount => contacts.Length;
+        public ContactPoint GetContact(int index) => contacts[index];
+    }
+
+    public static partial class Physics
+    {
+        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
+        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        public static bool queriesHitTriggers { get; set; } = true;
+        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+        static (Collider, Collider) Pair(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
+
+        /// <summary>No dynamics: a step moves nothing.</summary>
+        internal static void Step(float dt) { }
+        /// <summary>Queries read the transforms directly, so there is never anything to sync.</summary>
+        public static void SyncTransforms() { }
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (collider1 == null || collider2 == null) return;
+            if (ignore) ignored.Add(Pair(collider1, collider2)); else ignored.Remove(Pair(collider1, collider2));
+        }
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 != null && collider2 != null && ignored.Contains(Pair(collider1, collider2));
+
+        static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q) => Resources.FindObjectsOfTypeAll<Collider>().Where(c =>
+            c.Active && (layerMask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers));
+
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            var hits = new List<RaycastHit>();
+            float len = direction.magnitude;
+            if (len < 1e-12f) return hits;
+            Vector3 d = direction / len;
+            foreach (Collider c in Candidates(layerMask, q))
+                if (c.Cast(origin, d, out float t, out Vector3 n) && t <= maxDistance)
+                    hits.Add(new RaycastHit { hitCollider = c, point = origin + d * t, normal = n, distance = t });
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = hits.FirstOrDefault();
+            return hits.Count > 0;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)
+        {
+            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+            int n = Math.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, n);
+            return n;
+        }
+
+        static Collider[] Overlap(Hull query, int layerMask, QueryTriggerInteraction q)
+        {
+            Bounds qb = query.Box; var s = new List<Vector3>();
+            return Candidates(layerMask, q).Where(c => c.Pieces(c.transform.position, c.transform.rotation).Any(h => h.Box.Intersects(qb) && Gjk(h, query, s))).ToArray();
+        }
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(new Hull(radius, position), layerMask, queryTriggerInteraction);
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var p = new Vector3[8];
+            for (int i = 0; i < 8; i++) p[i] = center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1));
+            return Overlap(new Hull(0, p), layerMask, queryTriggerInteraction);
+        }
+
+        /// <summary>How far and which way colliderA, posed as given, must move to stop overlapping colliderB.</summary>
+        public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
+        {
+            direction = Vector3.zero; distance = 0;
+            if (colliderA == null || colliderB == null) return false;
+            var s = new List<Vector3>();
+            Hull[] bs = colliderB.Pieces(positionB, rotationB).ToArray();
+            foreach (Hull a in colliderA.Pieces(positionA, rotationA))
+            {
+                Bounds ab = a.Box;
+                foreach (Hull b in bs)
+                    if (b.Box.Intersects(ab) && Gjk(a, b, s) && Epa(a, b, s, out Vector3 n, out float depth) && depth > distance) { distance = depth; direction = -n; }
+            }
+            return distance > 0;
+        }
+
+        // GJK on the Minkowski difference a - b: true when the origin lies inside (the hulls overlap); s then encloses the origin.
+        static Vector3 Sup(Hull a, Hull b, Vector3 d) => a.Sup(d) - b.Sup(-d);
+        internal static bool Gjk(Hull a, Hull b, List<Vector3> s)
+        {
+            Vector3 d = a.p[0] - b.p[0];
+            if (d.sqrMagnitude < 1e-12f) d = Vector3.right;
+            s.Clear(); s.Add(Sup(a, b, d)); d = -s[0];
+            for (int it = 0; it < 64; it++)
+            {
+                if (d.sqrMagnitude < 1e-14f) return true;
+                Vector3 p = Sup(a, b, d);
+                if (Vector3.Dot(p, d) <= 1e-6f * d.magnitude) return false;
+                s.Add(p);
+                if (Reduce(s, ref d)) return true;
+            }
+            return false;
+        }
+        static void Set(List<Vector3> s, params Vector3[] v) { s.Clear(); s.AddRange(v); }
+        static bool Line(List<Vector3> s, Vector3 b, Vector3 a, ref Vector3 d)
+        {
+            Vector3 ab = b - a, ao = -a;
+            if (Vector3.Dot(ab, ao) <= 0) { Set(s, a); d = ao; return false; }
+            Set(s, b, a); d = Vector3.Cross(Vector3.Cross(ab, ao), ab);
+            float l = ab.sqrMagnitude;
+            return d.sqrMagnitude <= 1e-12f * l * l;
+        }
+        static bool Tri(List<Vector3> s, Vector3 b, Vector3 c, Vector3 a, ref Vector3 d)
+        {
+            Vector3 ab = b - a, ac = c - a, ao = -a, n = Vector3.Cross(ab, ac);
+            if (Vector3.Dot(Vector3.Cross(n, ac), ao) > 0) return Vector3.Dot(ac, ao) > 0 ? Line(s, c, a, ref d) : Line(s, b, a, ref d);
+            if (Vector3.Dot(Vector3.Cross(ab, n), ao) > 0) return Line(s, b, a, ref d);
+            float side = Vector3.Dot(n, ao);
+            Set(s, c, b, a); d = side > 0 ? n : -n;
+            return side * side <= 1e-12f * n.sqrMagnitude;
+        }
+        static bool Outside(Vector3 a, Vector3 b, Vector3 c, Vector3 opposite) { Vector3 n = Vector3.Cross(b - a, c - a); return Vector3.Dot(n, -a) * Vector3.Dot(n, opposite - a) < 0; }
+        static bool Reduce(List<Vector3> s, ref Vector3 d)
+        {
+            Vector3 a = s[s.Count - 1];
+            if (s.Count == 2) return Line(s, s[0], a, ref d);
+            if (s.Count == 3) return Tri(s, s[1], s[0], a, ref d);
+            Vector3 b = s[2], c = s[1], e = s[0];
+            if (Outside(a, b, c, e)) return Tri(s, b, c, a, ref d);
+            if (Outside(a, c, e, b)) return Tri(s, c, e, a, ref d);
+            if (Outside(a, e, b, c)) return Tri(s, e, b, a, ref d);
+            return true;
+        }
+
+        // EPA: grows the simplex into the difference's boundary and finds the face nearest the origin.
+        static bool Epa(Hull a, Hull b, List<Vector3> v, out Vector3 normal, out float depth)
+        {
+            normal = Vector3.zero; depth = 0;
+            if (v.Count == 2)
+            {
+                Vector3 ab = v[1] - v[0], perp = Vector3.Cross(ab, Math.Abs(ab.x) < 0.6f * ab.magnitude ? Vector3.right : Vector3.up);
+                Vector3 p = Sup(a, b, perp);
+                v.Add(Vector3.Dot(p - v[0], perp) > 1e-6f * perp.magnitude ? p : Sup(a, b, -perp));
+            }
+            if (v.Count == 3)
+            {
+                Vector3 n = Vector3.Cross(v[1] - v[0], v[2] - v[0]), p = Sup(a, b, n);
+                v.Add(Vector3.Dot(p - v[0], n) > 1e-6f * n.magnitude ? p : Sup(a, b, -n));
+            }
+            if (v.Count != 4 || Math.Abs(Vector3.Dot(Vector3.Cross(v[1] - v[0], v[2] - v[0]), v[3] - v[0])) < 1e-12f) return false;
+            Vector3 inner = (v[0] + v[1] + v[2] + v[3]) * 0.25f;
+            var faces = new List<(int i, int j, int k, Vector3 n, float dist)>();
+            void Face(int i, int j, int k)
+            {
+                Vector3 n = Vector3.Cross(v[j] - v[i], v[k] - v[i]);
+                float m = n.magnitude;
+                if (m < 1e-12f) return;
+                if (Vector3.Dot(n, v[i] - inner) < 0) { n = -n; (j, k) = (k, j); }
+                n /= m; faces.Add((i, j, k, n, Vector3.Dot(n, v[i])));
+            }
+            Face(0, 1, 2); Face(0, 1, 3); Face(0, 2, 3); Face(1, 2, 3);
+            for (int it = 0; it < 128 && faces.Count > 0; it++)
+            {
+                var f = faces[0];
+                foreach (var g in faces) if (g.dist < f.dist) f = g;
+                normal = f.n; depth = f.dist;
+                Vector3 p = Sup(a, b, f.n);
+                if (Vector3.Dot(p, f.n) - f.dist < 1e-5f) break;
+                var edges = new List<(int, int)>();
+                int pi = v.Count; v.Add(p);
+                for (int x = faces.Count - 1; x >= 0; x--)
+                {
+                    var g = faces[x];
+                    if (Vector3.Dot(g.n, p - v[g.i]) <= 1e-7f) continue;
+                    Edge(edges, g.i, g.j); Edge(edges, g.j, g.k); Edge(edges, g.k, g.i);
+                    faces.RemoveAt(x);
+                }
+                foreach (var (i, j) in edges) Face(i, j, pi);
+            }
+            return depth > 1e-5f;
+        }
+        static void Edge(List<(int, int)> edges, int i, int j) { int r = edges.IndexOf((j, i)); if (r >= 0) edges.RemoveAt(r); else edges.Add((i, j)); }
+    }
 }
