@@ -20,7 +20,17 @@ namespace UnityEngine
     {
         public Vector3[] p; public float r;
         public Hull(float r, params Vector3[] p) { this.p = p; this.r = r; }
-        public Bounds Box { get { var b = new Bounds(p[0], Vector3.zero); foreach (Vector3 v in p) b.Encapsulate(v); b.Expand(2 * r); return b; } }
+        /// <summary>Corner i (0-7) of a box with half extents h around the origin.</summary>
+        public static Vector3 Corner(int i, Vector3 h) => new Vector3((i & 1) != 0 ? h.x : -h.x, (i & 2) != 0 ? h.y : -h.y, (i & 4) != 0 ? h.z : -h.z);
+        public Bounds Box
+        {
+            get
+            {
+                Vector3 lo = p[0], hi = p[0];
+                foreach (Vector3 v in p) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
+                var b = new Bounds(); b.SetMinMax(lo - Vector3.one * r, hi + Vector3.one * r); return b;
+            }
+        }
         public Vector3 Sup(Vector3 d)
         {
             Vector3 best = p[0]; float bd = Vector3.Dot(best, d);
@@ -49,9 +59,8 @@ namespace UnityEngine
         internal virtual IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot) { yield break; }
         internal virtual Bounds WorldBounds(Vector3 pos, Quaternion rot)
         {
-            Bounds? b = null;
-            foreach (Hull h in Pieces(pos, rot)) { Bounds x = h.Box; if (b == null) b = x; else { Bounds u = b.Value; u.Encapsulate(x); b = u; } }
-            return b ?? new Bounds(pos, Vector3.zero);
+            Vector3[] corners = Pieces(pos, rot).SelectMany(h => new[] { h.Box.min, h.Box.max }).ToArray();
+            return corners.Length > 0 ? new Hull(0, corners).Box : new Bounds(pos, Vector3.zero);
         }
         /// <summary>Ray (unit direction) against the shape: entry distance and surface normal; no hit from inside.</summary>
         internal virtual bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n) { t = 0; n = Vector3.zero; return false; }
@@ -64,6 +73,17 @@ namespace UnityEngine
             t = disc < 0 ? -1 : -b - (float)Math.Sqrt(disc);
             return cc > 0 && t >= 0;
         }
+        internal static bool RayBox(Vector3 o, Vector3 d, Bounds b)
+        {
+            float near = 0, far = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-12f) { if (o[i] < b.min[i] || o[i] > b.max[i]) return false; continue; }
+                float x = (b.min[i] - o[i]) / d[i], y = (b.max[i] - o[i]) / d[i];
+                near = Math.Max(near, Math.Min(x, y)); far = Math.Min(far, Math.Max(x, y));
+            }
+            return near <= far + 1e-5f;
+        }
     }
 
     public partial class BoxCollider : Collider
@@ -75,7 +95,7 @@ namespace UnityEngine
         {
             Frame(pos, rot, out Vector3 c, out Vector3 h);
             var p = new Vector3[8];
-            for (int i = 0; i < 8; i++) p[i] = c + rot * new Vector3((i & 1) != 0 ? h.x : -h.x, (i & 2) != 0 ? h.y : -h.y, (i & 4) != 0 ? h.z : -h.z);
+            for (int i = 0; i < 8; i++) p[i] = c + rot * Hull.Corner(i, h);
             yield return new Hull(0, p);
         }
         internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
@@ -176,7 +196,18 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        Vector3[] Verts(Vector3 pos, Quaternion rot) => sharedMesh == null ? new Vector3[0] : sharedMesh.Positions.Select(v => W(v, pos, rot)).ToArray();
+        // The world-space vertices of the last pose asked for, kept until the pose, scale or the mesh's vertices change.
+        Vector3[] source, world = new Vector3[0]; Vector3 lastPos, lastScale; Quaternion lastRot; Bounds box;
+        Vector3[] Verts(Vector3 pos, Quaternion rot)
+        {
+            Vector3[] src = sharedMesh == null ? new Vector3[0] : sharedMesh.Positions; Vector3 s = transform.lossyScale;
+            if (src == source && pos.Equals(lastPos) && s.Equals(lastScale) && rot.Equals(lastRot)) return world;
+            world = new Vector3[src.Length];
+            for (int i = 0; i < src.Length; i++) world[i] = pos + rot * Vector3.Scale(s, src[i]);
+            source = src; lastPos = pos; lastRot = rot; lastScale = s;
+            box = world.Length > 0 ? new Hull(0, world).Box : new Bounds(pos, Vector3.zero);
+            return world;
+        }
         int[] Tris => sharedMesh == null ? new int[0] : sharedMesh.AllIndices;
         internal override IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot)
         {
@@ -186,13 +217,14 @@ namespace UnityEngine
             int[] t = Tris;
             for (int i = 0; i + 2 < t.Length; i += 3) yield return new Hull(0, v[t[i]], v[t[i + 1]], v[t[i + 2]]);
         }
-        internal override Bounds WorldBounds(Vector3 pos, Quaternion rot) => Verts(pos, rot).Length == 0 ? new Bounds(pos, Vector3.zero) : new Hull(0, Verts(pos, rot)).Box;
-        bool Inside(Vector3 p) => convex && Pieces(transform.position, transform.rotation).Any(h => Physics.Gjk(new Hull(0, p), h, new List<Vector3>()));
+        internal override Bounds WorldBounds(Vector3 pos, Quaternion rot) { Verts(pos, rot); return box; }
+        bool Inside(Vector3 p) => convex && Pieces(transform.position, transform.rotation).Any(h => Physics.Overlaps(new Hull(0, p), h));
         internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
             t = float.MaxValue; n = Vector3.zero;
-            Vector3[] v = Verts(transform.position, transform.rotation); int[] tri = Tris;
-            if (v.Length == 0 || Inside(o)) return false;
+            Vector3[] v = Verts(transform.position, transform.rotation);
+            if (v.Length == 0 || !RayBox(o, d, box) || Inside(o)) return false;
+            int[] tri = Tris;
             for (int i = 0; i + 2 < tri.Length; i += 3)
             {
                 Vector3 a = v[tri[i]], e1 = v[tri[i + 1]] - a, e2 = v[tri[i + 2]] - a, pv = Vector3.Cross(d, e2);
@@ -200,7 +232,7 @@ namespace UnityEngine
                 if (Math.Abs(det) < 1e-12f) continue;
                 Vector3 tv = o - a, qv = Vector3.Cross(tv, e1);
                 float u = Vector3.Dot(tv, pv) / det, w = Vector3.Dot(d, qv) / det, th = Vector3.Dot(e2, qv) / det;
-                if (u < 0 || w < 0 || u + w > 1 || th < 0 || th >= t) continue;
+                if (u < -1e-5f || w < -1e-5f || u + w > 1 + 1e-5f || th < 0 || th >= t) continue;
                 t = th; n = Vector3.Cross(e1, e2).normalized;
                 if (Vector3.Dot(n, d) > 0) n = -n;
             }
@@ -213,29 +245,33 @@ namespace UnityEngine
             Vector3 best = p; float bd = float.MaxValue;
             for (int i = 0; i + 2 < tri.Length; i += 3)
             {
-                Vector3 q = OnTriangle(p, v[tri[i]], v[tri[i + 1]], v[tri[i + 2]]);
+                Vector3 q = OnTriangle(p, v[tri[i]], v[tri[i + 1]], v[tri[i + 2]], out _, out _);
                 float dd = (q - p).sqrMagnitude;
                 if (dd < bd) { bd = dd; best = q; }
             }
             return best;
         }
-        static Vector3 OnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+        /// <summary>Closest point of triangle abc to p, as a + (b - a) wb + (c - a) wc.</summary>
+        internal static Vector3 OnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c, out float wb, out float wc)
         {
             Vector3 ab = b - a, ac = c - a, ap = p - a;
+            wb = wc = 0;
             float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
             if (d1 <= 0 && d2 <= 0) return a;
             Vector3 bp = p - b; float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
-            if (d3 >= 0 && d4 <= d3) return b;
+            if (d3 >= 0 && d4 <= d3) { wb = 1; return b; }
             float vc = d1 * d4 - d3 * d2;
-            if (vc <= 0 && d1 >= 0 && d3 <= 0) return a + ab * (d1 / (d1 - d3));
+            if (vc <= 0 && d1 >= 0 && d3 <= 0) { wb = d1 / (d1 - d3); return a + ab * wb; }
             Vector3 cp = p - c; float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
-            if (d6 >= 0 && d5 <= d6) return c;
+            if (d6 >= 0 && d5 <= d6) { wc = 1; return c; }
             float vb = d5 * d2 - d1 * d6;
-            if (vb <= 0 && d2 >= 0 && d6 <= 0) return a + ac * (d2 / (d2 - d6));
+            if (vb <= 0 && d2 >= 0 && d6 <= 0) { wc = d2 / (d2 - d6); return a + ac * wc; }
             float va = d3 * d6 - d5 * d4;
-            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
-            float den = 1 / (va + vb + vc);
-            return a + ab * (vb * den) + ac * (vc * den);
+            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0) { wc = (d4 - d3) / ((d4 - d3) + (d5 - d6)); wb = 1 - wc; return b + (c - b) * wc; }
+            float den = va + vb + vc;
+            if (Math.Abs(den) < 1e-30f) return a;
+            wb = vb / den; wc = vc / den;
+            return a + ab * wb + ac * wc;
         }
     }
 
@@ -268,7 +304,7 @@ namespace UnityEngine
         public void MoveRotation(Quaternion q) => rotation = q;
         /// <summary>Nothing simulates, so nothing falls asleep; waking has nothing to do.</summary>
         public void WakeUp() { }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => angularVelocity == Vector3.zero ? linearVelocity : linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
         // Forces act for one fixed step: they change the velocities, never the pose.
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -297,18 +333,10 @@ namespace UnityEngine
         Vector3 Tensor(Vector3 s) => s == Vector3.zero ? Vector3.one : new Vector3(s.y * s.y + s.z * s.z, s.x * s.x + s.z * s.z, s.x * s.x + s.y * s.y) * (mass / 12f);
         Bounds Auto()
         {
-            Bounds? b = null; Quaternion inv = Quaternion.Inverse(rotation); Vector3 p = position;
-            foreach (Collider c in GetComponentsInChildren<Collider>())
-            {
-                if (!c.Active || c.isTrigger || c.attachedRigidbody != this) continue;
-                Bounds w = c.bounds;
-                for (int i = 0; i < 8; i++)
-                {
-                    Vector3 l = inv * (w.center + Vector3.Scale(w.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1)) - p);
-                    if (b == null) b = new Bounds(l, Vector3.zero); else { Bounds u = b.Value; u.Encapsulate(l); b = u; }
-                }
-            }
-            return b ?? new Bounds(Vector3.zero, Vector3.zero);
+            Quaternion inv = Quaternion.Inverse(rotation);
+            Vector3[] local = GetComponentsInChildren<Collider>().Where(c => c.Active && !c.isTrigger && c.attachedRigidbody == this)
+                .SelectMany(c => Enumerable.Range(0, 8).Select(i => inv * (c.bounds.center + Hull.Corner(i, c.bounds.extents) - position))).ToArray();
+            return local.Length > 0 ? new Hull(0, local).Box : new Bounds(Vector3.zero, Vector3.zero);
         }
     }
 
@@ -399,8 +427,8 @@ namespace UnityEngine
         public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
-        static (Collider, Collider) Pair(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
+        static readonly HashSet<(int, int)> ignored = new HashSet<(int, int)>();
+        static (int, int) Pair(Collider a, Collider b) => (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
 
         /// <summary>No dynamics: a step moves nothing.</summary>
         internal static void Step(float dt) { }
@@ -448,15 +476,15 @@ namespace UnityEngine
 
         static Collider[] Overlap(Hull query, int layerMask, QueryTriggerInteraction q)
         {
-            Bounds qb = query.Box; var s = new List<Vector3>();
-            return Candidates(layerMask, q).Where(c => c.Pieces(c.transform.position, c.transform.rotation).Any(h => h.Box.Intersects(qb) && Gjk(h, query, s))).ToArray();
+            Bounds qb = query.Box;
+            return Candidates(layerMask, q).Where(c => c.bounds.Intersects(qb) && c.Pieces(c.transform.position, c.transform.rotation).Any(h => h.Box.Intersects(qb) && Overlaps(h, query))).ToArray();
         }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlap(new Hull(radius, position), layerMask, queryTriggerInteraction);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var p = new Vector3[8];
-            for (int i = 0; i < 8; i++) p[i] = center + orientation * Vector3.Scale(halfExtents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1));
+            for (int i = 0; i < 8; i++) p[i] = center + orientation * Hull.Corner(i, halfExtents);
             return Overlap(new Hull(0, p), layerMask, queryTriggerInteraction);
         }
 
@@ -471,63 +499,97 @@ namespace UnityEngine
             {
                 Bounds ab = a.Box;
                 foreach (Hull b in bs)
-                    if (b.Box.Intersects(ab) && Gjk(a, b, s) && Epa(a, b, s, out Vector3 n, out float depth) && depth > distance) { distance = depth; direction = -n; }
+                    if (b.Box.Intersects(ab) && Penetrate(a, b, s, out Vector3 n, out float depth) && depth > distance) { distance = depth; direction = -n; }
             }
             return distance > 0;
         }
 
-        // GJK on the Minkowski difference a - b: true when the origin lies inside (the hulls overlap); s then encloses the origin.
+        // Every piece is a convex core (its points) grown by a radius, so the pieces' difference a - b is the
+        // cores' difference grown by both radii: GJK gives the cores' distance, EPA their depth when they meet.
         static Vector3 Sup(Hull a, Hull b, Vector3 d) => a.Sup(d) - b.Sup(-d);
-        internal static bool Gjk(Hull a, Hull b, List<Vector3> s)
+        static Hull Core(Hull h) => new Hull(0, h.p);
+        internal static bool Overlaps(Hull a, Hull b) => Distance(Core(a), Core(b), new List<Vector3>(), out _) <= a.r + b.r + 1e-6f;
+        /// <summary>Outward normal of a - b at its boundary point nearest the origin, and the origin's depth inside.</summary>
+        static bool Penetrate(Hull a, Hull b, List<Vector3> s, out Vector3 n, out float depth)
         {
-            Vector3 d = a.p[0] - b.p[0];
-            if (d.sqrMagnitude < 1e-12f) d = Vector3.right;
-            s.Clear(); s.Add(Sup(a, b, d)); d = -s[0];
+            Hull ca = Core(a), cb = Core(b); float r = a.r + b.r;
+            float dist = Distance(ca, cb, s, out Vector3 v);
+            if (dist > 1e-6f) { n = -v / dist; depth = r - dist; return depth > 1e-6f; }
+            if (Epa(ca, cb, s, out n, out depth)) { depth += r; return depth > 1e-6f; }
+            if (r <= 0) return false;
+            // The cores meet in something flat (points, segments): across it they overlap by nothing, so by r in all.
+            var e = a.p.Select(p => p - a.p[0]).Concat(b.p.Select(p => p - b.p[0])).Where(x => x.sqrMagnitude > 1e-10f).ToList();
+            Vector3 u = e.FirstOrDefault(), w = e.Select(x => Vector3.Cross(u, x)).FirstOrDefault(x => x.sqrMagnitude > 1e-10f);
+            Vector3 between = a.p.Aggregate(Vector3.zero, (x, y) => x + y) / a.p.Length - b.p.Aggregate(Vector3.zero, (x, y) => x + y) / b.p.Length;
+            n = w != Vector3.zero ? w : u != Vector3.zero ? Vector3.Cross(u, Math.Abs(u.x) < 0.6f * u.magnitude ? Vector3.right : Vector3.up) : between != Vector3.zero ? between : Vector3.up;
+            n = n.normalized; if (Vector3.Dot(n, between) > 0) n = -n;
+            depth = r; return true;
+        }
+        /// <summary>GJK: distance from the origin to a - b; on overlap (0) the simplex s encloses the origin.</summary>
+        internal static float Distance(Hull a, Hull b, List<Vector3> s, out Vector3 v)
+        {
+            v = a.p[0] - b.p[0]; s.Clear(); s.Add(v);
             for (int it = 0; it < 64; it++)
             {
-                if (d.sqrMagnitude < 1e-14f) return true;
-                Vector3 p = Sup(a, b, d);
-                if (Vector3.Dot(p, d) <= 1e-6f * d.magnitude) return false;
+                float vv = v.sqrMagnitude;
+                if (vv < 1e-12f) return 0;
+                Vector3 p = Sup(a, b, -v);
+                if (vv - Vector3.Dot(v, p) <= 1e-6f * vv || s.Any(q => (q - p).sqrMagnitude < 1e-12f)) break;
                 s.Add(p);
-                if (Reduce(s, ref d)) return true;
+                if (Nearest(s, out v)) return 0;
             }
-            return false;
+            return v.magnitude;
         }
-        static void Set(List<Vector3> s, params Vector3[] v) { s.Clear(); s.AddRange(v); }
-        static bool Line(List<Vector3> s, Vector3 b, Vector3 a, ref Vector3 d)
+        /// <summary>Closest point v to the origin on the simplex s, keeping only the points it needs; true when s holds the origin.</summary>
+        static bool Nearest(List<Vector3> s, out Vector3 v)
         {
-            Vector3 ab = b - a, ao = -a;
-            if (Vector3.Dot(ab, ao) <= 0) { Set(s, a); d = ao; return false; }
-            Set(s, b, a); d = Vector3.Cross(Vector3.Cross(ab, ao), ab);
-            float l = ab.sqrMagnitude;
-            return d.sqrMagnitude <= 1e-12f * l * l;
+            if (s.Count == 4)
+            {
+                if (Math.Abs(Vector3.Dot(Vector3.Cross(s[1] - s[0], s[2] - s[0]), s[3] - s[0])) < 1e-12f) s.RemoveAt(3);
+                else
+                {
+                    float best = float.MaxValue; Vector3[] keep = null; v = Vector3.zero;
+                    for (int i = 0; i < 4; i++)
+                    {
+                        Vector3 a = s[i], b = s[(i + 1) % 4], c = s[(i + 2) % 4], o = s[(i + 3) % 4], n = Vector3.Cross(b - a, c - a);
+                        if (Vector3.Dot(n, -a) * Vector3.Dot(n, o - a) >= 0) continue;
+                        Vector3 q = MeshCollider.OnTriangle(Vector3.zero, a, b, c, out float wb, out float wc);
+                        if (q.sqrMagnitude < best) { best = q.sqrMagnitude; v = q; keep = Keep(a, b, c, wb, wc); }
+                    }
+                    if (keep == null) return true;
+                    s.Clear(); s.AddRange(keep); return false;
+                }
+            }
+            if (s.Count == 3)
+            {
+                v = MeshCollider.OnTriangle(Vector3.zero, s[0], s[1], s[2], out float wb, out float wc);
+                Vector3[] keep = Keep(s[0], s[1], s[2], wb, wc); s.Clear(); s.AddRange(keep);
+                return false;
+            }
+            if (s.Count == 2)
+            {
+                Vector3 ab = s[1] - s[0]; float t = Mathf.Clamp01(Vector3.Dot(-s[0], ab) / Math.Max(ab.sqrMagnitude, 1e-20f));
+                v = s[0] + ab * t;
+                if (t <= 0) s.RemoveAt(1); else if (t >= 1) s.RemoveAt(0);
+                return false;
+            }
+            v = s[0]; return false;
         }
-        static bool Tri(List<Vector3> s, Vector3 b, Vector3 c, Vector3 a, ref Vector3 d)
+        static Vector3[] Keep(Vector3 a, Vector3 b, Vector3 c, float wb, float wc)
         {
-            Vector3 ab = b - a, ac = c - a, ao = -a, n = Vector3.Cross(ab, ac);
-            if (Vector3.Dot(Vector3.Cross(n, ac), ao) > 0) return Vector3.Dot(ac, ao) > 0 ? Line(s, c, a, ref d) : Line(s, b, a, ref d);
-            if (Vector3.Dot(Vector3.Cross(ab, n), ao) > 0) return Line(s, b, a, ref d);
-            float side = Vector3.Dot(n, ao);
-            Set(s, c, b, a); d = side > 0 ? n : -n;
-            return side * side <= 1e-12f * n.sqrMagnitude;
-        }
-        static bool Outside(Vector3 a, Vector3 b, Vector3 c, Vector3 opposite) { Vector3 n = Vector3.Cross(b - a, c - a); return Vector3.Dot(n, -a) * Vector3.Dot(n, opposite - a) < 0; }
-        static bool Reduce(List<Vector3> s, ref Vector3 d)
-        {
-            Vector3 a = s[s.Count - 1];
-            if (s.Count == 2) return Line(s, s[0], a, ref d);
-            if (s.Count == 3) return Tri(s, s[1], s[0], a, ref d);
-            Vector3 b = s[2], c = s[1], e = s[0];
-            if (Outside(a, b, c, e)) return Tri(s, b, c, a, ref d);
-            if (Outside(a, c, e, b)) return Tri(s, c, e, a, ref d);
-            if (Outside(a, e, b, c)) return Tri(s, e, b, a, ref d);
-            return true;
+            var k = new List<Vector3>();
+            if (1 - wb - wc > 1e-7f) k.Add(a);
+            if (wb > 1e-7f) k.Add(b);
+            if (wc > 1e-7f) k.Add(c);
+            return k.Count > 0 ? k.ToArray() : new[] { a };
         }
 
         // EPA: grows the simplex into the difference's boundary and finds the face nearest the origin.
         static bool Epa(Hull a, Hull b, List<Vector3> v, out Vector3 normal, out float depth)
         {
             normal = Vector3.zero; depth = 0;
+            foreach (Vector3 dir in new[] { Vector3.right, Vector3.left, Vector3.up })
+                if (v.Count == 1) { Vector3 p = Sup(a, b, dir); if ((p - v[0]).sqrMagnitude > 1e-10f) v.Add(p); }
             if (v.Count == 2)
             {
                 Vector3 ab = v[1] - v[0], perp = Vector3.Cross(ab, Math.Abs(ab.x) < 0.6f * ab.magnitude ? Vector3.right : Vector3.up);
@@ -569,7 +631,8 @@ namespace UnityEngine
                 }
                 foreach (var (i, j) in edges) Face(i, j, pi);
             }
-            return depth > 1e-5f;
+            depth = Math.Max(depth, 0);
+            return faces.Count > 0;
         }
         static void Edge(List<(int, int)> edges, int i, int j) { int r = edges.IndexOf((j, i)); if (r >= 0) edges.RemoveAt(r); else edges.Add((i, j)); }
     }

@@ -90,13 +90,15 @@ sealed partial class Geo
     }
     public Geo Tri(Vector3 a, Vector3 b, Vector3 c) => Face(null, new[] { a, b, c }, new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1) });
 
-    public Mesh Build(string name)
+    /// <summary>The mesh of everything added; a GPU-only mesh (readable false, as most game assets are) keeps only its buffers for scripts.</summary>
+    public Mesh Build(string name, bool readable = true)
     {
         var mesh = new Mesh { name = name };
         mesh.SetVertices(pos); mesh.SetUVs(0, tex);
         mesh.subMeshCount = subs.Count;
         for (int i = 0; i < subs.Count; i++) mesh.SetTriangles(subs[i], i);
         mesh.RecalculateNormals(); mesh.RecalculateTangents(); mesh.RecalculateBounds();
+        if (!readable) mesh.UploadMeshData(true);
         return mesh;
     }
 }
@@ -104,7 +106,7 @@ sealed partial class Geo
 /// <summary>The placeholder prefabs, items and locations of the stand-in game, all under one inactive holder.</summary>
 public static partial class Content
 {
-    public const int LayerDefault = 0, LayerCharacter = 9, LayerPiece = 10, LayerTerrain = 11, LayerItem = 12, LayerVehicle = 28;
+    public const int LayerCharacter = 9, LayerPiece = 10, LayerTerrain = 11, LayerItem = 12, LayerVehicle = 28;
     /// <summary>The inactive holder: prefabs under it never wake; Instantiate of one gives an active clone.</summary>
     public static GameObject Holder { get; private set; }
     /// <summary>Every network prefab (ZNetScene.m_prefabs) and every item prefab (ObjectDB.m_items).</summary>
@@ -120,7 +122,6 @@ public static partial class Content
         UnityEngine.Object.DontDestroyOnLoad(Holder);
         BuildItems();
         BuildDonors();
-        BuildFurniture();
         BuildCart();
         BuildMerchantWagon();
         BuildRam();
@@ -158,11 +159,12 @@ public static partial class Content
 
     static Sprite Icon(string name, Color c) => Sprite.Create(Tex(name + "_icon", 32, 32, (u, v) => Mathf.Max(Mathf.Abs(u - .5f), Mathf.Abs(v - .5f)) < .4f ? c : new Color(0, 0, 0, 0)), new Rect(0, 0, 32, 32), new Vector2(.5f, .5f));
 
-    static GameObject Prefab(string name, int layer, bool network = true)
+    /// <summary>A network prefab (with its ZNetView) under the holder.</summary>
+    static GameObject Prefab(string name, int layer)
     {
         var go = new GameObject(name) { layer = layer };
         go.transform.SetParent(Holder.transform, false);
-        if (network) { go.AddComponent<ZNetView>(); NetworkPrefabs.Add(go); }
+        go.AddComponent<ZNetView>(); NetworkPrefabs.Add(go);
         return go;
     }
     static Transform Child(Transform parent, string name, Vector3 at = default, bool active = true)
@@ -178,12 +180,7 @@ public static partial class Content
         var r = t.gameObject.AddComponent<MeshRenderer>(); r.sharedMaterials = mats;
         return r;
     }
-    static T Solid<T>(GameObject go, Vector3 center, Vector3 size) where T : Collider
-    {
-        Collider c = go.AddComponent<T>();
-        if (c is BoxCollider b) { b.center = center; b.size = size; }
-        return (T)c;
-    }
+    static BoxCollider Solid(GameObject go, Vector3 center, Vector3 size) { var b = go.AddComponent<BoxCollider>(); b.center = center; b.size = size; return b; }
     static Piece.Requirement[] Req(params (string item, int amount)[] list) =>
         list.Select(r => new Piece.Requirement { m_resItem = drops[r.item], m_amount = r.amount, m_recover = true }).ToArray();
     static Piece MakePiece(GameObject go, string token, string description, Color icon, params (string, int)[] resources)
@@ -204,14 +201,14 @@ public static partial class Content
         w.m_new = fresh.gameObject; w.m_worn = worn.gameObject; w.m_broken = broken.gameObject;
         return w;
     }
-    static Material Tinted(Material m, float k) { var t = new Material(m) { name = m.name + (k > .7f ? "_worn" : "_broken") }; t.SetColor("_Color", m.GetColor("_Color") * k); return t; }
+    static Material Tinted(Material m, float k) { var t = new Material(m) { name = m.name + (k > .7f ? "_worn" : "_broken") }; Color c = m.GetColor("_Color"); t.SetColor("_Color", new Color(c.r * k, c.g * k, c.b * k, c.a)); return t; }
 
     // ---- items ----
     static ItemDrop Item(string name, string token, float weight, int stack, Mesh mesh, Material mat, bool attach = false)
     {
         GameObject go = Prefab(name, LayerItem);
         go.AddComponent<Rigidbody>().mass = Mathf.Max(.1f, weight);
-        Solid<BoxCollider>(go, mesh.bounds.center, mesh.bounds.size);
+        Solid(go, mesh.bounds.center, mesh.bounds.size);
         Part(attach ? Child(go.transform, "attach") : go.transform, name + "_mesh", mesh, mat);
         var drop = go.AddComponent<ItemDrop>();
         drop.m_itemData = new ItemDrop.ItemData { m_stack = 1, m_shared = new ItemDrop.ItemData.SharedData { m_name = token, m_weight = weight, m_maxStackSize = stack, m_icons = new[] { Icon(name, mat.GetColor("_Color")) } } };
@@ -224,7 +221,7 @@ public static partial class Content
         Item("FineWood", "$item_finewood", 1f, 50, plank, WoodMat("finewood", new Color(.8f, .62f, .42f)));
         Item("RoundLog", "$item_roundlog", 2f, 50, new Geo().Cylinder(new Vector3(0, 0, -.5f), new Vector3(0, 0, .5f), .12f, 8).Build("roundlog"), WoodMat("roundlog", Dark));
         Item("Wood", "$item_wood", 2f, 50, new Geo().Cylinder(new Vector3(-.1f, 0, -.45f), new Vector3(-.1f, 0, .45f), .08f, 8).Cylinder(new Vector3(.1f, 0, -.45f), new Vector3(.1f, 0, .45f), .08f, 8)
-            .Cylinder(new Vector3(0, .14f, -.45f), new Vector3(0, .14f, .45f), .08f, 8).Build("wood_bundle"), WoodMat("wood", WoodBrown));
+            .Cylinder(new Vector3(0, .14f, -.45f), new Vector3(0, .14f, .45f), .08f, 8).Build("wood_bundle", false), WoodMat("wood", WoodBrown));
         Item("IronNails", "$item_ironnails", .5f, 100, new Geo().Box(Vector3.zero, new Vector3(.02f, .12f, .02f)).Box(new Vector3(0, .06f, 0), new Vector3(.05f, .01f, .05f)).Build("ironnails"), Mat("ironnails", "Standard", IronGrey));
         Item("BarrelRings", "$item_barrelrings", 1f, 50, new Geo().Ring(Vector3.zero, .3f, .27f, .02f, 16).Build("barrelrings"), Mat("barrelrings", "Standard", IronGrey));
         Item("LoxPelt", "$item_loxpelt", 1f, 50, new Geo().Box(Vector3.zero, new Vector3(.6f, .05f, .4f)).Build("loxpelt"), Mat("loxpelt", "Standard", new Color(.5f, .38f, .26f)));
@@ -232,7 +229,7 @@ public static partial class Content
         // The lantern and the shield carry their equipped look under "attach", as equipment does.
         var lanternGlass = Mat("lantern_glass", "Custom/Piece", new Color(1f, .85f, .55f)); lanternGlass.SetColor("_EmissionColor", new Color(1f, .7f, .35f));
         ItemDrop lantern = Item("Lantern", "$item_lantern", 1f, 1, new Geo().In(0).Box(0, .1f, .28f, .32f, 0, .1f).Box(-.08f, -.06f, 0, .28f, -.08f, -.06f).Box(.06f, .08f, 0, .28f, .06f, .08f)
-            .Box(-.08f, .08f, 0, .03f, -.08f, .08f).In(1).Box(-.06f, .06f, .03f, .26f, -.06f, .06f).Build("lantern"), Mat("lantern_iron", "Standard", IronGrey), true);
+            .Box(-.08f, .08f, 0, .03f, -.08f, .08f).In(1).Box(-.06f, .06f, .03f, .26f, -.06f, .06f).Build("lantern", false), Mat("lantern_iron", "Standard", IronGrey), true);
         MeshRenderer body = lantern.transform.Find("attach/Lantern_mesh").GetComponent<MeshRenderer>();
         body.sharedMaterials = new[] { body.sharedMaterial, lanternGlass };
         Light lamp = Child(lantern.transform.Find("attach"), "Light", new Vector3(0, .15f, 0)).gameObject.AddComponent<Light>();
@@ -240,7 +237,7 @@ public static partial class Content
         lantern.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Utility;
         var shieldMat = Mat("shield_wood", "Custom/Piece", Color.white, Grain("shield_wood_d", WoodBrown, 4)); shieldMat.SetFloat("_Style", 0f);
         ItemDrop shield = Item("ShieldWood", "$item_shield_wood", 4f, 1, new Geo().In(0).Cylinder(new Vector3(0, 0, -.02f), new Vector3(0, 0, .02f), .4f, 16)
-            .In(1).Cylinder(new Vector3(0, 0, .02f), new Vector3(0, 0, .07f), .09f, 8).Build("shield_wood"), shieldMat, true);
+            .In(1).Cylinder(new Vector3(0, 0, .02f), new Vector3(0, 0, .07f), .09f, 8).Build("shield_wood", false), shieldMat, true);
         MeshRenderer face = shield.transform.Find("attach/ShieldWood_mesh").GetComponent<MeshRenderer>();
         face.sharedMaterials = new[] { shieldMat, Mat("shield_boss", "Standard", IronGrey) };
         shield.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;

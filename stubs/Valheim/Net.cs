@@ -403,8 +403,8 @@ public partial class ZSyncTransform : MonoBehaviour
         zdo.SetPosition(transform.position);
         zdo.SetRotation(transform.rotation);
         if (m_body == null) return;
-        //NETTODO zdo.Set(ZDOVars.s_bodyVelHash, m_body.linearVelocity);
-        //NETTODO zdo.Set(ZDOVars.s_bodyAVelHash, m_body.angularVelocity);
+        zdo.Set(ZDOVars.s_bodyVelHash, m_body.linearVelocity);
+        zdo.Set(ZDOVars.s_bodyAVelHash, m_body.angularVelocity);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     void ClientSync()

@@ -3,18 +3,18 @@
 // placement with requirements, messages, cover and comfort). Written from what LoxWagon calls.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>Something that shows a text when the player looks at it.</summary>
-public interface Hoverable { string GetHoverText(); }
+public partial interface Hoverable { string GetHoverText(); }
 /// <summary>Something the player can use.</summary>
-public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); }
+public partial interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); }
 
 public partial class Character : MonoBehaviour
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
     static readonly List<Character> s_characters = new List<Character>();
-    static readonly int s_tamedHash = "tamed".GetHashCode();
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public float m_health = 100f;
@@ -82,7 +82,7 @@ public partial class Character : MonoBehaviour
         if (m_groundContact) m_fallSpeed = 0f; else { m_fallSpeed = Mathf.Min(m_fallSpeed + 9.81f * dt, 50f); vel.y = -m_fallSpeed; }
         transform.position += vel * dt;
         ProbeGround(m_groundContact ? 0.35f : m_fallSpeed * dt + 0.05f);
-        if (m_body != null) { m_body.linearVelocity = vel; m_body.position = transform.position; }
+        if (m_body != null) m_body.linearVelocity = vel;
     }
 
     void ProbeGround(float below)
@@ -99,8 +99,8 @@ public partial class Character : MonoBehaviour
         transform.position = new Vector3(transform.position.x, best.point.y, transform.position.z);
     }
 
-    // Standing on a moving body (a wagon) carries the character along with it.
-    void ApplyGroundForce(ref Vector3 vel, Vector3 targetVel)
+    // Standing on a moving body (a wagon) carries the character along with it. (Patched methods are kept out of line so patches take.)
+    [MethodImpl(MethodImplOptions.NoInlining)] void ApplyGroundForce(ref Vector3 vel, Vector3 targetVel)
     {
         if (m_groundForceTimer > 0f) m_groundForceTimer -= Time.fixedDeltaTime;
         if (!m_groundContact || m_lastGroundBody == null || m_lastGroundCollider == null) return;
@@ -163,7 +163,7 @@ public partial class Player : Humanoid
     public Character GetHoverCreature() => m_hoveringCreature;
 
     /// <summary>Looks from the eye along the look direction; the nearest hit that is not the player itself is what the player looks at.</summary>
-    public void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
         hover = null; hoverCreature = null;
         Vector3 eye = GetEyePoint();
@@ -210,7 +210,6 @@ public partial class Player : Humanoid
                 foreach (Collider other in colliderRoot.GetComponentsInChildren<Collider>())
                     if (!Physics.GetIgnoreCollision(own, other)) { Physics.IgnoreCollision(own, other, true); m_attachColliders.Add(own); m_attachColliders.Add(other); }
         FollowAttachPoint();
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("inBed", isBed);
     }
 
     public void AttachStop()
@@ -222,8 +221,8 @@ public partial class Player : Humanoid
             if (m_attachColliders[i] != null && m_attachColliders[i + 1] != null) Physics.IgnoreCollision(m_attachColliders[i], m_attachColliders[i + 1], false);
         m_attachColliders.Clear();
         if (point != null) transform.position = point.TransformPoint(m_detachOffset);
-        transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(transform.forward, Vector3.up).sqrMagnitude > 1e-4f ? Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized : Vector3.forward);
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("inBed", false);
+        Vector3 facing = Vector3.ProjectOnPlane(transform.forward, Vector3.up);
+        if (facing.sqrMagnitude > 1e-4f) transform.rotation = Quaternion.LookRotation(facing.normalized);
     }
 
     void FollowAttachPoint()
@@ -231,7 +230,7 @@ public partial class Player : Humanoid
         if (m_attachPoint == null) { AttachStop(); return; }
         transform.position = m_attachPoint.position; transform.rotation = m_attachPoint.rotation;
         var body = GetComponent<Rigidbody>();
-        if (body != null) { body.position = transform.position; body.linearVelocity = Vector3.zero; }
+        if (body != null) body.linearVelocity = Vector3.zero;
     }
 
     public override bool IsAttached() => m_attached;
@@ -257,7 +256,7 @@ public partial class Player : Humanoid
         && c.m_faction != Faction.Players && c.m_faction != Faction.AnimalsVeg && Vector3.Distance(c.transform.position, transform.position) < 20f);
 
     // ---- cover, shelter, comfort, wetness ----
-    void UpdateCover(float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] void UpdateCover(float dt)
     {
         m_updateCoverTimer += dt;
         if (m_updateCoverTimer < 1f) return;
@@ -294,7 +293,7 @@ public partial class Player : Humanoid
     }
     public GameObject GetPlacementGhost() => m_placementGhost;
 
-    void SetupPlacementGhost()
+    [MethodImpl(MethodImplOptions.NoInlining)] void SetupPlacementGhost()
     {
         if (m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
         Piece selected = m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
@@ -330,7 +329,7 @@ public partial class Player : Humanoid
     }
 
     /// <summary>Places the piece where its ghost stands (or ahead of the player) if the inventory holds its requirements, and uses them up.</summary>
-    public bool PlacePiece(Piece piece)
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool PlacePiece(Piece piece)
     {
         if (piece == null) return false;
         if (!HaveRequirements(piece))
