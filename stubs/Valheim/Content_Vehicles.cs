@@ -123,6 +123,7 @@ public static partial class Content
     static void BuildCreatures()
     {
         GameObject player = Prefab("Player", LayerCharacter);
+        player.GetComponent<ZNetView>().m_persistent = false; // a player lives in its character file, not in the world save
         player.AddComponent<ZSyncTransform>();
         player.AddComponent<Rigidbody>().mass = 50;
         var capsule = player.AddComponent<CapsuleCollider>(); capsule.center = new Vector3(0, .9f, 0); capsule.radius = .4f; capsule.height = 1.8f;
