@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -41,9 +42,9 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     void OnDestroy() => m_instances.Remove(this);
 
     public string GetHoverName() => m_name;
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 
-    public bool Interact(Humanoid character, bool hold, bool alt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
         m_useRequester = character;
@@ -54,9 +55,9 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     {
         if (!InUse()) m_nview.GetZDO().SetOwner(sender);
     }
-    public bool InUse() => (m_container != null && m_container.IsInUse()) || IsAttached();
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool InUse() => (m_container != null && m_container.IsInUse()) || IsAttached();
 
-    void Update()
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update()
     {
         if (!m_nview.IsValid()) return;
         if (m_useRequester != null && m_nview.IsOwner())
@@ -79,16 +80,16 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
             if (load.m_gameobject != null && load.m_gameobject.activeSelf != used >= load.m_minPercentage) load.m_gameobject.SetActive(used >= load.m_minPercentage);
         if (m_nview.IsOwner()) SetMass(m_baseMass + inventory.GetTotalWeight() * m_itemWeightMassFactor);
     }
-    public void SetMass(float mass) { if (m_body != null) m_body.mass = mass; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetMass(float mass) { if (m_body != null) m_body.mass = mass; }
 
-    void UpdateAudio(float dt)
+    [MethodImpl(MethodImplOptions.NoInlining)] void UpdateAudio(float dt)
     {
         float speed = 0f; int n = 0;
         foreach (Rigidbody wheel in m_wheels) if (wheel != null) { speed += wheel.angularVelocity.magnitude; n++; }
         m_wheelVolume = Mathf.MoveTowards(m_wheelVolume, n == 0 ? 0f : Mathf.Clamp01(speed / n / 10f), dt * 2f);
     }
 
-    void LateUpdate()
+    [MethodImpl(MethodImplOptions.NoInlining)] void LateUpdate()
     {
         if (m_lineRenderer == null) return;
         bool rope = m_attachJoin != null && m_attachedObject != null && m_lineAttachPoints0 != null && m_lineAttachPoints1 != null;
@@ -102,13 +103,13 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
 
     public bool IsAttached() => m_attachJoin != null || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_attachJointHash));
 
-    bool CanAttach(GameObject go)
+    [MethodImpl(MethodImplOptions.NoInlining)] bool CanAttach(GameObject go)
     {
         if (go == null || transform.up.y < 0.1f) return false;
         return Vector3.Distance(go.transform.position + m_attachOffset, m_attachPoint.position) < m_detachDistance;
     }
 
-    void AttachTo(GameObject go)
+    [MethodImpl(MethodImplOptions.NoInlining)] void AttachTo(GameObject go)
     {
         DetachAll();
         m_attachJoin = gameObject.AddComponent<ConfigurableJoint>();
@@ -124,7 +125,7 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         if (m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_attachJointHash, true);
     }
 
-    public void Detach()
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Detach()
     {
         if (m_attachJoin != null) Destroy(m_attachJoin);
         m_attachJoin = null;
@@ -132,7 +133,7 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_attachJointHash, false);
     }
 
-    static void DetachAll()
+    [MethodImpl(MethodImplOptions.NoInlining)] static void DetachAll()
     {
         foreach (Vagon cart in m_instances.ToArray()) cart.Detach();
     }
@@ -172,19 +173,19 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     public Inventory GetInventory() => m_inventory;
     public bool IsOwner() => m_nview.IsOwner();
-    public bool IsInUse() => m_inUse;
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool IsInUse() => m_inUse;
     public string GetHoverName() => m_name;
-    public string GetHoverText()
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverText()
     {
         if (!CheckAccess(Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0)) return Localization.instance.Localize(m_name + "\n$piece_noaccess");
         return Localization.instance.Localize(m_name + (m_inventory.GetAllItems().Count == 0 ? " ( $piece_container_empty )" : "") +
             "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $msg_stackall_hover");
     }
 
-    public bool CheckAccess(long playerID) =>
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool CheckAccess(long playerID) =>
         m_privacy == PrivacySetting.Public || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong("creator") == playerID);
 
-    public bool Interact(Humanoid character, bool hold, bool alt)
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !(character is Player player)) return false;
         if (!CheckAccess(player.GetPlayerID())) { character.Message(MessageHud.MessageType.Center, "$msg_cantopen"); return true; }
@@ -192,11 +193,11 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
         return true;
     }
-    public void StackAll()
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StackAll()
     {
         if (Player.m_localPlayer != null) m_nview.InvokeRPC("RequestStack", Player.m_localPlayer.GetPlayerID());
     }
-    public bool TakeAll(Humanoid character)
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool TakeAll(Humanoid character)
     {
         if (!(character is Player player)) return false;
         m_nview.InvokeRPC("RequestTakeAll", player.GetPlayerID());
@@ -234,7 +235,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         m_onTakeAllSuccess?.Invoke();
     }
 
-    public void SetInUse(bool inUse)
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetInUse(bool inUse)
     {
         if (!m_nview.IsOwner() || m_inUse == inUse) return;
         m_inUse = inUse;
@@ -242,7 +243,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         UpdateUseVisual();
         (inUse ? m_openEffects : m_closeEffects).Create(transform.position, transform.rotation);
     }
-    void UpdateUseVisual()
+    [MethodImpl(MethodImplOptions.NoInlining)] void UpdateUseVisual()
     {
         bool open = m_nview.IsOwner() ? m_inUse : m_nview.GetZDO().GetInt("InUse") == 1;
         if (m_open != null) m_open.SetActive(open);
@@ -254,19 +255,19 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         if (m_nview.GetZDO().GetString("items") != m_lastData) Load();
         UpdateUseVisual();
     }
-    void OnContainerChanged()
+    [MethodImpl(MethodImplOptions.NoInlining)] void OnContainerChanged()
     {
         if (m_loading || !IsOwner()) return;
         Save();
     }
-    void Save()
+    [MethodImpl(MethodImplOptions.NoInlining)] void Save()
     {
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
         m_lastData = Convert.ToBase64String(pkg.GetArray());
         m_nview.GetZDO().Set("items", m_lastData);
     }
-    void Load()
+    [MethodImpl(MethodImplOptions.NoInlining)] void Load()
     {
         string data = m_nview.GetZDO().GetString("items");
         m_lastData = data;
@@ -310,7 +311,7 @@ public partial class InventoryGui : MonoBehaviour
         m_currentStation = null;
         m_visible = false;
     }
-    void CloseContainer()
+    [MethodImpl(MethodImplOptions.NoInlining)] void CloseContainer()
     {
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
@@ -324,7 +325,7 @@ public partial class InventoryGui : MonoBehaviour
         if (player == null || player.IsDead()) { Hide(); return; }
         UpdateContainer(player);
     }
-    void UpdateContainer(Player player)
+    [MethodImpl(MethodImplOptions.NoInlining)] void UpdateContainer(Player player)
     {
         if (m_currentContainer == null) { m_containerShown = false; return; }
         if (m_currentContainer.IsOwner())
@@ -373,7 +374,7 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         m_repairItemDoneEffects = new EffectList(), m_craftItemDoneFailEffects = new EffectList();
     bool m_haveFire;
 
-    void Start() { if (m_craftRequireFire) InvokeRepeating(nameof(CheckFire), 0f, 1f); }
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start() { if (m_craftRequireFire) InvokeRepeating(nameof(CheckFire), 0f, 1f); }
     void CheckFire() => m_haveFire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Burning, 0.25f) != null;
 
     public string GetHoverName() => m_name;
@@ -386,7 +387,7 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool CheckUsable(Player player, bool showMessage)
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool CheckUsable(Player player, bool showMessage)
     {
         if (m_craftRequireRoof)
         {
@@ -407,7 +408,7 @@ public partial class MapTable : MonoBehaviour
     public EffectList m_writeEffects = new EffectList();
     ZNetView m_nview;
 
-    void Start()
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start()
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || !m_nview.IsValid()) return;
@@ -488,7 +489,7 @@ public partial class WearNTear : MonoBehaviour
         UpdateBiome();
         UpdateVisual();
     }
-    void UpdateBiome()
+    [MethodImpl(MethodImplOptions.NoInlining)] void UpdateBiome()
     {
         if (m_heightmap == null) m_heightmap = Heightmap.FindHeightmap(transform.position);
         m_biome = Heightmap.FindBiome(transform.position);
@@ -514,7 +515,7 @@ public partial class WearNTear : MonoBehaviour
         if (m_broken != null) m_broken.SetActive(health <= 0.25f);
         UpdateSnowVisual();
     }
-    void UpdateSnowVisual()
+    [MethodImpl(MethodImplOptions.NoInlining)] void UpdateSnowVisual()
     {
         bool cold = m_biome == Heightmap.Biome.Mountain || m_biome == Heightmap.Biome.DeepNorth;
         float health = GetHealthPercentage();
@@ -531,7 +532,7 @@ public partial class ImpactEffect : MonoBehaviour
     public float m_minVelocity = 2f, m_maxVelocity = 10f, m_damage = 100f;
     public bool m_damageToSelf;
 
-    void OnCollisionEnter(Collision info)
+    [MethodImpl(MethodImplOptions.NoInlining)] void OnCollisionEnter(Collision info)
     {
         ZNetView view = GetComponentInParent<ZNetView>();
         if (view == null || !view.IsValid() || !view.IsOwner() || info == null || info.collider == null) return;
@@ -553,7 +554,7 @@ public partial class MaterialMan : MonoBehaviour
     readonly Dictionary<GameObject, Renderer[]> m_renderers = new Dictionary<GameObject, Renderer[]>();
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
-    internal void RegisterRenderers(GameObject gameObject, bool refresh)
+    [MethodImpl(MethodImplOptions.NoInlining)] internal void RegisterRenderers(GameObject gameObject, bool refresh)
     {
         foreach (GameObject gone in m_renderers.Keys.Where(k => k == null).ToList()) m_renderers.Remove(gone);
         if (refresh || !m_renderers.ContainsKey(gameObject)) m_renderers[gameObject] = gameObject.GetComponentsInChildren<Renderer>(true);

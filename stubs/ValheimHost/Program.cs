@@ -6,9 +6,10 @@ namespace ValheimHost
 {
     public static class Program
     {
-        public static int Main()
+        /// <summary>The game folder is this program's folder, or the one given as the first argument.</summary>
+        public static int Main(string[] args)
         {
-            var host = new GameHost(AppContext.BaseDirectory, Console.Out);
+            var host = new GameHost(args.Length > 0 ? args[0] : AppContext.BaseDirectory, Console.Out);
             host.Boot();
             string line;
             while ((line = Console.ReadLine()) != null)
