@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace LoxWagon.Tests
+{
+    public class WagonPartsTests
+    {
+        static readonly string[] CargoWagonMaterials = { "give FineWood 80", "give RoundLog 30", "give IronNails 80", "give BarrelRings 4", "give LoxPelt 16", "give LinenThread 8" };
+        static readonly string[] NomadWagonMaterials = { "give FineWood 120", "give RoundLog 80", "give IronNails 160", "give BarrelRings 8", "give LoxPelt 24", "give LinenThread 24" };
+
+        [Fact]
+        public void RearSeatSitsThePlayerOnTheWagonAndWalkingStandsThemUp()
+        {
+            string log = new Game().Play(Concat(CargoWagonMaterials, "place cargo", "show wagon", "aim RearSeat", "use", "me", "go 3 0", "me"));
+            string parts = Game.After(log, "show wagon");
+            foreach (string seat in new[] { "FrontSeatLeft", "FrontSeatRight", "RearSeat", "RaisedFrontBench" }) Assert.Contains(seat, parts);
+            Assert.Contains("You aim at RearSeat", Game.After(log, "aim RearSeat"));
+            Assert.Contains("attached to SeatAnchor", Game.After(log, "me"));
+            Assert.Contains("standing", Game.After(log.Substring(log.IndexOf("> go 3 0", StringComparison.Ordinal)), "me"));
+            Assert.DoesNotContain("Raised bench unavailable", log);
+            Assert.DoesNotContain("Canvas unavailable", log);
+        }
+
+        [Fact]
+        public void NomadWagonBuildsItsCabinFromTheEmbeddedGeometryWithoutTheRearSeat()
+        {
+            string log = new Game().Play(Concat(NomadWagonMaterials, "place nomad", "show wagon"));
+            string parts = Game.After(log, "show wagon");
+            foreach (string part in new[] { "TravelBedAccess", "SleepAnchor", "RearBoarding", "LanternToggle_rear", "LanternToggle_interior", "BannerSelector",
+                "RearRollCoverToggle", "RearChestInventory", "NomadWorkbench", "NomadCartographyTable", "CabinFloor" })
+                Assert.Contains(part, parts);
+            Assert.DoesNotContain("RearSeat", parts);
+            Assert.DoesNotContain("Embedded Nomad geometry is missing", log);
+            Assert.DoesNotContain("Nomad Wagon prefab construction failed", log);
+        }
+
+        static string[] Concat(string[] first, params string[] rest) { var all = new string[first.Length + rest.Length]; first.CopyTo(all, 0); rest.CopyTo(all, first.Length); return all; }
+
+        static readonly Assembly Plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "LoxWagon.dll"));
+
+        static object ReadLayout(byte[] data)
+        {
+            MethodInfo read = Plugin.GetType("HaldorWagonMod.NomadResource", true).GetMethod("ReadLayout", BindingFlags.Static | BindingFlags.NonPublic);
+            var slots = (int[])Plugin.GetType("HaldorWagonMod.NomadCargoProgression", true).GetField("Slots", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            using var reader = new BinaryReader(new MemoryStream(data));
+            try { return read.Invoke(null, new object[] { reader, slots }); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        [Fact]
+        public void GeometryReaderTakesTheShippedLayoutAndRejectsATruncatedCopy()
+        {
+            byte[] shipped;
+            using (Stream stream = Plugin.GetManifestResourceStream("LoxWagon.NomadGeometry"))
+            using (var copy = new MemoryStream()) { stream.CopyTo(copy); shipped = copy.ToArray(); }
+            object layout = ReadLayout(shipped);
+            Assert.Equal(12, ((Array)layout.GetType().GetField("stages").GetValue(layout)).Length);
+            Assert.Equal(3, ((Array)layout.GetType().GetField("herbs").GetValue(layout)).Length);
+
+            var error = Assert.Throws<InvalidDataException>(() => ReadLayout(shipped.AsSpan(0, 2000).ToArray()));
+            Assert.Contains("truncated", error.Message);
+        }
+    }
+}
