@@ -242,6 +242,8 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
         NomadSnowFur.Release();
         NomadSnowSurface.Release();
         _harmony?.UnpatchSelf();
+        new Harmony("valdelin.loxwagon.beasts").UnpatchSelf();
+        _beastsPatched = false;
     }
 
     [HarmonyPatch(typeof(Player), nameof(Player.FindHoverObject))]

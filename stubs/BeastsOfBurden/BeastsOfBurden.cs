@@ -1,6 +1,7 @@
 // Stand-in for the Beasts of Burden mod (BeastsOfBurden.dll): lets tamed creatures pull carts through
 // four Vagon patches, the ones LoxWagon's PatchBeasts steps around for its own wagons.
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -14,6 +15,9 @@ namespace BeastsOfBurden
         public static readonly Dictionary<string, int> Runs = new Dictionary<string, int>();
 
         void Awake() => new Harmony("beastsofburden").PatchAll(typeof(BeastsOfBurden).Assembly);
+
+        // On unload (game exit) the runs are logged, one "patch:cart=n" each.
+        void OnDestroy() => Logger.LogInfo("Patch runs: " + string.Join(", ", Runs.OrderBy(r => r.Key, System.StringComparer.Ordinal).Select(r => r.Key + "=" + r.Value)));
 
         static void Count(string patch, Vagon cart)
         {

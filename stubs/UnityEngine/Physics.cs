@@ -430,8 +430,8 @@ namespace UnityEngine
         static readonly HashSet<(int, int)> ignored = new HashSet<(int, int)>();
         static (int, int) Pair(Collider a, Collider b) => (Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID()));
 
-        /// <summary>No dynamics: a step moves nothing.</summary>
-        internal static void Step(float dt) { }
+        /// <summary>No dynamics: a step moves nothing; it only sends the trigger messages (Physics_triggers.cs).</summary>
+        internal static void Step(float dt) => StepTriggers();
         /// <summary>Queries read the transforms directly, so there is never anything to sync.</summary>
         public static void SyncTransforms() { }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)

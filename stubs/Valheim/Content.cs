@@ -151,7 +151,7 @@ public static partial class Content
         var m = new Material(Shader.Find(shader)) { name = name };
         m.SetColor("_Color", color);
         m.SetTexture("_MainTex", tex ?? Plain(name + "_d", Color.white, .05f));
-        if (shader == "Custom/Piece") m.SetFloat("_AddSnow", 0f);
+        if (shader == "Custom/Piece") { m.SetFloat("_AddSnow", 1f); m.EnableKeyword("_ADDSNOW_ON"); } // pieces take the world's snow on their tops
         return m;
     }
     static Material WoodMat(string name, Color c, int boards = 1) => Mat(name, "Custom/Piece", Color.white, Grain(name + "_d", c, boards));

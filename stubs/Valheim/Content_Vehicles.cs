@@ -22,7 +22,8 @@ public static partial class Content
             .Box(-.7f, .7f, .62f, 1f, -1.12f, -1.08f).Box(-.7f, .7f, .62f, .85f, 1.08f, 1.12f)
             .Beam(new Vector3(-.45f, .6f, 1.1f), new Vector3(-.3f, .8f, 2.2f), .06f, .06f).Beam(new Vector3(.45f, .6f, 1.1f), new Vector3(.3f, .8f, 2.2f), .06f, .06f)
             .Box(-.35f, .35f, .77f, .83f, 2.17f, 2.23f).In(1).Box(-.75f, .75f, .45f, .55f, -.25f, -.15f).Build("cart");
-        Wear(cart, 1000, body, wood, iron);
+        // Snow on the bed, which the game's wear shows in a cold biome.
+        Wear(cart, 1000, body, wood, iron).m_snow = Part(cart.transform, "snow", new Geo().Box(-.68f, .68f, .62f, .66f, -1.08f, 1.08f).Build("cart_snow"), Mat("cart_snow", "Custom/Piece", Color.white));
         Solid(cart, new Vector3(0, .75f, 0), new Vector3(1.44f, .5f, 2.24f));
         cart.AddComponent<Floating>();
         cart.AddComponent<ImpactEffect>();
@@ -142,7 +143,7 @@ public static partial class Content
             Mat("lox", "Custom/Creature", new Color(.45f, .35f, .25f), Plain("lox_d", Color.white, .3f)), Mat("lox_horn", "Custom/Creature", new Color(.85f, .8f, .7f)));
         Child(lox.transform, "EyePos", new Vector3(0, 2.4f, 2.6f));
         var character = lox.AddComponent<Character>();
-        character.m_name = "$enemy_lox"; character.m_health = 1000;
+        character.m_name = "$enemy_lox"; character.m_health = 1000; character.m_faction = Character.Faction.PlainsMonsters;
         lox.AddComponent<Tameable>();
     }
 

@@ -61,6 +61,7 @@ public static partial class WorldStart
         if (prefab == null) throw new ArgumentException("No network prefab named " + prefabName);
         ZDO zdo = ZDOMan.instance.CreateNewZDO(pos, prefabName.GetStableHashCode());
         zdo.SetRotation(rot);
+        zdo.m_persistent = prefab.GetComponent<ZNetView>().m_persistent;
         return ZNetScene.instance.CreateObject(zdo);
     }
 }

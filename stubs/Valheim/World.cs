@@ -303,7 +303,11 @@ public partial class InventoryGui : MonoBehaviour
         if (container != null) m_currentStation = null;
         m_visible = true;
     }
-    public void ShowCrafting(CraftingStation station) { Show(null, 0); m_currentStation = station; }
+    public void ShowCrafting(CraftingStation station)
+    {
+        Show(null, 0); m_currentStation = station;
+        Console.WriteLine("[Crafting] " + Localization.instance.Localize(station.m_name) + " open");
+    }
     public void Hide()
     {
         if (!m_visible) return;
@@ -314,6 +318,7 @@ public partial class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] void CloseContainer()
     {
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
+        if (m_currentContainer != null && m_containerShown) Console.WriteLine("[Inventory] " + Localization.instance.Localize(m_currentContainer.m_name) + " closed");
         m_currentContainer = null;
         m_containerShown = false;
     }
@@ -331,16 +336,33 @@ public partial class InventoryGui : MonoBehaviour
         if (m_currentContainer.IsOwner())
         {
             m_currentContainer.SetInUse(true);
+            if (!m_containerShown) Console.WriteLine("[Inventory] " + Describe(m_currentContainer));
             m_containerShown = true;
             if (Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance) CloseContainer();
         }
         else m_containerShown = false;
     }
 
-    /// <summary>Drags up to <paramref name="amount"/> of the named item from the player's grid into the open container; returns how many moved.</summary>
-    public int Put(string item, int amount) => GetOpenContainer() == null ? 0 : Move(Player.m_localPlayer.GetInventory(), m_currentContainer.GetInventory(), item, amount);
-    /// <summary>Drags up to <paramref name="amount"/> of the named item from the open container into the player's grid.</summary>
-    public int Grab(string item, int amount) => GetOpenContainer() == null ? 0 : Move(m_currentContainer.GetInventory(), Player.m_localPlayer.GetInventory(), item, amount);
+    // What the window shows: the container's name, its grid and what lies in it.
+    static string Describe(Container c) => Localization.instance.Localize(c.m_name) + " (" + c.GetInventory().GetWidth() + " x " + c.GetInventory().GetHeight() + ") open: " +
+        (c.GetInventory().NrOfItems() == 0 ? "empty" : string.Join(", ", c.GetInventory().GetAllItems().Select(i => Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack)));
+
+    /// <summary>Drags up to <paramref name="amount"/> of the named item from the player's grid into the open container; returns how many moved.
+    /// Item "all" presses the window's Place stacks button instead.</summary>
+    public int Put(string item, int amount) => GetOpenContainer() == null ? 0 : item == "all" ? Press(OnStackAll) : Move(Player.m_localPlayer.GetInventory(), m_currentContainer.GetInventory(), item, amount);
+    /// <summary>Drags up to <paramref name="amount"/> of the named item from the open container into the player's grid.
+    /// Item "all" presses the window's Take all button instead.</summary>
+    public int Grab(string item, int amount) => GetOpenContainer() == null ? 0 : item == "all" ? Press(OnTakeAll) : Move(m_currentContainer.GetInventory(), Player.m_localPlayer.GetInventory(), item, amount);
+    // The window's buttons: they ask the container, which decides.
+    void OnStackAll() => m_currentContainer.StackAll();
+    void OnTakeAll() => m_currentContainer.TakeAll(Player.m_localPlayer);
+    static int Press(Action button)
+    {
+        Inventory mine = Player.m_localPlayer.GetInventory();
+        int before = mine.GetAllItems().Sum(i => i.m_stack);
+        button();
+        return Math.Abs(mine.GetAllItems().Sum(i => i.m_stack) - before);
+    }
     static int Move(Inventory from, Inventory to, string item, int amount)
     {
         int moved = 0;
@@ -489,10 +511,11 @@ public partial class WearNTear : MonoBehaviour
         UpdateBiome();
         UpdateVisual();
     }
+    // A piece stays where it was built: its heightmap and biome are looked up once, when not known yet.
     [MethodImpl(MethodImplOptions.NoInlining)] void UpdateBiome()
     {
         if (m_heightmap == null) m_heightmap = Heightmap.FindHeightmap(transform.position);
-        m_biome = Heightmap.FindBiome(transform.position);
+        if (m_biome == Heightmap.Biome.None) m_biome = Heightmap.FindBiome(transform.position);
     }
     public float GetHealthPercentage() => m_nview != null && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat("health", m_health) / m_health) : 1f;
 

@@ -33,14 +33,14 @@ public static partial class WorldControls
         return fire;
     }
 
-    /// <summary><c>tip</c>: lays the nearest cart on its side (turned 100 degrees about its length). Null when there is none.</summary>
-    public static Vagon TipNearest(Vector3 from)
+    /// <summary><c>tip [DEGREES]</c>: turns the nearest cart about its length (by default 100 degrees: onto its side). Null when there is none.</summary>
+    public static Vagon TipNearest(Vector3 from, float degrees = 100f)
     {
         Vagon cart = UnityEngine.Object.FindObjectsOfType<Vagon>().Where(v => v.GetComponent<ZNetView>() != null && v.GetComponent<ZNetView>().IsValid())
             .OrderBy(v => Vector3.Distance(v.transform.position, from)).FirstOrDefault();
         if (cart == null) return null;
         Transform t = cart.transform;
-        t.SetPositionAndRotation(t.position + Vector3.up * 0.5f, Quaternion.AngleAxis(100f, t.forward) * t.rotation);
+        t.SetPositionAndRotation(t.position + Vector3.up * 0.5f, Quaternion.AngleAxis(degrees, t.forward) * t.rotation);
         foreach (Rigidbody body in cart.GetComponentsInChildren<Rigidbody>()) { body.linearVelocity = Vector3.zero; body.angularVelocity = Vector3.zero; }
         Physics.SyncTransforms();
         return cart;

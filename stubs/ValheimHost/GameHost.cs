@@ -54,7 +54,7 @@ namespace ValheimHost
                     case "close": InventoryGui.instance.Hide(); Engine.Run(0.1f); break;
                     case "wait": Engine.Run(F(a[1])); break;
                     case "go": Go(new Vector3(F(a[1]), 0, F(a[2]))); break;
-                    case "tip": Say(WorldControls.TipNearest(Me.transform.position) != null ? "The wagon tips over." : "No wagon nearby."); Engine.Run(0.1f); break;
+                    case "tip": Say(WorldControls.TipNearest(Me.transform.position, a.Length > 1 ? F(a[1]) : 100f) != null ? "The wagon tips over." : "No wagon nearby."); Engine.Run(0.1f); break;
                     case "biome": Say(WorldControls.SetBiome(a[1]) ? "Biome: " + a[1] : "Unknown biome " + a[1]); Engine.Run(0.5f); break;
                     case "water": WorldControls.SetWaterLevel(F(a[1])); Engine.Run(0.1f); break;
                     case "night": EnvMan.instance.SetDayFraction(0.9f); Say("It is night."); break;
@@ -101,20 +101,21 @@ namespace ValheimHost
             bool placed = Me.PlacePiece(prefab.GetComponent<Piece>());
             Me.SetPlaceMode(null);
             Engine.Run(0.5f);
-            if (placed) Say("Placed " + prefab.GetComponent<Piece>().m_name + " at " + NearestWagon()?.transform.position);
+            if (placed) Say("Placed " + Plain(prefab.GetComponent<Piece>().m_name) + " at " + NearestWagon(!name.StartsWith("valdelin_"))?.transform.position);
         }
 
-        static GameObject NearestWagon() => UnityEngine.Object.FindObjectsOfType<Vagon>()
-            .Where(v => v.name.StartsWith("valdelin_") && v.GetComponent<ZNetView>().IsValid())
+        // The nearest LoxWagon, or (vanilla) the nearest plain cart.
+        static GameObject NearestWagon(bool vanilla = false) => UnityEngine.Object.FindObjectsOfType<Vagon>()
+            .Where(v => v.name.StartsWith("valdelin_") != vanilla && v.GetComponent<ZNetView>().IsValid())
             .OrderBy(v => Vector3.Distance(v.transform.position, Me.transform.position)).Select(v => v.gameObject).FirstOrDefault();
 
         static Transform FindPart(string name)
         {
             if (name == "lox") return WorldStart.TamedLox ? WorldStart.TamedLox.transform : null;
             if (name == "wildlox") return WorldStart.WildLox ? WorldStart.WildLox.transform : null;
-            GameObject wagon = NearestWagon();
+            GameObject wagon = NearestWagon(name == "cart");
             if (wagon == null) return null;
-            if (name == "wagon") return wagon.transform;
+            if (name == "wagon" || name == "cart") return wagon.transform;
             return wagon.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == name);
         }
 
@@ -135,6 +136,7 @@ namespace ValheimHost
                 Physics.SyncTransforms();
             }
             Me.SetLookDir(target - Me.GetEyePoint());
+            Me.SetLookDir(target - Me.GetEyePoint()); // turning to face it moves the eye: look again from there
             Me.UpdateHover();
             GameObject hover = Me.GetHoverObject();
             Say(hover == null ? "You aim at nothing." : "You aim at " + hover.name + ": " + Plain(Me.GetHoverText()).Replace("\n", " | "));
@@ -194,7 +196,9 @@ namespace ValheimHost
             {
                 if (!t.gameObject.activeInHierarchy) return;
                 Renderer r = t.GetComponent<Renderer>();
-                Say(new string(' ', depth * 2) + t.name + (r != null && r.enabled ? " [" + string.Join(", ", r.sharedMaterials.Where(m => m != null).Select(m => m.name)) + "]" : ""));
+                Say(new string(' ', depth * 2) + t.name + (r != null && r.enabled ? " [" + string.Join(", ", r.sharedMaterials.Where(m => m != null).Select(m => m.name)) + "]" : "") +
+                    (r is LineRenderer line && r.enabled ? " " + string.Join(" ", Enumerable.Range(0, line.positionCount).Select(i => line.GetPosition(i).ToString("F2"))) : "") +
+                    (t.GetComponent<Light>() is Light light ? (light.enabled ? " (light on)" : " (light off)") : ""));
                 foreach (Transform child in t) Walk(child, depth + 1);
             }
             Walk(part, 0);
@@ -203,7 +207,13 @@ namespace ValheimHost
         public void Quit()
         {
             foreach (var info in Chainloader.PluginInfos.Values) if (info.Instance) UnityEngine.Object.Destroy(info.Instance.gameObject);
-            Engine.Frame();
+            Engine.Run(0.1f);
+            // What the unloaded plug-ins left in the game: hammer pieces, destroyed network prefabs, loaded locations, Harmony patches.
+            Say("Hammer pieces: " + string.Join(", ", Hammer.m_pieces.Where(p => p != null).Select(p => p.name)));
+            Say("Network prefabs destroyed: " + ZNetScene.instance.m_prefabs.Count(p => p == null && !ReferenceEquals(p, null)));
+            Say("Loaded locations: " + string.Join(", ", ZoneSystem.instance.m_locations.Where(l => l.m_prefab.IsLoaded).Select(l => l.m_name).DefaultIfEmpty("none")));
+            Say("Harmony patches: " + string.Join(", ", HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners)
+                .GroupBy(o => o).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g => g.Key + " x" + g.Count()).DefaultIfEmpty("none")));
             Say("Game exited.");
         }
     }
