@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Xunit;
 
@@ -38,7 +39,8 @@ namespace LoxWagon.Tests
 
         static string[] Concat(string[] first, params string[] rest) { var all = new string[first.Length + rest.Length]; first.CopyTo(all, 0); rest.CopyTo(all, first.Length); return all; }
 
-        static readonly Assembly Plugin = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "LoxWagon.dll"));
+        static readonly Assembly Plugin = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LoxWagon")
+            ?? Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "LoxWagon.dll"));
 
         static object ReadLayout(byte[] data)
         {
