@@ -75,7 +75,7 @@ namespace LoxWagon.Tests
     [Collection("InProcess")]
     public class CargoLeaseTests
     {
-        static readonly Type Access = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "LoxWagon.dll")).GetType("HaldorWagonMod.WagonInventoryAccess", true);
+        static readonly Type Access = InProcessWorld.Mod("WagonInventoryAccess");
         static object Call(string name, params object[] args) => Access.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
 
         [Fact]
