@@ -9,9 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum Space { World, Self }
-
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed partial class DefaultExecutionOrder : Attribute { public int order; public DefaultExecutionOrder(int order) { this.order = order; } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed partial class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type t) { m_Type0 = t; } }
@@ -24,7 +21,6 @@ namespace UnityEngine
         internal bool destroyed;
         string nameField = "";
         public virtual string name { get => nameField; set => nameField = value; }
-        public HideFlags hideFlags { get; set; }
         public Object() { live.Add(this); }
         public int GetInstanceID() => id;
         internal bool Alive => !destroyed;
@@ -53,12 +49,9 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, position, rotation);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
 
         public static T[] FindObjectsOfType<T>() where T : Object => Resources.FindObjectsOfTypeAll<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         // Assets such as meshes and materials copy their own state; components and game objects go through Cloner.
         internal virtual Object CloneAsset() { var copy = (Object)MemberwiseClone(); copy.Register(); return copy; }
@@ -70,19 +63,14 @@ namespace UnityEngine
         internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> result) => result.AddRange(go.GetComponentsInChildren<T>());
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => result.AddRange(go.GetComponentsInChildren<T>(includeInactive));
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
-        public bool CompareTag(string t) => go.tag == t;
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -146,12 +134,8 @@ namespace UnityEngine
             try { m.Invoke(this, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
-        public void Invoke(string methodName, float time) => invokes.Add(new Engine.Invocation { method = methodName, at = Time.time + time, repeat = -1 });
         public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add(new Engine.Invocation { method = methodName, at = Time.time + time, repeat = repeatRate });
         public void CancelInvoke() => invokes.Clear();
-        public void CancelInvoke(string methodName) => invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking() => invokes.Count > 0;
-        public bool IsInvoking(string methodName) => invokes.Any(i => i.method == methodName);
         internal void RunInvokes()
         {
             foreach (Engine.Invocation i in invokes.ToArray())
@@ -179,7 +163,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -187,9 +170,7 @@ namespace UnityEngine
             components.Add(transform);
             foreach (Type t in types) AddComponent(t);
         }
-        internal GameObject(string name, bool bare) { this.name = name; }
         internal GameObject(Transform t) { transform = t; t.go = this; components.Add(t); }
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
@@ -200,7 +181,6 @@ namespace UnityEngine
             if (was != activeInHierarchy) Engine.HierarchyChanged(this, !was);
         }
         internal void SetActiveSilently(bool v) => activeSelf_ = v;
-        public static GameObject Find(string name) => Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -239,7 +219,6 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.activeInHierarchy) result.AddRange(t.gameObject.GetComponents<T>());
             return result.ToArray();
         }
-        public bool CompareTag(string t) => tag == t;
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -259,13 +238,7 @@ namespace UnityEngine
         public bool hasChanged { get; set; }
         public Transform parent { get => parentField; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.parentField != null) t = t.parentField; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => parentField == null ? 0 : parentField.children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (parentField == null) return; parentField.children.Remove(this); parentField.children.Insert(Math.Min(i, parentField.children.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentField) if (t == p) return true; return false; }
         public Transform Find(string path)
         {
@@ -277,7 +250,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
@@ -298,13 +270,10 @@ namespace UnityEngine
             parentField = p;
             p?.children.Add(this);
         }
-        public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null, true); }
 
         public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
         public Quaternion localRotation { get => localRot; set { localRot = value.normalized; hasChanged = true; } }
         public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Matrix4x4 localToWorldMatrix => parentField == null ? Matrix4x4.TRS(localPos, localRot, localScl) : parentField.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 position
@@ -322,32 +291,15 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Translate(Vector3 d, Space space) => position += space == Space.Self ? rotation * d : d;
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
-        public void Rotate(Vector3 euler, Space space) { Quaternion q = Quaternion.Euler(euler); if (space == Space.Self) localRotation = localRot * q; else rotation = q * rotation; }
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space space) { Quaternion q = Quaternion.AngleAxis(angle, axis); if (space == Space.Self) localRotation = localRot * q; else rotation = q * rotation; }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { Quaternion q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void LookAt(Transform target) => LookAt(target.position);
         internal void CopyPose(Transform s) { localPos = s.localPos; localRot = s.localRot; localScl = s.localScl; }
     }
 
     public static partial class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.live.OfType<T>().Where(o => !o.destroyed).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type t) => Object.live.Where(o => !o.destroyed && t.IsInstanceOfType(o)).ToArray();
-        public static T Load<T>(string path) where T : Object => FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.name == path);
     }
 
     public static partial class Time
@@ -355,30 +307,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedTime => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static double timeAsDouble => time;
-        public static float realtimeSinceStartup => time;
-    }
-
-    public static partial class Random
-    {
-        static System.Random rng = new System.Random(12345);
-        public static void InitState(int seed) => rng = new System.Random(seed);
-        public static float value => (float)rng.NextDouble();
-        public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1); return v; } }
-        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1); return v; } }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-    }
-
-    public static partial class Application
-    {
-        public static bool isPlaying => true;
-        public static bool isBatchMode { get; set; }
-        public static string version => "0.221.4";
     }
 }

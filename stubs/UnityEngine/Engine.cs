@@ -173,11 +173,8 @@ namespace UnityEngine
     {
         /// <summary>Where the engine's own log lines go; the host prints them.</summary>
         public static Action<string, string> Sink = (level, text) => Console.WriteLine("[" + level + ":Unity] " + text);
-        public static void Log(object message) => Sink("Info", message?.ToString());
         public static void LogWarning(object message) => Sink("Warning", message?.ToString());
         public static void LogError(object message) => Sink("Error", message?.ToString());
         public static void LogException(Exception e) => Sink("Error", e?.ToString());
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d = 0) { }
     }
 }

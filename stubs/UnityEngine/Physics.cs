@@ -355,7 +355,6 @@ namespace UnityEngine
         public bool autoConfigureConnectedAnchor { get => auto; set { auto = value; Configure(); } }
         public Vector3 axis { get; set; } = Vector3.right;
         public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
         public bool enableCollision { get; set; }
         public bool enablePreprocessing { get; set; } = true;
         internal override void OnAdded() => Configure();
@@ -392,34 +391,14 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider => hitCollider;
-        public Rigidbody rigidbody => hitCollider != null ? hitCollider.attachedRigidbody : null;
-        /// <summary>The hit body's transform, or the collider's when it has no body.</summary>
-        public Transform transform { get { Rigidbody r = rigidbody; return r != null ? r.transform : hitCollider != null ? hitCollider.transform : null; } }
-    }
-
-    public partial struct ContactPoint
-    {
-        public ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider, Collider otherCollider, float separation = 0)
-        { this.point = point; this.normal = normal; this.thisCollider = thisCollider; this.otherCollider = otherCollider; this.separation = separation; }
-        public Vector3 point { get; }
-        public Vector3 normal { get; }
-        public Collider thisCollider { get; }
-        public Collider otherCollider { get; }
-        public float separation { get; }
     }
 
     /// <summary>What a collision message carries. Nothing simulates, so the host or a test builds one.</summary>
     public partial class Collision
     {
-        public Collision(Collider collider, Vector3 relativeVelocity, params ContactPoint[] contacts) { this.collider = collider; this.relativeVelocity = relativeVelocity; this.contacts = contacts ?? new ContactPoint[0]; }
+        public Collision(Collider collider, Vector3 relativeVelocity) { this.collider = collider; this.relativeVelocity = relativeVelocity; }
         public Collider collider { get; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
         public Vector3 relativeVelocity { get; }
-        public ContactPoint[] contacts { get; }
-        public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int index) => contacts[index];
     }
 
     public static partial class Physics
@@ -456,14 +435,6 @@ namespace UnityEngine
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.FirstOrDefault();
-            return hits.Count > 0;
-        }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)

@@ -43,7 +43,6 @@ namespace UnityEngine
         public int stride { get; }
         internal GraphicsBuffer(byte[] data, int count, int stride) { bytes = data; this.count = count; this.stride = stride; }
         public void GetData(Array data) => Buffer.BlockCopy(bytes, 0, data, 0, Math.Min(bytes.Length, Buffer.ByteLength(data)));
-        public void Release() { }
         public void Dispose() { }
     }
 
@@ -313,8 +312,6 @@ namespace UnityEngine
         internal int w, h;
         internal Color[] px = new Color[0];
         internal bool noAlpha;
-        public virtual int width => w;
-        public virtual int height => h;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
@@ -366,7 +363,6 @@ namespace UnityEngine
                 return white;
             }
         }
-        public bool isReadable => readable;
         void CheckReadable() { if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
         public Color[] GetPixels() { CheckReadable(); return (Color[])px.Clone(); }
         public void SetPixels(Color[] colors)
@@ -468,19 +464,6 @@ namespace UnityEngine
             get => mats.Length > 0 ? mats[0] : null;
             set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; }
         }
-        /// <summary>Like Unity: the renderer's own copies of its materials, made on first access.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                if (owned.Length != mats.Length) Array.Resize(ref owned, mats.Length);
-                for (int i = 0; i < mats.Length; i++)
-                    if (mats[i] != null && !ReferenceEquals(mats[i], owned[i])) { mats[i] = owned[i] = new Material(mats[i]) { name = mats[i].name + " (Instance)" }; }
-                return (Material[])mats.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-        public Material material { get => mats.Length == 0 ? null : materials[0]; set => sharedMaterial = value; }
 
         public void SetPropertyBlock(MaterialPropertyBlock b) => SetPropertyBlock(b, -1);
         public void SetPropertyBlock(MaterialPropertyBlock b, int materialIndex) { if (b == null) blocks.Remove(materialIndex); else blocks[materialIndex] = Copy(b); }
@@ -607,7 +590,6 @@ namespace UnityEngine
     {
         LOD[] lods = new LOD[0];
         public LOD[] GetLODs() => lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
-        public void SetLODs(LOD[] value) => lods = value.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
         internal override void CopyStateFrom(Component source, Func<object, object> map)
         {
             lods = ((LODGroup)source).lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])map(l.renderers))).ToArray();

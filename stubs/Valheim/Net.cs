@@ -33,7 +33,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID * 397;
@@ -74,9 +73,6 @@ public partial class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), m_reader.ReadUInt32());
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     // The value kinds an RPC parameter or a ZDO value may have, in the order of their type codes.
     static readonly Type[] s_kinds = { typeof(int), typeof(long), typeof(float), typeof(bool), typeof(string), typeof(Vector3), typeof(Quaternion), typeof(ZDOID), typeof(byte[]), typeof(ZPackage) };
@@ -132,7 +128,6 @@ public partial class ZDO
     public bool IsValid() => ZDOMan.instance.GetZDO(m_uid) == this;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
@@ -259,7 +254,6 @@ public partial class ZNet : MonoBehaviour
         m_peers.Add(ZDOMan.GetSessionID());
     }
     long NewPeerID() => (uint)("peer" + m_peers.Count).GetStableHashCode() | 1L << 32;
-    public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => new DateTime((long)(Time.timeAsDouble * TimeSpan.TicksPerSecond));
     /// <summary>A second player connects; returns its peer id, which can then own ZDOs (zdo.SetOwner(id)).</summary>
     public long AddRemotePeer() { long id = NewPeerID(); m_peers.Add(id); return id; }
@@ -299,8 +293,6 @@ public partial class ZNetView : MonoBehaviour
     internal void ResetZDO() => m_zdo = null;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (m_zdo != null && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     /// <summary>Removes the object and its ZDO (as when a piece is removed).</summary>
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 

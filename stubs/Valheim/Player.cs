@@ -44,7 +44,6 @@ public partial class Character : MonoBehaviour
     public static List<Character> GetAllCharacters() => s_characters;
     public bool IsDead() => m_health <= 0f;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
     public bool IsTamed() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool("tamed", m_tamed) : m_tamed;
     public void SetTamed(bool tamed)
     {
@@ -57,7 +56,6 @@ public partial class Character : MonoBehaviour
     public bool InDodge() => false;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + transform.up * 1.6f;
     public Vector3 GetCenterPoint() { var c = GetComponent<Collider>(); return c != null ? c.bounds.center : transform.position + Vector3.up; }
-    public Vector3 GetLookDir() => m_lookDir;
     public void SetLookDir(Vector3 dir)
     {
         if (dir.sqrMagnitude < 1e-6f) return;
@@ -160,7 +158,6 @@ public partial class Player : Humanoid
     // ---- hover and interaction ----
     public void UpdateHover() => FindHoverObject(out m_hovering, out m_hoveringCreature);
     public GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     /// <summary>Looks from the eye along the look direction; the nearest hit that is not the player itself is what the player looks at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] public void FindHoverObject(out GameObject hover, out Character hoverCreature)
@@ -235,7 +232,6 @@ public partial class Player : Humanoid
 
     public override bool IsAttached() => m_attached;
     public Transform GetAttachPoint() => m_attachPoint;
-    public string GetAttachAnimation() => m_attached ? m_attachAnimation : "";
     public bool InBed() => m_attached && m_attachedToBed;
     public bool IsSleeping() => m_sleeping;
     public void SetSleeping(bool sleep) => m_sleeping = sleep && InBed();
@@ -247,7 +243,6 @@ public partial class Player : Humanoid
     }
 
     // ---- carrying ----
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
     public bool IsEncumbered() => m_inventory.GetTotalWeight() > m_maxCarryWeight;
     public SEMan GetSEMan() => m_seman;
 
@@ -285,13 +280,11 @@ public partial class Player : Humanoid
         m_buildPieces = buildPieces;
         if (buildPieces == null && m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
     }
-    public PieceTable GetBuildPieces() => m_buildPieces;
     public void SetSelectedPiece(Piece piece)
     {
         if (m_buildPieces == null || !m_buildPieces.SetSelected(piece)) return;
         SetupPlacementGhost();
     }
-    public GameObject GetPlacementGhost() => m_placementGhost;
 
     [MethodImpl(MethodImplOptions.NoInlining)] void SetupPlacementGhost()
     {

@@ -58,12 +58,6 @@ public partial class Inventory
         Changed();
         return left == 0;
     }
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        int left = Put(item, item.m_stack);
-        Changed();
-        return left == 0;
-    }
 
     /// <summary>Removes up to amount of the named item, smallest stacks first.</summary>
     public void RemoveItem(string name, int amount)
@@ -85,7 +79,6 @@ public partial class Inventory
         Changed();
         return true;
     }
-    public bool RemoveItem(ItemDrop.ItemData item) => RemoveItem(item, item.m_stack);
 
     /// <summary>Moves up to amount of one stack of another inventory into this one; false if nothing moved.</summary>
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount)
@@ -166,7 +159,6 @@ public partial class ItemDrop : MonoBehaviour
         public partial class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
@@ -261,5 +253,4 @@ public partial class PieceTable : MonoBehaviour
         return true;
     }
     public Piece GetSelectedPiece() => m_selected < m_pieces.Count && m_pieces[m_selected] != null ? m_pieces[m_selected].GetComponent<Piece>() : null;
-    public GameObject GetSelectedPrefab() { Piece p = GetSelectedPiece(); return p != null ? p.gameObject : null; }
 }

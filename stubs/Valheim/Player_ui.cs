@@ -106,7 +106,6 @@ public partial class Localization
         ["piece_woodpolelog"] = "Core wood pole", ["piece_banner01"] = "Red banner", ["piece_banner02"] = "Blue banner",
     };
 
-    public void AddWord(string key, string text) => m_translations[key] = text;
     public string Localize(string text) =>
         string.IsNullOrEmpty(text) ? text ?? "" : s_token.Replace(text, m => m_translations.TryGetValue(m.Value.Substring(1), out string word) ? word : m.Value);
 }

@@ -48,11 +48,9 @@ public partial class EnvMan : MonoBehaviour
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
     void Update() => SetDayFraction(m_dayFraction + Time.deltaTime / m_dayLengthSec);
-    public float GetDayFraction() => m_dayFraction;
     public void SetDayFraction(float fraction) => m_dayFraction = ((fraction % 1f) + 1f) % 1f;
     public void SkipToMorning() => m_dayFraction = 0.26f;
     public static bool IsNight() => instance != null && (instance.m_dayFraction < 0.25f || instance.m_dayFraction > 0.75f);
-    public static bool IsDay() => instance != null && !IsNight();
     public static bool CanSleep() => IsNight();
 }
 
@@ -83,9 +81,6 @@ public partial class Minimap : MonoBehaviour
                 if (Inside(x, y) && (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r && !m_explored[y * m_textureSize + x]) { m_explored[y * m_textureSize + x] = true; changed = true; }
         return changed;
     }
-    public bool IsExplored(Vector3 p) { int x = Cell(p.x), y = Cell(p.z); return Inside(x, y) && (m_explored[y * m_textureSize + x] || m_exploredOthers[y * m_textureSize + x]); }
-    /// <summary>Explored cells: by this player, and learnt from others.</summary>
-    public int GetExploredCount(bool others) => (others ? m_exploredOthers : m_explored).Count(e => e);
 
     /// <summary>A map table's data merged with all this player knows: the size, then one bit per cell.</summary>
     public byte[] GetSharedMapData(byte[] oldMapData)
@@ -131,7 +126,6 @@ public partial class SEMan
 {
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Any(s => s.m_name.GetStableHashCode() == nameHash);
     public StatusEffect AddStatusEffect(string name, float ttl)
     {
@@ -140,7 +134,6 @@ public partial class SEMan
         se.m_ttl = ttl; se.m_time = 0f;
         return se;
     }
-    public void RemoveStatusEffect(int nameHash) => m_statusEffects.RemoveAll(s => s.m_name.GetStableHashCode() == nameHash);
     public void Update(float dt)
     {
         foreach (StatusEffect s in m_statusEffects) s.m_time += dt;

@@ -41,7 +41,6 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     }
     void OnDestroy() => m_instances.Remove(this);
 
-    public string GetHoverName() => m_name;
     [MethodImpl(MethodImplOptions.NoInlining)] public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 
     [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid character, bool hold, bool alt)
@@ -290,9 +289,6 @@ public partial class InventoryGui : MonoBehaviour
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public static bool IsVisible() => instance != null && instance.m_visible;
-    public bool IsContainerOpen() => m_currentContainer != null;
-    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     /// <summary>The container whose grid is on screen (the owner's view), or null.</summary>
     public Container GetOpenContainer() => m_visible && m_containerShown && m_currentContainer != null ? m_currentContainer : null;
 
@@ -399,7 +395,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)] void Start() { if (m_craftRequireFire) InvokeRepeating(nameof(CheckFire), 0f, 1f); }
     void CheckFire() => m_haveFire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Burning, 0.25f) != null;
 
-    public string GetHoverName() => m_name;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -477,9 +472,7 @@ public partial class Switch : MonoBehaviour, Hoverable, Interactable
         m_lastUseTime = Time.time;
         return m_onUse != null && m_onUse(this, character, null);
     }
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
     public string GetHoverText() => m_onHover != null ? m_onHover() : Localization.instance.Localize(m_hoverText);
-    public string GetHoverName() => m_name;
 }
 
 /// <summary>A piece's wear: health in the ZDO, new/worn/broken visuals, and snow in cold biomes.</summary>
@@ -590,7 +583,6 @@ public partial class EffectList
 {
     [Serializable] public class EffectData { public GameObject m_prefab; public bool m_enabled = true, m_attach; }
     public EffectData[] m_effectPrefabs = new EffectData[0];
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
         var made = new List<GameObject>();
@@ -722,7 +714,6 @@ public partial class ZoneSystem : MonoBehaviour
     [Serializable]
     public partial class ZoneLocation
     {
-        public bool m_enable = true;
         public string m_name = "", m_prefabName = "";
         public SoftReference<GameObject> m_prefab = new SoftReference<GameObject>();
     }
@@ -740,9 +731,7 @@ public partial class SoftReference<T> where T : Object
     Func<T> m_loader;
     int m_loads;
     public SoftReference() { }
-    public SoftReference(T asset) { m_source = asset; }
     public SoftReference(Func<T> loader) { m_loader = loader; }
-    public bool IsValid => m_source != null || m_loader != null;
     public bool IsLoaded => m_loads > 0;
     public T Asset => m_loads > 0 ? m_source : null;
     public void Load() { if (m_source == null && m_loader != null) m_source = m_loader(); if (m_source != null) m_loads++; }

@@ -1,4 +1,4 @@
-// Stand-in for the game world's weather, water and hand-made events, as the console host drives them (biome, water, fire, tip).
+// Stand-in for the game world's weather, water and hand-made events, as the console host drives them (biome, water, tip).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -16,22 +16,6 @@ public static partial class WorldControls
 
     /// <summary><c>water HEIGHT</c>: the water level everywhere.</summary>
     public static void SetWaterLevel(float height) => Floating.s_waterLevel = height;
-
-    /// <summary><c>fire</c>: a burning campfire at the point, with a heat and fire area of 3 m around it.</summary>
-    public static Fireplace SpawnFire(Vector3 position)
-    {
-        var go = new GameObject("fire_pit");
-        go.transform.position = position;
-        var heat = new GameObject("heat");
-        heat.transform.SetParent(go.transform, false);
-        var area = heat.AddComponent<SphereCollider>();
-        area.isTrigger = true;
-        area.radius = 3f;
-        heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
-        var fire = go.AddComponent<Fireplace>();
-        fire.m_enabledObject = heat;
-        return fire;
-    }
 
     /// <summary><c>tip [DEGREES]</c>: turns the nearest cart about its length (by default 100 degrees: onto its side). Null when there is none.</summary>
     public static Vagon TipNearest(Vector3 from, float degrees = 100f)
