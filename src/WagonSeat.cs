@@ -76,7 +76,7 @@ namespace HaldorWagonMod
             var player = Player.m_localPlayer;
             if (!WagonInteraction.Within(this, player)) return "";
             if (Recovery != null && Recovery.IsOverturned) return Recovery.GetHoverText();
-            var text = GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] " + (Seated(player) ? "Stand Up" : "Sit");
+            var text = GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] Sit";
             return Localization.instance == null ? text : Localization.instance.Localize(text);
         }
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
@@ -85,7 +85,6 @@ namespace HaldorWagonMod
             var player = user as Player;
             if (hold || player == null || player.IsDead() || Anchor == null) return false;
             if (Recovery != null && Recovery.IsOverturned) return alt && Recovery.Interact(user, hold, true);
-            if (Seated(player)) { player.AttachStop(); return true; }
             if (!WagonInteraction.Within(this, player) || player.IsAttached() || player.IsEncumbered()) return false;
             if (Player.GetAllPlayers().Any(p => p != null && p != player && p.IsAttached() && Vector3.Distance(p.transform.position, Anchor.position) < .5f))
             {
