@@ -18,12 +18,14 @@ def sub(a, b): return [a[0] - b[0], a[1] - b[1], a[2] - b[2]]
 def cross(a, b): return [a[1]*b[2] - a[2]*b[1], a[2]*b[0] - a[0]*b[2], a[0]*b[1] - a[1]*b[0]]
 def dot(a, b): return a[0]*b[0] + a[1]*b[1] + a[2]*b[2]
 def mean(ps): return [sum(p[k] for p in ps) / len(ps) for k in range(3)]
+def normal(f): return cross(sub(f[1], f[0]), sub(f[2], f[0]))  # Unity's face normal: (b-a)x(c-a)
+def outward(f, c): return f if dot(normal(f), sub(mean(f), c)) > 0 else f[::-1]  # wound to face away from c
 
-def prism(poly, z0, z1):  # convex xy polygon extruded along z; faces wound outward (Unity: normal = (b-a)x(c-a))
+def prism(poly, z0, z1):  # convex xy polygon extruded along z; faces wound outward
     caps = [[[x, y, z0] for x, y in poly], [[x, y, z1] for x, y in poly]]
     sides = [[[*poly[i], z0], [*poly[i - 1], z0], [*poly[i - 1], z1], [*poly[i], z1]] for i in range(len(poly))]
     c = mean(caps[0] + caps[1])
-    return [f if dot(cross(sub(f[1], f[0]), sub(f[2], f[0])), sub(mean(f), c)) > 0 else f[::-1] for f in caps + sides]
+    return [outward(f, c) for f in caps + sides]
 def box(x0, x1, y0, y1, z0, z1): return prism([(x0, y0), (x1, y0), (x1, y1), (x0, y1)], z0, z1)
 
 ROOF_X = [0.0, 0.54, 1.17, 1.48, 1.61]; ROOF_H = [5.10, 5.03, 4.66, 4.12, 3.10]  # ExpeditionStructure.Roof
@@ -32,7 +34,7 @@ FLOOR, FRONT, REAR = 2.38, -1.94, 3.42
 
 def roof_strip():  # both sides of the hide over the roof profile
     quads = [[[*PROFILE[i], FRONT], [*PROFILE[i + 1], FRONT], [*PROFILE[i + 1], REAR], [*PROFILE[i], REAR]] for i in range(len(PROFILE) - 1)]
-    quads = [q if dot(cross(sub(q[1], q[0]), sub(q[2], q[0])), sub(mean(q), [0, FLOOR, mean(q)[2]])) > 0 else q[::-1] for q in quads]
+    quads = [outward(q, [0, FLOOR, mean(q)[2]]) for q in quads]
     return quads + [q[::-1] for q in quads]
 def front_hide(z=-1.97):
     face = [[x, y, z] for x, y in [(-1.61, 2.90)] + PROFILE + [(1.61, 2.90)]]
@@ -107,9 +109,9 @@ out[:] = struct.pack('<iii', 0x4E4F4D41, 4, len(payload)) + payload
 
 # --- meshes: name, kind (NomadMaterials.Get), assembly, stage, donor index, faces --------
 def donor_box(i):  # fitted fallback shown only if donor i could not be copied
-    _, kind, stage, c, s, a = DONORS[i]
+    name, _, stage, c, s, a = DONORS[i]
     sx, sy, sz = (s[2], s[1], s[0]) if abs(a[1]) == 90 else s
-    return ("%sFallback" % DONORS[i][0], "woodPlank", "", stage, i,
+    return (name + "Fallback", "woodPlank", "", stage, i,
             box(c[0] - sx / 2, c[0] + sx / 2, c[1] - sy / 2, c[1] + sy / 2, c[2] - sz / 2, c[2] + sz / 2))
 MESHES = [("CabinFloorPlanks", "floorWood0", "", -1, -1, box(-1.61, 1.61, 2.28, FLOOR, FRONT, REAR)),
           ("PortWall", "woodPlank", "", -1, -1, box(-1.61, -1.53, FLOOR, 3.10, FRONT, REAR)),
@@ -137,7 +139,7 @@ i32(len(MESHES))
 for name, kind, assembly, stage, donor, faces in MESHES:
     verts, tris = [], []
     for f in faces:
-        n = cross(sub(f[1], f[0]), sub(f[2], f[0])); l = dot(n, n) ** 0.5; n = [c / l for c in n]
+        n = normal(f); l = dot(n, n) ** 0.5; n = [c / l for c in n]
         axis = max(range(3), key=lambda k: abs(n[k])); u, v = [k for k in range(3) if k != axis]
         base = len(verts) // 8
         for p in f: verts += p + n + [p[u], p[v]]  # position, normal, uv in metres

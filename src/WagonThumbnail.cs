@@ -14,9 +14,7 @@ namespace HaldorWagonMod
             if (piece == null) return;
             string name = expedition ? "LoxWagon_NomadIcon" : "LoxWagon_CargoIcon";
             Texture2D texture = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { name = name };
-            Color[] pixels = new Color[Size * Size];
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color(0f, 0f, 0f, 0f);
-            texture.SetPixels(pixels); texture.Apply();
+            texture.SetPixels(new Color[Size * Size]); texture.Apply(); // all clear
             Sprite icon = Sprite.Create(texture, new Rect(0f, 0f, Size, Size), new Vector2(.5f, .5f));
             icon.name = name;
             piece.m_icon = icon;

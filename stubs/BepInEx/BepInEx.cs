@@ -156,7 +156,7 @@ namespace BepInEx.Configuration
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
         protected ConfigEntryBase(ConfigDefinition definition, object defaultValue, string description) { Definition = definition; DefaultValue = defaultValue; Description = description; }
-        internal string Serialize() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture)?.ToLowerInvariant() is string s && SettingType == typeof(bool) ? s : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        internal string Serialize() { string s = Convert.ToString(BoxedValue, CultureInfo.InvariantCulture); return SettingType == typeof(bool) ? s?.ToLowerInvariant() : s; }
         internal void Deserialize(string text)
         {
             try { BoxedValue = Convert.ChangeType(text.Trim(), SettingType, CultureInfo.InvariantCulture); }

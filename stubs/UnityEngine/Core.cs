@@ -17,7 +17,7 @@ namespace UnityEngine
     {
         static int nextId = 1;
         internal static readonly List<Object> live = new List<Object>();
-        readonly int id = nextId++;
+        int id = nextId++;
         internal bool destroyed;
         string nameField = "";
         public virtual string name { get => nameField; set => nameField = value; }
@@ -55,7 +55,7 @@ namespace UnityEngine
 
         // Assets such as meshes and materials copy their own state; components and game objects go through Cloner.
         internal virtual Object CloneAsset() { var copy = (Object)MemberwiseClone(); copy.Register(); return copy; }
-        internal void Register() { typeof(Object).GetField("id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, nextId++); destroyed = false; live.Add(this); }
+        internal void Register() { id = nextId++; destroyed = false; live.Add(this); }
     }
 
     public partial class Component : Object
@@ -118,20 +118,22 @@ namespace UnityEngine
     {
         internal bool started;
         readonly List<Engine.Invocation> invokes = new List<Engine.Invocation>();
-        static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-        internal static MethodInfo Find(Type t, string name)
+        static readonly Dictionary<(Type, string, Type), MethodInfo> methods = new Dictionary<(Type, string, Type), MethodInfo>();
+        /// <summary>The script's message method taking no argument, or one argument of type <paramref name="arg"/>.</summary>
+        internal static MethodInfo Find(Type t, string name, Type arg = null)
         {
-            if (methods.TryGetValue((t, name), out MethodInfo m)) return m;
+            if (methods.TryGetValue((t, name, arg), out MethodInfo m)) return m;
+            Type[] args = arg == null ? Type.EmptyTypes : new[] { arg };
             for (Type c = t; c != null && c != typeof(MonoBehaviour) && m == null; c = c.BaseType)
-                m = c.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            return methods[(t, name)] = m;
+                m = c.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
+            return methods[(t, name, arg)] = m;
         }
         internal bool Has(string method) => Find(GetType(), method) != null;
-        internal override void Call(string method)
+        internal override void Call(string method) => Call(Find(GetType(), method));
+        internal void Call(MethodInfo m, params object[] args)
         {
-            MethodInfo m = Find(GetType(), method);
             if (m == null) return;
-            try { m.Invoke(this, null); }
+            try { m.Invoke(this, args); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
         public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add(new Engine.Invocation { method = methodName, at = Time.time + time, repeat = repeatRate });
@@ -206,7 +208,7 @@ namespace UnityEngine
             {
                 if (!includeInactive && !t.gameObject.activeInHierarchy) return;
                 result.AddRange(t.gameObject.GetComponents<T>());
-                foreach (Transform child in t.children.ToArray()) Walk(child);
+                foreach (Transform child in t.children) Walk(child);
             }
             Walk(transform);
             return result.ToArray();
@@ -225,7 +227,7 @@ namespace UnityEngine
             foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
             foreach (Component c in components.ToArray()) if (!(c is Transform)) c.DestroyNow();
             transform.SetParentInternal(null);
-            destroyed = true; live.Remove(this);
+            base.DestroyNow();
             transform.destroyed = true; live.Remove(transform);
         }
     }

@@ -31,14 +31,21 @@ namespace UnityEngine
             if (b.enabled && b.go.activeInHierarchy) b.Call("OnEnable");
         }
 
-        internal static void HierarchyChanged(GameObject root, bool nowActive)
+        /// <summary>The root and its descendants that are active in themselves, parents before children.</summary>
+        static List<GameObject> Tree(GameObject root)
         {
             var list = new List<GameObject>();
-            void Walk(Transform t) { if (!t.gameObject.activeSelf) return; list.Add(t.gameObject); foreach (Transform c in t.children.ToArray()) Walk(c); }
-            Walk(root.transform);
+            void Walk(GameObject g) { list.Add(g); foreach (Transform c in g.transform.children) if (c.gameObject.activeSelf) Walk(c.gameObject); }
+            Walk(root);
+            return list;
+        }
+
+        internal static void HierarchyChanged(GameObject root, bool nowActive)
+        {
+            List<GameObject> list = Tree(root);
             if (nowActive)
             {
-                foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) if (c is Behaviour b && !b.awoken && g.activeInHierarchy) { b.awoken = true; b.Call("Awake"); }
+                foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) if (c is Behaviour b && !b.awoken && !b.destroyed && g.activeInHierarchy) { b.awoken = true; b.Call("Awake"); }
                 foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) { c.OnHierarchyActive(true); if (c is Behaviour b && b.enabled && !b.destroyed && g.activeInHierarchy) b.Call("OnEnable"); }
             }
             else foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) { c.OnHierarchyActive(false); if (c is Behaviour b && b.awoken && b.enabled) b.Call("OnDisable"); }
@@ -48,10 +55,7 @@ namespace UnityEngine
         internal static void WakeTree(GameObject root)
         {
             if (!root.activeInHierarchy) return;
-            var list = new List<GameObject>();
-            void Walk(Transform t) { if (!t.gameObject.activeSelf) return; list.Add(t.gameObject); foreach (Transform c in t.children) Walk(c); }
-            Walk(root.transform);
-            foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) if (c is Behaviour b && !b.awoken && !b.destroyed && g.activeInHierarchy) { b.awoken = true; b.Call("Awake"); if (b.enabled && !b.destroyed && g.activeInHierarchy) b.Call("OnEnable"); }
+            foreach (GameObject g in Tree(root)) foreach (Component c in g.components.ToArray()) if (c is Behaviour b && !b.awoken && !b.destroyed && g.activeInHierarchy) { b.awoken = true; b.Call("Awake"); if (b.enabled && !b.destroyed && g.activeInHierarchy) b.Call("OnEnable"); }
         }
 
         static IEnumerable<MonoBehaviour> Running() => Object.live.OfType<MonoBehaviour>()
@@ -110,7 +114,7 @@ namespace UnityEngine
             {
                 if (v == null) return null;
                 if (map.TryGetValue(v, out object m)) return m;
-                if (v is Array a && !(v is string))
+                if (v is Array a)
                 {
                     var arr = (Array)a.Clone();
                     for (int i = 0; i < arr.Length; i++) arr.SetValue(Map(arr.GetValue(i)), i);

@@ -80,7 +80,7 @@ namespace UnityEngine
             Vector3 temp = (velocity + change * omega) * deltaTime;
             velocity = (velocity - temp * omega) * k;
             Vector3 result = goal + (change + temp) * k;
-            if (Dot(target - current, result - target) > 0) { result = target; velocity = (result - target) / Math.Max(deltaTime, 1e-6f); }
+            if (Dot(target - current, result - target) > 0) { result = target; velocity = zero; }
             return result;
         }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);

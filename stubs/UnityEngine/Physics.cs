@@ -59,7 +59,7 @@ namespace UnityEngine
         internal virtual IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot) { yield break; }
         internal virtual Bounds WorldBounds(Vector3 pos, Quaternion rot)
         {
-            Vector3[] corners = Pieces(pos, rot).SelectMany(h => new[] { h.Box.min, h.Box.max }).ToArray();
+            Vector3[] corners = Pieces(pos, rot).Select(h => h.Box).SelectMany(b => new[] { b.min, b.max }).ToArray();
             return corners.Length > 0 ? new Hull(0, corners).Box : new Bounds(pos, Vector3.zero);
         }
         /// <summary>Ray (unit direction) against the shape: entry distance and surface normal; no hit from inside.</summary>
@@ -131,7 +131,7 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
-        float R => radius * Mathf.Max(Abs(transform.lossyScale).x, Abs(transform.lossyScale).y, Abs(transform.lossyScale).z);
+        float R { get { Vector3 s = Abs(transform.lossyScale); return radius * Math.Max(s.x, Math.Max(s.y, s.z)); } }
         internal override IEnumerable<Hull> Pieces(Vector3 pos, Quaternion rot) { yield return new Hull(R, W(center, pos, rot)); }
         internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
@@ -333,9 +333,9 @@ namespace UnityEngine
         Vector3 Tensor(Vector3 s) => s == Vector3.zero ? Vector3.one : new Vector3(s.y * s.y + s.z * s.z, s.x * s.x + s.z * s.z, s.x * s.x + s.y * s.y) * (mass / 12f);
         Bounds Auto()
         {
-            Quaternion inv = Quaternion.Inverse(rotation);
-            Vector3[] local = GetComponentsInChildren<Collider>().Where(c => c.Active && !c.isTrigger && c.attachedRigidbody == this)
-                .SelectMany(c => Enumerable.Range(0, 8).Select(i => inv * (c.bounds.center + Hull.Corner(i, c.bounds.extents) - position))).ToArray();
+            Quaternion inv = Quaternion.Inverse(rotation); Vector3 origin = position;
+            Vector3[] local = GetComponentsInChildren<Collider>().Where(c => c.Active && !c.isTrigger && c.attachedRigidbody == this).Select(c => c.bounds)
+                .SelectMany(b => Enumerable.Range(0, 8).Select(i => inv * (b.center + Hull.Corner(i, b.extents) - origin))).ToArray();
             return local.Length > 0 ? new Hull(0, local).Box : new Bounds(Vector3.zero, Vector3.zero);
         }
     }

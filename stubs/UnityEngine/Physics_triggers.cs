@@ -1,10 +1,8 @@
 // Stand-in for Unity's trigger messages (UnityEngine physics): each physics step, every trigger collider that overlaps a
 // solid collider, with a Rigidbody on either side, sends OnTriggerEnter, then OnTriggerStay while they overlap, and
 // OnTriggerExit when they part, to the MonoBehaviours of both objects.
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -12,13 +10,12 @@ namespace UnityEngine
     {
         static readonly string[] s_triggerMessages = { "OnTriggerEnter", "OnTriggerStay", "OnTriggerExit" };
         static HashSet<(Collider trigger, Collider other)> s_touching = new HashSet<(Collider, Collider)>();
-        static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
 
         static void StepTriggers()
         {
             Collider[] live = Resources.FindObjectsOfTypeAll<Collider>().Where(c => c.Active).ToArray();
             // A pair whose objects have no script that takes the messages sends nothing, so it is not tested.
-            var listening = new HashSet<Collider>(live.Where(c => c.GetComponents<MonoBehaviour>().Any(m => m != null && s_triggerMessages.Any(n => Handler(m.GetType(), n) != null))));
+            var listening = new HashSet<Collider>(live.Where(c => c.GetComponents<MonoBehaviour>().Any(m => m != null && s_triggerMessages.Any(n => MonoBehaviour.Find(m.GetType(), n, typeof(Collider)) != null))));
             var body = new Dictionary<Collider, Rigidbody>();
             var boxes = new Dictionary<Collider, Bounds>();
             Rigidbody Body(Collider c) { if (!body.TryGetValue(c, out Rigidbody r)) body[c] = r = c.attachedRigidbody; return r; }
@@ -41,14 +38,6 @@ namespace UnityEngine
             return a.Pieces(a.transform.position, a.transform.rotation).Any(h => bs.Any(g => h.Box.Intersects(g.Box) && Overlaps(h, g)));
         }
 
-        static MethodInfo Handler(Type type, string message)
-        {
-            if (s_messages.TryGetValue((type, message), out MethodInfo method)) return method;
-            for (Type c = type; c != null && c != typeof(MonoBehaviour) && method == null; c = c.BaseType)
-                method = c.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(Collider) }, null);
-            return s_messages[(type, message)] = method;
-        }
-
         static void Send((Collider trigger, Collider other) pair, string message)
         {
             Deliver(pair.trigger.gameObject, message, pair.other);
@@ -58,12 +47,7 @@ namespace UnityEngine
         static void Deliver(GameObject target, string message, Collider other)
         {
             foreach (MonoBehaviour m in target.GetComponents<MonoBehaviour>())
-            {
-                MethodInfo method = m != null && m.isActiveAndEnabled ? Handler(m.GetType(), message) : null;
-                if (method == null) continue;
-                try { method.Invoke(m, new object[] { other }); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-            }
+                if (m != null && m.isActiveAndEnabled) m.Call(MonoBehaviour.Find(m.GetType(), message, typeof(Collider)), other);
         }
     }
 }

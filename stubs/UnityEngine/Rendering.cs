@@ -59,7 +59,7 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Mesh() { }
 
-        internal override Object CloneAsset() { var m = (Mesh)base.CloneAsset(); m.CopyFrom(this); m.readable = readable; m.name = name + "(Clone)"; return m; }
+        internal override Object CloneAsset() { var m = (Mesh)base.CloneAsset(); m.CopyFrom(this); m.name = name + "(Clone)"; return m; }
         internal void CopyFrom(Mesh s)
         {
             pos = (Vector3[])s.pos.Clone(); nrm = (Vector3[])s.nrm.Clone(); tan = (Vector4[])s.tan.Clone(); col = (Color[])s.col.Clone();
@@ -445,7 +445,6 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         Material[] mats = new Material[0];
-        Material[] owned = new Material[0];
         Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -453,7 +452,6 @@ namespace UnityEngine
         internal override void CopyStateFrom(Component source, Func<object, object> map)
         {
             base.CopyStateFrom(source, map);
-            owned = new Material[0];
             blocks = ((Renderer)source).blocks.ToDictionary(p => p.Key, p => Copy(p.Value));
         }
         static MaterialPropertyBlock Copy(MaterialPropertyBlock b) => new MaterialPropertyBlock { values = new Dictionary<string, object>(b.values) };

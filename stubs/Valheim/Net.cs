@@ -277,7 +277,7 @@ public partial class ZNetView : MonoBehaviour
         if (m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; }
         else
         {
-            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, PrefabName(gameObject).GetStableHashCode());
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
             m_zdo.SetRotation(transform.rotation);
             m_zdo.m_persistent = m_persistent;
         }
@@ -287,7 +287,6 @@ public partial class ZNetView : MonoBehaviour
     {
         if (m_zdo != null && ZNetScene.s_instances.TryGetValue(m_zdo, out ZNetView v) && v == this) ZNetScene.s_instances.Remove(m_zdo);
     }
-    static string PrefabName(GameObject go) { int i = go.name.IndexOf("(Clone)", StringComparison.Ordinal); return i < 0 ? go.name : go.name.Substring(0, i); }
 
     public ZDO GetZDO() => m_zdo;
     internal void ResetZDO() => m_zdo = null;
@@ -366,9 +365,11 @@ public partial class ZNetScene : MonoBehaviour
     public static int SaveAndReload()
     {
         byte[] world = ZDOMan.instance.SaveWorld();
-        foreach (var kv in s_instances.ToList())
-            if (kv.Key.m_persistent && kv.Value) UnityEngine.Object.DestroyImmediate(kv.Value.gameObject);
-        foreach (ZDO zdo in s_instances.Keys.Where(z => z.m_persistent).ToList()) s_instances.Remove(zdo);
+        foreach (var kv in s_instances.Where(kv => kv.Key.m_persistent).ToList())
+        {
+            if (kv.Value) UnityEngine.Object.DestroyImmediate(kv.Value.gameObject);
+            s_instances.Remove(kv.Key);
+        }
         int rebuilt = 0;
         foreach (ZDO zdo in ZDOMan.instance.LoadWorld(world))
             if (instance.CreateObject(zdo) != null) rebuilt++;

@@ -85,16 +85,25 @@ public partial class Character : MonoBehaviour
 
     void ProbeGround(float below)
     {
-        Vector3 origin = transform.position + Vector3.up * 0.6f;
-        RaycastHit best = default; bool found = false;
-        foreach (RaycastHit hit in Physics.RaycastAll(origin, Vector3.down, 0.6f + below, ~0, QueryTriggerInteraction.Ignore))
-            if (hit.collider != null && !hit.collider.transform.IsChildOf(transform) && (!found || hit.distance < best.distance)) { best = hit; found = true; }
-        m_groundContact = found;
-        if (!found) return;
+        RaycastHit[] hits = Physics.RaycastAll(transform.position + Vector3.up * 0.6f, Vector3.down, 0.6f + below, ~0, QueryTriggerInteraction.Ignore);
+        m_groundContact = NearestHit(hits, hits.Length, out RaycastHit best);
+        if (!m_groundContact) return;
         Rigidbody body = best.collider.attachedRigidbody;
         if (body != m_lastGroundBody) m_groundForceTimer = 0.2f;
         m_lastGroundBody = body; m_lastGroundCollider = best.collider; m_lastGroundNormal = best.normal;
         transform.position = new Vector3(transform.position.x, best.point.y, transform.position.z);
+    }
+
+    /// <summary>The nearest of the first <paramref name="count"/> hits that is not part of this character and passes the filter.</summary>
+    protected bool NearestHit(RaycastHit[] hits, int count, out RaycastHit best, System.Func<Collider, bool> filter = null)
+    {
+        best = default; bool found = false;
+        for (int i = 0; i < count; i++)
+        {
+            Collider c = hits[i].collider;
+            if (c != null && !c.transform.IsChildOf(transform) && (filter == null || filter(c)) && (!found || hits[i].distance < best.distance)) { best = hits[i]; found = true; }
+        }
+        return found;
     }
 
     // Standing on a moving body (a wagon) carries the character along with it. (Patched methods are kept out of line so patches take.)
@@ -165,9 +174,7 @@ public partial class Player : Humanoid
         hover = null; hoverCreature = null;
         Vector3 eye = GetEyePoint();
         int count = Physics.RaycastNonAlloc(eye, m_lookDir, m_raycastHoverHits, 50f, ~0);
-        RaycastHit[] hits = m_raycastHoverHits.Take(count).Where(h => h.collider != null && !h.collider.transform.IsChildOf(transform)).OrderBy(h => h.distance).ToArray();
-        if (hits.Length == 0) return;
-        RaycastHit first = hits[0];
+        if (!NearestHit(m_raycastHoverHits, count, out RaycastHit first)) return;
         Rigidbody body = first.collider.attachedRigidbody;
         hoverCreature = body != null ? body.GetComponent<Character>() : first.collider.GetComponentInParent<Character>();
         if (Vector3.Distance(eye, first.point) > m_maxInteractDistance) return;
@@ -316,9 +323,8 @@ public partial class Player : Humanoid
         ahead.Normalize();
         position = transform.position + ahead * m_placeDistance;
         rotation = Quaternion.LookRotation(ahead);
-        float best = float.MaxValue;
-        foreach (RaycastHit hit in Physics.RaycastAll(position + Vector3.up * 10f, Vector3.down, 30f, ~0, QueryTriggerInteraction.Ignore))
-            if (hit.collider != null && !hit.collider.transform.IsChildOf(transform) && hit.collider.attachedRigidbody == null && hit.distance < best) { best = hit.distance; position.y = hit.point.y; }
+        RaycastHit[] hits = Physics.RaycastAll(position + Vector3.up * 10f, Vector3.down, 30f, ~0, QueryTriggerInteraction.Ignore);
+        if (NearestHit(hits, hits.Length, out RaycastHit ground, c => c.attachedRigidbody == null)) position.y = ground.point.y;
     }
 
     /// <summary>Places the piece where its ghost stands (or ahead of the player) if the inventory holds its requirements, and uses them up.</summary>

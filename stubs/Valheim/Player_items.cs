@@ -104,7 +104,7 @@ public partial class Inventory
             if (GetItem(item.m_shared.m_name) == null) continue;
             int before = item.m_stack;
             MoveItemToThis(fromInventory, item, item.m_stack);
-            moved += before - (fromInventory.m_inventory.Contains(item) ? item.m_stack : 0);
+            moved += before - item.m_stack; // a stack that moved whole is left at 0
         }
         if (message && moved > 0 && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_stackall " + moved);
         return moved;

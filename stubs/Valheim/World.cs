@@ -76,7 +76,7 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         Inventory inventory = m_container.GetInventory();
         float used = inventory.SlotsUsedPercentage();
         foreach (LoadData load in m_loadVis)
-            if (load.m_gameobject != null && load.m_gameobject.activeSelf != used >= load.m_minPercentage) load.m_gameobject.SetActive(used >= load.m_minPercentage);
+            if (load.m_gameobject != null) load.m_gameobject.SetActive(used >= load.m_minPercentage);
         if (m_nview.IsOwner()) SetMass(m_baseMass + inventory.GetTotalWeight() * m_itemWeightMassFactor);
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetMass(float mass) { if (m_body != null) m_body.mass = mass; }
@@ -214,22 +214,18 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     void RPC_RequestOpen(long uid, long playerID) => m_nview.InvokeRPC(uid, "OpenRespond", Grant(uid, playerID));
     void RPC_RequestStack(long uid, long playerID) => m_nview.InvokeRPC(uid, "StackResponse", Grant(uid, playerID));
     void RPC_RequestTakeAll(long uid, long playerID) => m_nview.InvokeRPC(uid, "TakeAllRespons", Grant(uid, playerID));
-    void RPC_OpenRespond(long uid, bool granted)
+    // The requester's side of an answer: a refusal tells the local player the chest is in use.
+    static bool Granted(bool granted)
     {
-        if (Player.m_localPlayer == null) return;
-        if (granted) InventoryGui.instance.Show(this, 1);
-        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
+        if (Player.m_localPlayer == null) return false;
+        if (!granted) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
+        return granted;
     }
-    void RPC_StackResponse(long uid, bool granted)
-    {
-        if (Player.m_localPlayer == null) return;
-        if (granted) m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
-        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
-    }
+    void RPC_OpenRespond(long uid, bool granted) { if (Granted(granted)) InventoryGui.instance.Show(this, 1); }
+    void RPC_StackResponse(long uid, bool granted) { if (Granted(granted)) m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true); }
     void RPC_TakeAllRespons(long uid, bool granted)
     {
-        if (Player.m_localPlayer == null) return;
-        if (!granted) { Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse"); return; }
+        if (!Granted(granted)) return;
         Player.m_localPlayer.GetInventory().MoveAll(m_inventory);
         m_onTakeAllSuccess?.Invoke();
     }
@@ -367,7 +363,7 @@ public partial class InventoryGui : MonoBehaviour
             if (moved >= amount) break;
             int before = stack.m_stack, n = Mathf.Min(amount - moved, before);
             if (!to.MoveItemToThis(from, stack, n)) break;
-            moved += from.GetAllItems().Contains(stack) ? before - stack.m_stack : before;
+            moved += before - stack.m_stack; // a stack that moved whole is left at 0
         }
         return moved;
     }
@@ -697,7 +693,7 @@ public partial class Fireplace : MonoBehaviour
     void Update()
     {
         if (m_nview == null || (m_nview.IsValid() && m_nview.IsOwner())) Fuel -= Time.deltaTime / m_secPerFuel;
-        if (m_enabledObject != null && m_enabledObject.activeSelf != IsBurning()) m_enabledObject.SetActive(IsBurning());
+        if (m_enabledObject != null) m_enabledObject.SetActive(IsBurning());
     }
     public bool IsBurning() => Fuel > 0f;
 }

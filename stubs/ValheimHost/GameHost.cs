@@ -204,7 +204,7 @@ namespace ValheimHost
             Walk(part, 0);
         }
 
-        public void Quit()
+        void Quit()
         {
             foreach (var info in Chainloader.PluginInfos.Values) if (info.Instance) UnityEngine.Object.Destroy(info.Instance.gameObject);
             Engine.Run(0.1f);

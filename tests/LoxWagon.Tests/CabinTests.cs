@@ -8,8 +8,7 @@ namespace LoxWagon.Tests;
 // The Nomad Wagon's cabin, used through the host's commands.
 public class CabinTests
 {
-    internal static readonly string[] Build = "FineWood 120|RoundLog 80|IronNails 160|BarrelRings 8|LoxPelt 24|LinenThread 24".Split('|').Select(g => "give " + g).Append("place nomad").ToArray();
-    static string Nomad(params string[] commands) => new Game().Play(Build.Concat(commands).ToArray());
+    static string Nomad(params string[] commands) => new Game().Play(Game.Nomad(commands));
     static string[] Said(string log, string start = "[Message] ") => log.Split('\n').Where(l => l.StartsWith(start)).Select(l => l[start.Length..].Trim()).ToArray();
     const string Board = "aim RearBoarding", Bed = "aim TravelBedAccess", Cover = "aim RearRollCoverToggle", Chest = "aim RearChestInventory", Put = "put Lantern ";
 
@@ -18,7 +17,7 @@ public class CabinTests
     {
         string log = Nomad(new[] { "give RoundLog 160", Bed, "use", Chest, "use", "put RoundLog 160", "close", "aim LoxHitch", "use", Bed, "use", "use alt", "me",
             "go 0 2", "aim LoxHitch", "use", Cover, "use", Bed, "use", "wait 0.3", Cover, "use", Bed, "use", "night", "use", "fire", Bed, "use", "wait 2", "me", "wait 3",
-            "night", "go 0 0", "water 0.6", "wait 1.1", "water -100", Bed, "use", "go -20 0" }.Concat(Build).Concat(new[] { Bed, "use", "use alt", "tip", "me" }).ToArray());
+            "night", "go 0 0", "water 0.6", "wait 1.1", "water -100", Bed, "use", "go -20 0" }.Concat(Game.Nomad()).Concat(new[] { Bed, "use", "use alt", "tip", "me" }).ToArray());
         Assert.Contains("Bed | [E] Sleep | [Shift + E] Lie Down", log);
         Assert.Equal(new[] { "Blocked", "Stop and unhitch the wagon before sleeping", "The bed needs a roof", "You can only sleep at night",
             "You need a fire nearby to rest", "Good morning", "You are wet", "Enemies are nearby" }, Said(log).Select(l => l.Split('.')[0]));
@@ -80,14 +79,9 @@ public class CabinInProcessTests : IDisposable
     float Swing(string part) => Quaternion.Angle(Quaternion.identity, Part(part).localRotation);
 
     // A boarded Nomad Wagon at (x, 0, 0), away from others; removed after.
-    void BoardAt(float x)
-    {
-        Me.transform.SetPositionAndRotation(new Vector3(x, 0, -6), Quaternion.identity);
-        world.Play(CabinTests.Build.Append("aim RearBoarding").Append("use").ToArray());
-        wagon = UnityEngine.Object.FindObjectsOfType<Vagon>().First(v => (v.transform.position - new Vector3(x, 0, 0)).sqrMagnitude < 1).transform;
-    }
+    void BoardAt(float x) => wagon = world.PlaceAt(x, Game.Nomad("aim RearBoarding", "use")).transform;
 
-    public void Dispose() { wagon.GetComponent<ZNetView>().Destroy(); Me.transform.position = Vector3.zero; world.Play("wait 0.1"); }
+    public void Dispose() => world.Remove(wagon.gameObject);
 
     // The largest swing of a part and the rear lantern together while the command runs; step runs before each frame.
     float Swings(string part, Action step, string command)

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -9,18 +8,13 @@ namespace LoxWagon.Tests
 {
     public class CargoTests
     {
-        static readonly string[] Cargo = { "give FineWood 80", "give RoundLog 30", "give IronNails 80", "give BarrelRings 4", "give LoxPelt 16", "give LinenThread 8", "place cargo" };
-
-        // What each run of a command printed.
-        static string[] Outputs(string log, string command) => log.Split("\n> ").Where(b => b.StartsWith(command + "\n")).Select(b => b.Substring(command.Length + 1)).ToArray();
-
         [Fact]
         public void CargoOpensByLeaseWritesBackAndClosesByDistanceToBody()
         {
-            string log = new Game().Play(Cargo.Concat(new[] { "give Wood 100", "go -1.33 -10", "aim CargoAccess-1 6", "use", "go 0 0", "aim CargoAccess-1", "use",
-                "put Wood 60", "close", "use", "put all", "grab all", "put Wood 10", "save", "use", "wait 13", "use", "go 0 11.5", "put Wood 1", "go 0 16", "put Wood 1" }).ToArray());
+            string log = new Game().Play(Game.Cargo("give Wood 100", "go -1.33 -10", "aim CargoAccess-1 6", "use", "go 0 0", "aim CargoAccess-1", "use",
+                "put Wood 60", "close", "use", "put all", "grab all", "put Wood 10", "save", "use", "wait 13", "use", "go 0 11.5", "put Wood 1", "go 0 16", "put Wood 1"));
             Assert.Contains("Move closer to open cargo", Game.After(log, "aim CargoAccess-1 6"));
-            var use = Outputs(log, "use");
+            var use = Game.Outputs(log, "use");
             Assert.Contains("[Message] Move closer to open cargo.", use[0]);
             Assert.Contains("[Inventory] Cargo Wagon (8 x 4) open: empty", use[1]);
             Assert.Contains("Moved 60 Wood", Game.After(log, "put Wood 60"));
@@ -32,7 +26,7 @@ namespace LoxWagon.Tests
             Assert.Contains("open: Wood x10", use[4]); // it lapsed; the items survived the save
             Assert.Contains("Moved 1 Wood", Game.After(log, "put Wood 1")); // 5 m from the centre, near the body
             Assert.Contains("[Inventory] Cargo Wagon closed", Game.After(log, "go 0 16"));
-            Assert.Contains("Moved 0 Wood", Outputs(log, "put Wood 1")[1]);
+            Assert.Contains("Moved 0 Wood", Game.Outputs(log, "put Wood 1")[1]);
             Assert.DoesNotContain("[Error", log);
         }
 
@@ -40,8 +34,8 @@ namespace LoxWagon.Tests
         public void FillingShowsEachLoadStageAndTheCanvasAt95Percent()
         {
             var steps = Enumerable.Range(0, 32).SelectMany(_ => new[] { "put Wood 50", "show WagonVisibleCargo" });
-            string log = new Game().Play(Cargo.Concat(new[] { "give Wood 1600", "aim CargoAccess-1", "use" }).Concat(steps).Concat(new[] { "grab Wood 1600", "show WagonVisibleCargo" }).ToArray());
-            var shows = Outputs(log, "show WagonVisibleCargo");
+            string log = new Game().Play(Game.Cargo(new[] { "give Wood 1600", "aim CargoAccess-1", "use" }.Concat(steps).Concat(new[] { "grab Wood 1600", "show WagonVisibleCargo" }).ToArray()));
+            var shows = Game.Outputs(log, "show WagonVisibleCargo");
             Assert.Equal(33, shows.Length);
             for (int slots = 1; slots <= 32; slots++)
             {
@@ -62,7 +56,7 @@ namespace LoxWagon.Tests
         [Fact]
         public void NomadChestIsSixByFourItsLidFollowsTheLeaseAndTheCartLoadStaysHidden()
         {
-            string log = new Game().Play("give FineWood 120", "give RoundLog 80", "give IronNails 160", "give BarrelRings 8", "give LoxPelt 24", "give LinenThread 24", "place nomad", "give Wood 1600", "aim RearChestInventory", "use", "put Wood 1600", "show NomadChestOpen", "show Load", "close", "wait 1", "show NomadChestClosed");
+            string log = new Game().Play(Game.Nomad("give Wood 1600", "aim RearChestInventory", "use", "put Wood 1600", "show NomadChestOpen", "show Load", "close", "wait 1", "show NomadChestClosed"));
             Assert.Contains("[Inventory] Wagon Inventory (6 x 4) open: empty", Game.After(log, "use"));
             Assert.Contains("Moved 1200 Wood", Game.After(log, "put Wood 1600"));
             Assert.Contains("open [chest_wood", Game.After(log, "show NomadChestOpen"));

@@ -11,6 +11,23 @@ namespace LoxWagon.Tests
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "loxwagon-" + Guid.NewGuid().ToString("N"));
         public string ConfigFile => Path.Combine(Folder, "BepInEx", "config", "valdelin.loxwagon.cfg");
 
+        /// <summary>The commands that give what the hammer asks for each wagon.</summary>
+        public static readonly string[] CargoMaterials = { "give FineWood 80", "give RoundLog 30", "give IronNails 80", "give BarrelRings 4", "give LoxPelt 16", "give LinenThread 8" },
+            NomadMaterials = { "give FineWood 120", "give RoundLog 80", "give IronNails 160", "give BarrelRings 8", "give LoxPelt 24", "give LinenThread 24" };
+
+        /// <summary>The materials, the wagon placed with the hammer, then the commands.</summary>
+        public static string[] Cargo(params string[] then) => CargoMaterials.Append("place cargo").Concat(then).ToArray();
+        public static string[] Nomad(params string[] then) => NomadMaterials.Append("place nomad").Concat(then).ToArray();
+
+        /// <summary>A game whose config file holds these [Wagon] settings.</summary>
+        public static Game Configured(string settings)
+        {
+            var game = new Game();
+            Directory.CreateDirectory(Path.GetDirectoryName(game.ConfigFile));
+            File.WriteAllText(game.ConfigFile, "[Wagon]\n" + settings);
+            return game;
+        }
+
         public Game()
         {
             string plugins = Path.Combine(Folder, "BepInEx", "plugins");
@@ -43,5 +60,8 @@ namespace LoxWagon.Tests
             int next = rest.IndexOf("\n> ", StringComparison.Ordinal);
             return next < 0 ? rest : rest.Substring(0, next + 1);
         }
+
+        /// <summary>What each run of a command printed.</summary>
+        public static string[] Outputs(string log, string command) => log.Split("\n> ").Where(b => b.StartsWith(command + "\n")).Select(b => b.Substring(command.Length + 1)).ToArray();
     }
 }

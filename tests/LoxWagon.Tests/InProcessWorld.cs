@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using ValheimHost;
 using Xunit;
 
@@ -32,6 +33,22 @@ namespace LoxWagon.Tests
             int start = output.GetStringBuilder().Length;
             foreach (string command in commands) host.Execute(command);
             return output.ToString().Substring(start);
+        }
+
+        /// <summary>Runs the commands (which place a wagon) with the player at (x, 0, -6) and returns the wagon at (x, 0, 0), away from others.</summary>
+        public GameObject PlaceAt(float x, string[] commands)
+        {
+            Player.m_localPlayer.transform.SetPositionAndRotation(new Vector3(x, 0, -6), Quaternion.identity);
+            Play(commands);
+            return UnityEngine.Object.FindObjectsOfType<Vagon>().First(v => (v.transform.position - new Vector3(x, 0, 0)).sqrMagnitude < 1).gameObject;
+        }
+
+        /// <summary>Removes a wagon and brings the player back to the origin.</summary>
+        public void Remove(GameObject wagon)
+        {
+            wagon.GetComponent<ZNetView>().Destroy();
+            Player.m_localPlayer.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+            Play("wait 0.1");
         }
 
         /// <summary>A type of the plug-in, as the chainloader loaded it.</summary>

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -8,9 +7,8 @@ namespace LoxWagon.Tests
 {
     public class RecoveryTests
     {
-        internal static readonly string[] Cargo = { "give FineWood 80", "give RoundLog 30", "give IronNails 80", "give BarrelRings 4", "give LoxPelt 16", "give LinenThread 8" };
-        static string Play(Game game, params string[] commands) => game.Play(Cargo.Concat(commands).ToArray());
-        static string Last(string log, string command) => Game.After(log.Substring(log.LastIndexOf("> " + command + "\n")), command);
+        static string Play(Game game, params string[] commands) => game.Play(Game.CargoMaterials.Concat(commands).ToArray());
+        static string Last(string log, string command) => Game.Outputs(log, command).Last();
 
         [Fact]
         public void TippedWagonOffersRightingAndIsRightedOnceUnhitched()
@@ -38,8 +36,7 @@ namespace LoxWagon.Tests
         [Fact]
         public void SleepingPassengerInTheNomadWagonBlocksRighting()
         {
-            string log = new Game().Play("give FineWood 120", "give RoundLog 80", "give IronNails 160", "give BarrelRings 8", "give LoxPelt 24", "give LinenThread 24", "place nomad",
-                "night", "aim RearBoarding", "use", "aim TravelBedAccess", "fire", "use", "wait 1", "tip", "aim TravelBedContact", "use alt", "me");
+            string log = new Game().Play(Game.Nomad("night", "aim RearBoarding", "use", "aim TravelBedAccess", "fire", "use", "wait 1", "tip", "aim TravelBedContact", "use alt", "me"));
             Assert.Contains("[Message] Wagon passengers must dismount first.", Game.After(log, "use alt"));
             Assert.Contains("in bed, sleeping", Game.After(log, "me"));
         }
@@ -51,10 +48,7 @@ namespace LoxWagon.Tests
             string log = Play(new Game(), steps);
             Assert.Contains("[Message] Wait for the wagon to stop moving.", Game.After(log, "use alt"));
 
-            var game = new Game();
-            Directory.CreateDirectory(Path.GetDirectoryName(game.ConfigFile));
-            File.WriteAllText(game.ConfigFile, "[Wagon]\nFloatOnWater = false\n");
-            log = Play(game, steps);
+            log = Play(Game.Configured("FloatOnWater = false\n"), steps);
             Assert.Contains("[Message] Wagon righted.", Game.After(log, "use alt"));
         }
     }
@@ -69,19 +63,12 @@ namespace LoxWagon.Tests
         static Player Me => Player.m_localPlayer;
 
         // A Cargo Wagon at (x, 0, 0), away from others; removed after.
-        void PlaceAt(float x)
-        {
-            Me.transform.SetPositionAndRotation(new Vector3(x, 0, -6), Quaternion.identity);
-            world.Play(RecoveryTests.Cargo.Append("place cargo").ToArray());
-            wagon = Object.FindObjectsOfType<Vagon>().First(v => (v.transform.position - new Vector3(x, 0, 0)).sqrMagnitude < 1).gameObject;
-        }
+        void PlaceAt(float x) => wagon = world.PlaceAt(x, Game.Cargo());
 
         public void Dispose()
         {
-            wagon.GetComponent<ZNetView>().Destroy();
             WorldControls.SetWaterLevel(-10000f);
-            Me.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
-            world.Play("wait 0.1");
+            world.Remove(wagon);
         }
 
         string Said(System.Action a) { int at = world.Log.Length; a(); return world.Log.Substring(at); }

@@ -8,18 +8,15 @@ namespace LoxWagon.Tests
 {
     public class WagonPartsTests
     {
-        static readonly string[] CargoWagonMaterials = { "give FineWood 80", "give RoundLog 30", "give IronNails 80", "give BarrelRings 4", "give LoxPelt 16", "give LinenThread 8" };
-        static readonly string[] NomadWagonMaterials = { "give FineWood 120", "give RoundLog 80", "give IronNails 160", "give BarrelRings 8", "give LoxPelt 24", "give LinenThread 24" };
-
         [Fact]
         public void RearSeatSitsThePlayerOnTheWagonAndWalkingStandsThemUp()
         {
-            string log = new Game().Play(Concat(CargoWagonMaterials, "place cargo", "show wagon", "aim RearSeat", "use", "me", "go 3 0", "me"));
+            string log = new Game().Play(Game.Cargo("show wagon", "aim RearSeat", "use", "me", "go 3 0", "me"));
             string parts = Game.After(log, "show wagon");
             foreach (string seat in new[] { "FrontSeatLeft", "FrontSeatRight", "RearSeat", "RaisedFrontBench" }) Assert.Contains(seat, parts);
             Assert.Contains("You aim at RearSeat", Game.After(log, "aim RearSeat"));
             Assert.Contains("attached to SeatAnchor", Game.After(log, "me"));
-            Assert.Contains("standing", Game.After(log.Substring(log.IndexOf("> go 3 0", StringComparison.Ordinal)), "me"));
+            Assert.Contains("standing", Game.Outputs(log, "me")[1]);
             Assert.DoesNotContain("Raised bench unavailable", log);
             Assert.DoesNotContain("Canvas unavailable", log);
         }
@@ -27,7 +24,7 @@ namespace LoxWagon.Tests
         [Fact]
         public void NomadWagonBuildsItsCabinFromTheEmbeddedGeometryWithoutTheRearSeat()
         {
-            string log = new Game().Play(Concat(NomadWagonMaterials, "place nomad", "show wagon"));
+            string log = new Game().Play(Game.Nomad("show wagon"));
             string parts = Game.After(log, "show wagon");
             foreach (string part in new[] { "TravelBedAccess", "SleepAnchor", "RearBoarding", "LanternToggle_rear", "LanternToggle_interior", "BannerSelector",
                 "RearRollCoverToggle", "RearChestInventory", "NomadWorkbench", "NomadCartographyTable", "CabinFloor" })
@@ -36,8 +33,6 @@ namespace LoxWagon.Tests
             Assert.DoesNotContain("Embedded Nomad geometry is missing", log);
             Assert.DoesNotContain("Nomad Wagon prefab construction failed", log);
         }
-
-        static string[] Concat(string[] first, params string[] rest) { var all = new string[first.Length + rest.Length]; first.CopyTo(all, 0); rest.CopyTo(all, first.Length); return all; }
 
         static readonly Assembly Plugin = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LoxWagon")
             ?? Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "LoxWagon.dll"));

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -9,15 +8,12 @@ namespace LoxWagon.Tests
 {
     public class WagonTests
     {
-        internal static readonly string[] Materials = { "give FineWood 80", "give RoundLog 30", "give IronNails 80", "give BarrelRings 4", "give LoxPelt 16", "give LinenThread 8" };
-        static string[] Cargo(params string[] then) => Materials.Append("place cargo").Concat(then).ToArray();
         static string[] Hitch(string log) => Regex.Matches(log, @"You aim at LoxHitch: Wagon \| \[E\] (.*)").Select(m => m.Groups[1].Value).ToArray();
-        static Game Configured(string settings) { var g = new Game(); Directory.CreateDirectory(Path.GetDirectoryName(g.ConfigFile)); File.WriteAllText(g.ConfigFile, "[Wagon]\n" + settings); return g; }
 
         [Fact]
         public void PlacingTakesMaterialsAndSurvivesSave()
         {
-            string log = new Game().Play(new[] { "give RoundLog 10", "place cargo" }.Concat(Cargo("inv", "aim LoxHitch", "me", "save", "aim LoxHitch", "me")).ToArray());
+            string log = new Game().Play(new[] { "give RoundLog 10", "place cargo" }.Concat(Game.Cargo("inv", "aim LoxHitch", "me", "save", "aim LoxHitch", "me")).ToArray());
             string refused = Game.After(log, "place cargo"); // nothing placed
             Assert.Matches("without a network identity\n.*Missing requirement: .*Core wood 10/30, Iron nails 0/80.*\n$", refused);
             Assert.Contains("Placed Cargo Wagon at (0.00, 0.00, 6.00)", log);
@@ -30,7 +26,7 @@ namespace LoxWagon.Tests
         [Fact]
         public void TamedLoxHitchesAndDetaches()
         {
-            string log = new Game().Play(Materials.Concat(Materials).Concat(new[] { "give Wood 20", "give IronNails 10", "place cargo", "go 0 -10.8", "place Cart", "go -26 -6",
+            string log = new Game().Play(Game.CargoMaterials.Concat(Game.CargoMaterials).Concat(new[] { "give Wood 20", "give IronNails 10", "place cargo", "go 0 -10.8", "place Cart", "go -26 -6",
                 "place cargo", "aim LoxHitch", "use", "go 0 -1.5", "aim cart", "use", "aim LoxHitch", "use", "show cart", "show wagon", "save", "aim LoxHitch", "use", "aim LoxHitch" }).ToArray());
             Assert.Equal("[Message] No tamed lox nearby.\n", Game.After(log, "use")); // beside the wild lox
             Assert.Matches(@"Hitch result: lox=\S+ attached=True connected=True", log);
@@ -43,7 +39,7 @@ namespace LoxWagon.Tests
         [Fact]
         public void HumanPullingAttachesThePlayer()
         {
-            string log = Configured("AllowHumanPulling = true").Play(Cargo("aim LoxHitch 2.8", "use", "aim LoxHitch", "use", "wait 1", "aim LoxHitch"));
+            string log = Game.Configured("AllowHumanPulling = true").Play(Game.Cargo("aim LoxHitch 2.8", "use", "aim LoxHitch", "use", "wait 1", "aim LoxHitch"));
             string tooFar = Game.After(log, "use");
             Assert.Matches("Hitch CanAttach rejected:(.|\n)*The cart is in the wrong position", tooFar);
             Assert.Matches("Player hitch requested: .* target=Player ", log);
@@ -55,8 +51,8 @@ namespace LoxWagon.Tests
         [Fact]
         public void MassIsClampedBasePlusScaledWeight()
         {
-            string log = Configured("BaseChassisMass = 500\nCargoMassScale = 2").Play("give FineWood 200", "give RoundLog 110", "give IronNails 340", "give BarrelRings 12",
-                "give LoxPelt 40", "give LinenThread 32", "place nomad", "go 10 0", "place cargo", "aim CargoAccess-1", "use", "put IronNails 100");
+            string log = Game.Configured("BaseChassisMass = 500\nCargoMassScale = 2").Play(Game.CargoMaterials.Concat(Game.Nomad("go 10 0", "place cargo",
+                "give IronNails 100", "aim CargoAccess-1", "use", "put IronNails 100")).ToArray());
             Assert.Contains("inventoryWeight=0 baseMass=235 cargoFactor=1 totalMass=235", Game.After(log, "place nomad"));
             Assert.Contains("inventoryWeight=0 baseMass=200 cargoFactor=1 totalMass=200", Game.After(log, "place cargo"));
             Assert.Contains("inventoryWeight=50 baseMass=200 cargoFactor=1 totalMass=250", Game.After(log, "put IronNails 100"));
@@ -65,7 +61,7 @@ namespace LoxWagon.Tests
         [Fact]
         public void SecondPeerTakesTheHitchedWagon()
         {
-            string log = new Game().Play(Cargo("aim LoxHitch", "use", "join", "wait 1", "show wagon", "tip", "wait 0.5", "aim LoxHitch"));
+            string log = new Game().Play(Game.Cargo("aim LoxHitch", "use", "join", "wait 1", "show wagon", "tip", "wait 0.5", "aim LoxHitch"));
             Assert.Matches("Hitch authority handed to lox owner(.|\n)*physics owner=False", Game.After(log, "join"));
             Assert.Matches(@"Hitch after 1s: target=\S+ attached=True joint=False", Game.After(log, "wait 1"));
             Assert.Contains("[rope] (-1.65, 1.66, -0.48) (4.00, 1.00, 0.00)", Game.After(log, "show wagon")); // drawn to the ZDO's lox
@@ -75,7 +71,7 @@ namespace LoxWagon.Tests
         [Fact]
         public void HoverFindsTheWagonsTriggers()
         {
-            string log = new Game().Play(Cargo("aim wagon", "aim ShaftHitch_1_5", "aim RearSeat"));
+            string log = new Game().Play(Game.Cargo("aim wagon", "aim ShaftHitch_1_5", "aim RearSeat"));
             Assert.Contains("You aim at CargoAccess-1: Cargo Wagon ( Empty ) | [E] Open", Game.After(log, "aim wagon"));
             Assert.Matches(@"You aim at ShaftHitch_-?1_\d+: Wagon \| \[E\] Attach Lox", Game.After(log, "aim ShaftHitch_1_5"));
             Assert.Matches(@"You aim at RearSeat: .*\[E\] Sit", Game.After(log, "aim RearSeat"));
@@ -93,7 +89,7 @@ namespace LoxWagon.Tests
         GameObject[] Place(params string[] pieces)
         {
             var before = Object.FindObjectsOfType<Vagon>().ToList();
-            world.Play(WagonTests.Materials.Concat(new[] { "give Wood 40", "give IronNails 20" }).Concat(pieces.Select(p => "place " + p)).ToArray());
+            world.Play(Game.CargoMaterials.Concat(new[] { "give Wood 40", "give IronNails 20" }).Concat(pieces.Select(p => "place " + p)).ToArray());
             return Object.FindObjectsOfType<Vagon>().Except(before).Select(v => v.gameObject).OrderBy(g => g.GetComponent<ZNetView>().GetZDO().m_uid.ID).ToArray();
         }
 

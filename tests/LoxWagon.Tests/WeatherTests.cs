@@ -12,11 +12,9 @@ namespace LoxWagon.Tests
 {
     public class WeatherTests
     {
-        static readonly Lazy<string> Cabin = new(() => new Game().Play("give FineWood 120", "give RoundLog 80", "give IronNails 160", "give BarrelRings 8", "give LoxPelt 24",
-            "give LinenThread 24", "place nomad", "show wagon", "give Lantern 24", "aim RearChestInventory", "use", "put Lantern 24", "close",
-            "biome Mountain", "show wagon", "aim RearRollCoverToggle", "use", "show wagon", "biome Meadows", "show wagon"));
-        static readonly Lazy<string> Carts = new(() => new Game().Play("give FineWood 80", "give RoundLog 30", "give IronNails 90", "give BarrelRings 4", "give LoxPelt 16",
-            "give LinenThread 8", "give Wood 20", "place cargo", "aim LoxHitch", "use", "go 0 -10", "place Cart", "aim cart", "use", "biome Mountain", "show cart", "go 0 0", "show wagon"));
+        static readonly Lazy<string> Cabin = new(() => new Game().Play(Game.Nomad("show wagon", "give Lantern 24", "aim RearChestInventory", "use", "put Lantern 24", "close",
+            "biome Mountain", "show wagon", "aim RearRollCoverToggle", "use", "show wagon", "biome Meadows", "show wagon")));
+        static readonly Lazy<string> Carts = new(() => new Game().Play(Game.Cargo("give IronNails 10", "give Wood 20", "aim LoxHitch", "use", "go 0 -10", "place Cart", "aim cart", "use", "biome Mountain", "show cart", "go 0 0", "show wagon")));
         static string Show(string log, string after) => Game.After(log.Substring(log.IndexOf("> " + after + "\n")), after == "place Cart" ? "show cart" : "show wagon");
         static void Has(string text, params string[] parts) { foreach (string part in parts) Assert.Contains(part, text); }
 
