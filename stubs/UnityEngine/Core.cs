@@ -77,14 +77,10 @@ namespace UnityEngine
             if (this is Transform) { go?.DestroyNow(); return; }
             if (this is Behaviour b && go != null && go.activeInHierarchy && b.enabled && b.awoken) b.Call("OnDisable");
             if (this is MonoBehaviour mb && mb.awoken) mb.Call("OnDestroy");
-            OnRemoved();
             go?.components.Remove(this);
             base.DestroyNow();
         }
-        internal virtual void OnRemoved() { }
         internal virtual void OnAdded() { }
-        internal virtual void OnCloned() { }
-        internal virtual void OnHierarchyActive(bool active) { }
         // Built-in components copy their whole state; MonoBehaviours override this with Unity's serialisation rules.
         internal virtual void CopyStateFrom(Component source, Func<object, object> map)
         {
@@ -143,7 +139,7 @@ namespace UnityEngine
             foreach (Engine.Invocation i in invokes.ToArray())
             {
                 if (!invokes.Contains(i) || Time.time < i.at) continue;
-                if (i.repeat < 0) invokes.Remove(i); else i.at += Math.Max(i.repeat, Time.fixedDeltaTime);
+                i.at += Math.Max(i.repeat, Time.fixedDeltaTime);
                 if (!destroyed && isActiveAndEnabled) Call(i.method);
             }
         }

@@ -42,20 +42,20 @@ namespace UnityEngine
 
         internal static void HierarchyChanged(GameObject root, bool nowActive)
         {
-            List<GameObject> list = Tree(root);
-            if (nowActive)
-            {
-                foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) if (c is Behaviour b && !b.awoken && !b.destroyed && g.activeInHierarchy) { b.awoken = true; b.Call("Awake"); }
-                foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) { c.OnHierarchyActive(true); if (c is Behaviour b && b.enabled && !b.destroyed && g.activeInHierarchy) b.Call("OnEnable"); }
-            }
-            else foreach (GameObject g in list) foreach (Component c in g.components.ToArray()) { c.OnHierarchyActive(false); if (c is Behaviour b && b.awoken && b.enabled) b.Call("OnDisable"); }
+            if (nowActive) { WakeTree(root); return; }
+            foreach (GameObject g in Tree(root)) foreach (Component c in g.components.ToArray()) if (c is Behaviour b && b.awoken && b.enabled) b.Call("OnDisable");
         }
 
-        /// <summary>Awakes every component of a freshly cloned or built hierarchy, parents before children.</summary>
+        /// <summary>Wakes every component of a hierarchy that became active (a clone, a new tree, SetActive): Awake then OnEnable for each, parents before children.</summary>
         internal static void WakeTree(GameObject root)
         {
             if (!root.activeInHierarchy) return;
-            foreach (GameObject g in Tree(root)) foreach (Component c in g.components.ToArray()) if (c is Behaviour b && !b.awoken && !b.destroyed && g.activeInHierarchy) { b.awoken = true; b.Call("Awake"); if (b.enabled && !b.destroyed && g.activeInHierarchy) b.Call("OnEnable"); }
+            foreach (GameObject g in Tree(root)) foreach (Component c in g.components.ToArray())
+            {
+                if (!(c is Behaviour b) || b.destroyed || !g.activeInHierarchy) continue;
+                if (!b.awoken) { b.awoken = true; b.Call("Awake"); }
+                if (b.enabled && !b.destroyed && g.activeInHierarchy) b.Call("OnEnable");
+            }
         }
 
         static IEnumerable<MonoBehaviour> Running() => Object.live.OfType<MonoBehaviour>()
@@ -103,11 +103,9 @@ namespace UnityEngine
             var map = new Dictionary<object, object>(new RefEq());
             GameObject copy = CopyTree(source, map);
             copy.name = source.name + "(Clone)";
-            if (parent != null)
-            {
-                copy.transform.SetParentInternal(parent);
-                if (worldSpace) { copy.transform.position = source.transform.position; copy.transform.rotation = source.transform.rotation; }
-            }
+            // Without a parent the clone stands where the original stands in the world; under one, its local pose is kept unless asked for world space.
+            if (parent != null) copy.transform.SetParentInternal(parent);
+            if (parent == null || worldSpace) { copy.transform.position = source.transform.position; copy.transform.rotation = source.transform.rotation; }
             if (position.HasValue) copy.transform.position = position.Value;
             if (rotation.HasValue) copy.transform.rotation = rotation.Value;
             object Map(object v)
@@ -138,7 +136,6 @@ namespace UnityEngine
             }
             foreach (var pair in map.ToList())
                 if (pair.Key is Component sc && !(sc is Transform)) ((Component)pair.Value).CopyStateFrom(sc, Map);
-            foreach (var pair in map.ToList()) if (pair.Value is Component cc) cc.OnCloned();
             Engine.WakeTree(copy);
             return original is Component oc ? (Object)map[oc] : copy;
         }
