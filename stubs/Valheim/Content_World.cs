@@ -9,8 +9,6 @@ public static partial class WorldStart
     /// <summary>The object that carries the game's singletons.</summary>
     public static GameObject Main { get; private set; }
     public static GameObject Ground { get; private set; }
-    public static Character TamedLox { get; private set; }
-    public static Character WildLox { get; private set; }
 
     /// <summary>Adds a component to a fresh inactive object, lets <paramref name="setup"/> fill it, then wakes it.</summary>
     static T Wake<T>(string name, Action<T> setup = null) where T : Component
@@ -48,9 +46,8 @@ public static partial class WorldStart
         Ground.AddComponent<Heightmap>();
 
         Spawn("Player", Vector3.zero, Quaternion.identity).GetComponent<Player>().SetLocalPlayer();
-        TamedLox = Spawn("Lox", new Vector3(4, 0, 0), Quaternion.Euler(0, -90, 0)).GetComponent<Character>();
-        TamedLox.GetComponent<Tameable>().Tame();
-        WildLox = Spawn("Lox", new Vector3(-30, 0, 0), Quaternion.Euler(0, 90, 0)).GetComponent<Character>();
+        Spawn("Lox", new Vector3(4, 0, 0), Quaternion.Euler(0, -90, 0)).GetComponent<Tameable>().Tame();
+        Spawn("Lox", new Vector3(-30, 0, 0), Quaternion.Euler(0, 90, 0));
     }
 
     /// <summary>Creates a ZDO for the named network prefab at the pose and lets ZNetScene.CreateObject instantiate it,

@@ -109,10 +109,12 @@ namespace ValheimHost
             .Where(v => v.name.StartsWith("valdelin_") != vanilla && v.GetComponent<ZNetView>().IsValid())
             .OrderBy(v => Vector3.Distance(v.transform.position, Me.transform.position)).Select(v => v.gameObject).FirstOrDefault();
 
+        // A tamed or a wild lox as the world holds it now (loading a save rebuilds them).
+        static Character Lox(bool tamed) => Character.GetAllCharacters().FirstOrDefault(c => c && !(c is Player) && c.IsTamed() == tamed);
+
         static Transform FindPart(string name)
         {
-            if (name == "lox") return WorldStart.TamedLox ? WorldStart.TamedLox.transform : null;
-            if (name == "wildlox") return WorldStart.WildLox ? WorldStart.WildLox.transform : null;
+            if (name == "lox" || name == "wildlox") return Lox(name == "lox")?.transform;
             GameObject wagon = NearestWagon(name == "cart");
             if (wagon == null) return null;
             if (name == "wagon" || name == "cart") return wagon.transform;
@@ -183,7 +185,7 @@ namespace ValheimHost
         void Join()
         {
             long peer = ZNet.instance.AddRemotePeer();
-            WorldStart.TamedLox.GetComponent<ZNetView>().GetZDO().SetOwner(peer);
+            Lox(true).GetComponent<ZNetView>().GetZDO().SetOwner(peer);
             Engine.Run(0.5f);
             Say("Peer " + peer + " joined and owns the tamed lox.");
         }
