@@ -131,7 +131,9 @@ namespace ValheimHost
             {
                 Vector3 away = Vector3.ProjectOnPlane(Me.transform.position - target, Vector3.up);
                 if (away.magnitude < 0.1f) away = part.root.right;
-                Vector3 stand = target + away.normalized * metres;
+                // METRES from a wagon part's centre; from a creature's body surface, which reaches far from its centre.
+                bool creature = part.GetComponent<Character>() != null && shape != null && shape.enabled;
+                Vector3 stand = (creature ? shape.ClosestPoint(target + away.normalized * 100f) : target) + away.normalized * metres;
                 stand.y = Floor(new Vector3(stand.x, target.y + 0.5f, stand.z));
                 Me.transform.position = stand;
                 Me.transform.rotation = Quaternion.LookRotation(-away.normalized);
