@@ -151,6 +151,8 @@ public partial class Player : Humanoid
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; if (m_placementGhost) Destroy(m_placementGhost); }
     public void SetLocalPlayer() => m_localPlayer = this;
     public static List<Player> GetAllPlayers() => s_players;
+    /// <summary>The player ID a container's privacy checks against.</summary>
+    public long GetPlayerID() => GetZDOID().UserID;
 
     void Update()
     {
