@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -112,6 +113,16 @@ public class CabinInProcessTests : IDisposable
         BoardAt(-360);
         Me.transform.position = new Vector3(-359, 2.38f, 2.9f);
         Assert.True(Swings("DanglingRearHideRollPivot", null, "go -359 6") > 3);
+    }
+
+    [Fact]
+    public void ChestCopiedAlongAnAxisFitsItsClosedShape()
+    {
+        wagon = world.PlaceAt(-480, Game.Nomad()).transform;
+        object[] args = { wagon, "AxisChest", ZNetScene.instance.GetPrefab("piece_chest_wood"), Vector3.up * 5, Vector3.one, Vector3.zero, false, null, false, 0, -1, true, false, null, false };
+        var chest = (GameObject)InProcessWorld.Mod("ExpeditionDonors").GetMethod("TryCopy", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+        Bounds shown = chest.GetComponentsInChildren<MeshRenderer>().Select(r => r.bounds).Aggregate((a, b) => { a.Encapsulate(b.min); a.Encapsulate(b.max); return a; });
+        Assert.True((shown.size - Vector3.one).magnitude < .01f && (shown.center - wagon.TransformPoint(Vector3.up * 5)).magnitude < .01f, shown.ToString());
     }
 
     [Fact]

@@ -87,7 +87,7 @@ namespace HaldorWagonMod
             if (view == null || !view.IsValid() || view.GetZDO().GetOwner() != sender || !Near(body)) return;
             ZDO node = net.GetZDO(); long editor = node.GetLong(EditorKey, 0); string existing = node.GetString(TokenKey, "");
             bool same = editor == sender && existing == request;
-            bool ok = same || Available(editor, 0, node.GetLong(UntilKey, 0), Now);
+            bool ok = same || Available(editor, sender, node.GetLong(UntilKey, 0), Now);
             ZPackage reply = new ZPackage();
             reply.Write(request); reply.Write(ok); reply.Write(kind);
             if (ok)

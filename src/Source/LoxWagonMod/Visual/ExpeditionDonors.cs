@@ -120,6 +120,7 @@ namespace HaldorWagonMod
                     foreach (Part part in parts)
                     {
                         part.Matrix = axisAlign * part.Matrix;
+                        if (container != null && Under(part.Renderer.transform, container.m_open) && !Under(part.Renderer.transform, container.m_closed)) { continue; }
                         Bounds original = part.Mesh.bounds;
                         for (int xi = -1; xi <= 1; xi += 2)
                         {

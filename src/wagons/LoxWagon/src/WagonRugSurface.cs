@@ -151,6 +151,7 @@ namespace HaldorWagonMod
             // Scale the rug's larger side to 3.75 m.
             float scale = 3.75f / Mathf.Max(b.size.x, b.size.z);
             float[] hideAngle = { -12f, 15f, 10f, -17f }; Vector2[] hideCenter = { new Vector2(-.72f, -.82f), new Vector2(.73f, -.74f), new Vector2(-.71f, .92f), new Vector2(.74f, .98f) };
+            try {
             for (int hide = 0; hide < 4; hide++)
             {
                 foreach (Part part in parts)
@@ -195,6 +196,7 @@ namespace HaldorWagonMod
                     HaldorWagonPlugin.Log.LogDebug("Lox rug native geometry warped: " + part.Mesh.name + " -> " + P.Count + " vertices; source thickness=" + b.size.y);
                 }
             }
+            } catch { foreach (Surface built in surfaces) { UnityEngine.Object.DestroyImmediate(built.Mesh); foreach (Material copy in built.Materials) if (copy != null) UnityEngine.Object.DestroyImmediate(copy); } throw; }
             return surfaces.ToArray();
         }
 
