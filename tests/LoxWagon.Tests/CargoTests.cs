@@ -12,7 +12,7 @@ namespace LoxWagon.Tests
         public void CargoOpensByLeaseWritesBackAndClosesByDistanceToBody()
         {
             string log = new Game().Play(Game.Cargo("give Wood 100", "go -1.33 -10", "aim CargoAccess-1 6", "use", "go 0 0", "aim CargoAccess-1", "use",
-                "put Wood 60", "close", "use", "put all", "grab all", "put Wood 10", "save", "use", "wait 13", "use", "go 0 11.5", "put Wood 1", "go 0 16", "put Wood 1"));
+                "put Wood 60", "close", "use", "put all", "grab all", "put Wood 10", "save", "use", "go 0 11.5", "put Wood 1", "go 0 16", "put Wood 1"));
             Assert.Contains("Move closer to open cargo", Game.After(log, "aim CargoAccess-1 6"));
             var use = Game.Outputs(log, "use");
             Assert.Contains("[Message] Move closer to open cargo.", use[0]);
@@ -22,8 +22,7 @@ namespace LoxWagon.Tests
             Assert.Contains("open: Wood x50, Wood x10", use[2]); // reopened from what the owner kept
             Assert.Contains("[Message] Stacked 40", Game.After(log, "put all"));
             Assert.Contains("Moved 100 all", Game.After(log, "grab all"));
-            Assert.Contains("[Message] Someone else is using this", use[3]); // the lease saved with the world holds
-            Assert.Contains("open: Wood x10", use[4]); // it lapsed; the items survived the save
+            Assert.Contains("open: Wood x10", use[3]); // the player's own lease, saved with the world, is theirs again; the items survived the save
             Assert.Contains("Moved 1 Wood", Game.After(log, "put Wood 1")); // 5 m from the centre, near the body
             Assert.Contains("[Inventory] Cargo Wagon closed", Game.After(log, "go 0 16"));
             Assert.Contains("Moved 0 Wood", Game.Outputs(log, "put Wood 1")[1]);
