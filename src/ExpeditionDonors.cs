@@ -111,8 +111,8 @@ namespace HaldorWagonMod
                 }
                 if (longAxis >= 0 || thinAxis >= 0)
                 {
-                    float[] demand = { bounds.size.x, bounds.size.y, bounds.size.z };
-                    int measured = Array.IndexOf(demand, longAxis >= 0 ? demand.Max() : demand.Min());
+                    float[] dimensions = { bounds.size.x, bounds.size.y, bounds.size.z };
+                    int measured = Array.IndexOf(dimensions, longAxis >= 0 ? dimensions.Max() : dimensions.Min());
                     int target = longAxis >= 0 ? longAxis : thinAxis;
                     Vector3[] basis = { Vector3.right, Vector3.up, Vector3.forward };
                     Matrix4x4 axisAlign = Matrix4x4.Rotate(Quaternion.FromToRotation(basis[measured], basis[target]));
@@ -128,9 +128,9 @@ namespace HaldorWagonMod
                             {
                                 for (int zi = -1; zi <= 1; zi += 2)
                                 {
-                                    Vector3 world = part.Matrix.MultiplyPoint3x4(original.center + Vector3.Scale(original.extents, new Vector3(xi, yi, zi)));
-                                    if (first) { bounds = new Bounds(world, Vector3.zero); first = false; }
-                                    else { bounds.Encapsulate(world); }
+                                    Vector3 corner = part.Matrix.MultiplyPoint3x4(original.center + Vector3.Scale(original.extents, new Vector3(xi, yi, zi)));
+                                    if (first) { bounds = new Bounds(corner, Vector3.zero); first = false; }
+                                    else { bounds.Encapsulate(corner); }
                                 }
                             }
                         }

@@ -36,8 +36,8 @@ namespace HaldorWagonMod
             foreach (var renderer in model.GetComponentsInChildren<Renderer>(true))
                 renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             var bounds = VisualBounds(model);
-            var topOffset = data.swing ? anchor.transform.localPosition.y - 0.32f : center.y - data.size[1] * .5f;
-            center.y += topOffset - (center.y + (data.swing ? bounds.max.y : bounds.min.y));
+            var targetY = data.swing ? anchor.transform.localPosition.y - 0.32f : center.y - data.size[1] * .5f;
+            center.y += targetY - (center.y + (data.swing ? bounds.max.y : bounds.min.y));
             model.transform.localPosition = center;
             model.transform.SetParent(anchor.transform, false);
             model.transform.localPosition = center - anchor.transform.localPosition;
@@ -58,8 +58,8 @@ namespace HaldorWagonMod
             {
                 var candidate = ExpeditionGeometry.Find(name);
                 if (candidate == null) continue;
-                foreach (var light2 in candidate.GetComponentsInChildren<Light>(true))
-                    if (light2.type == LightType.Point) { source = light2; break; }
+                foreach (var candidateLight in candidate.GetComponentsInChildren<Light>(true))
+                    if (candidateLight.type == LightType.Point) { source = candidateLight; break; }
                 if (source != null) break;
             }
             if (source != null)

@@ -37,7 +37,7 @@ namespace HaldorWagonMod
             var materials = wagon.AddComponent<NomadMaterials>();
             materials.Initialize(g, cart);
             var surfaces = new List<NomadSurface>();
-            var native = wagon.AddComponent<NomadCustomization>();
+            var customization = wagon.AddComponent<NomadCustomization>();
             GameObject chestAnchor = null;
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("LoxWagon.NomadGeometry"))
             {
@@ -62,7 +62,7 @@ namespace HaldorWagonMod
                         GameObject n = ExpeditionGeometry.New(parent, "NomadCargo_" + i);
                         n.SetActive(false); cargo[i] = n.transform; cargoVisuals.Stages[i] = n;
                     }
-                    var cover = ExpeditionGeometry.New(g.Root, "SwitchableRoofAndFrontHide"); native.Cover = cover;
+                    var cover = ExpeditionGeometry.New(g.Root, "SwitchableRoofAndFrontHide"); customization.Cover = cover;
                     var motion = NomadMotion.Assembly(g.Root, "DanglingRearHideRoll", V(Layout.rollPivot),
                         18f, 13f, 2.6f, 0.012f, 5f, 1f);
                     var banner = ExpeditionGeometry.New(g.Root, "StarboardBannerExtension");
@@ -164,9 +164,9 @@ namespace HaldorWagonMod
                                 fallback.AddComponent<BoxCollider>().size = V(d.size);
                             }
                         }
-                    native.BuildBanners(wagon, g, banner.transform, V(Layout.bannerAnchor), V(Layout.bannerTop), V(Layout.bannerSize));
+                    customization.BuildBanners(wagon, g, banner.transform, V(Layout.bannerAnchor), V(Layout.bannerTop), V(Layout.bannerSize));
                     var cargoAccess = ExpeditionUse.Make(wagon, "RearRollCoverToggle", V(Layout.rollCenter), V(Layout.rollSize) + new Vector3(.04f, .08f, .08f), ExpeditionUse.Action.Cover);
-                    cargoAccess.transform.SetParent(motion, false); native.CoverControl = cargoAccess.transform;
+                    cargoAccess.transform.SetParent(motion, false); customization.CoverControl = cargoAccess.transform;
                     cargoAccess.gameObject.AddComponent<NomadBump>().Motion = motion.GetComponentInParent<NomadMotion>();
                 }
             }
@@ -179,7 +179,7 @@ namespace HaldorWagonMod
             }
             foreach (var h in Layout.hulls)
             {
-                var o = ExpeditionGeometry.New(h.name.StartsWith("CoverContact", StringComparison.Ordinal) ? native.Cover.transform : g.Root, h.name);
+                var o = ExpeditionGeometry.New(h.name.StartsWith("CoverContact", StringComparison.Ordinal) ? customization.Cover.transform : g.Root, h.name);
                 var mesh = new Mesh { name = h.name };
                 mesh.vertices = Array.ConvertAll(h.vertices, V);
                 mesh.triangles = h.triangles;

@@ -37,11 +37,11 @@ namespace HaldorWagonMod
         return NomadChest.Hover(ownerStorage);
       }
       if (Kind == Action.Workbench) { var station = GetComponent<CraftingStation>(); return station == null ? "Workbench" : station.GetHoverText(); }
-      var cover = GetComponentInParent<NomadCustomization>();
+      var customization = GetComponentInParent<NomadCustomization>();
       if (Kind == Action.Banner || Kind == Action.Cover)
       {
-        var text = Kind == Action.Banner ? "Banner: " + (cover != null ? cover.BannerName : "None") + "\n[<color=yellow><b>$KEY_Use</b></color>] Cycle Banner" :
-          "Fur Coverings\n[<color=yellow><b>$KEY_Use</b></color>] " + (cover == null || cover.CoverOn ? "Remove Coverings" : "Restore Coverings");
+        var text = Kind == Action.Banner ? "Banner: " + (customization != null ? customization.BannerName : "None") + "\n[<color=yellow><b>$KEY_Use</b></color>] Cycle Banner" :
+          "Fur Coverings\n[<color=yellow><b>$KEY_Use</b></color>] " + (customization == null || customization.CoverOn ? "Remove Coverings" : "Restore Coverings");
         return Localization.instance == null ? text : Localization.instance.Localize(text);
       }
       var lantern = GetComponentInParent<ExpeditionLantern>();
@@ -67,9 +67,9 @@ namespace HaldorWagonMod
       if (Kind == Action.Workbench) { var station = GetComponent<CraftingStation>(); return station != null && station.Interact(user, false, alt); }
       if (Kind == Action.Banner || Kind == Action.Cover)
       {
-        var cover = GetComponentInParent<NomadCustomization>();
-        if (cover == null) return false;
-        cover.Change(player, Kind == Action.Banner);
+        var customization = GetComponentInParent<NomadCustomization>();
+        if (customization == null) return false;
+        customization.Change(player, Kind == Action.Banner);
         return true;
       }
       var camp = GetComponentInParent<ExpeditionCamp>();

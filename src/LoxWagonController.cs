@@ -139,14 +139,14 @@ public sealed class LoxWagonController : MonoBehaviour
     {
         var joint=HitchJoint;
         var character=target!=null?target.GetComponent<Character>():null;
-        float anchor=target!=null&&_cart.m_attachPoint!=null?Vector3.Distance(target.transform.TransformPoint(_cart.m_attachOffset),_cart.m_attachPoint.position):-1f;
+        float gap=target!=null&&_cart.m_attachPoint!=null?Vector3.Distance(target.transform.TransformPoint(_cart.m_attachOffset),_cart.m_attachPoint.position):-1f;
         return $" owner={(_net!=null&&_net.IsValid()&&_net.IsOwner())} joint={(joint!=null)} body={(joint!=null&&joint.connectedBody!=null)} " +
             $"target={(target!=null?Utils.GetPrefabName(target):"none")} tamed={(character!=null&&character.IsTamed())} dead={(character!=null&&character.IsDead())} " +
             $"radius={(character!=null?character.GetRadius():-1f)} wagonAnchor={(_cart.m_attachPoint!=null?_cart.m_attachPoint.position.ToString("F3"):"none")} " +
             $"targetAnchor={(target!=null?target.transform.TransformPoint(_cart.m_attachOffset).ToString("F3"):"none")} " +
             $"actualJointAnchor={(joint!=null?joint.transform.TransformPoint(joint.anchor).ToString("F3"):"none")} " +
             $"actualConnectedAnchor={(joint!=null&&joint.connectedBody!=null?joint.connectedBody.transform.TransformPoint(joint.connectedAnchor).ToString("F3"):"none")} " +
-            $"gap={anchor} limit={_cart.m_detachDistance} upright={transform.up.y} offset={_cart.m_attachOffset} breakForce={(joint!=null?joint.breakForce:_cart.m_breakForce)}";
+            $"gap={gap} limit={_cart.m_detachDistance} upright={transform.up.y} offset={_cart.m_attachOffset} breakForce={(joint!=null?joint.breakForce:_cart.m_breakForce)}";
     }
     private bool _checkLogged,_detachLogged;private float _traceUntil;
     public void LogCheckFailure(GameObject target){if(Time.time>_traceUntil||_checkLogged)return;_checkLogged=true;HaldorWagonPlugin.Log.LogDebug("Hitch CanAttach rejected:"+HitchState(target));}

@@ -79,8 +79,8 @@ namespace HaldorWagonMod {
                 Switch recordHotspot = Hotspot(piece.transform, "RecordDiscoveries", local(write) + Vector3.up * 0.015f, new Vector3(0.15f, 0.13f, 0.15f), nativeMap.m_writeSwitch);
                 map.m_readSwitch = read;
                 map.m_writeSwitch = recordHotspot;
-                BoxCollider top_ = ExpeditionGeometry.New(piece.transform, "TableTopContact").AddComponent<BoxCollider>();
-                top_.center = new Vector3(0, localTop - 0.04f, 0); top_.size = new Vector3(target.x, 0.07f, target.z);
+                BoxCollider topContact = ExpeditionGeometry.New(piece.transform, "TableTopContact").AddComponent<BoxCollider>();
+                topContact.center = new Vector3(0, localTop - 0.04f, 0); topContact.size = new Vector3(target.x, 0.07f, target.z);
                 HaldorWagonPlugin.Log.LogDebug("Nomad cartography: " + donor.name + ", native switches, bowl=" + local(write) + ", permanent wagon save data.");
                 return piece;
             } catch (Exception e) { if (piece != null) UnityEngine.Object.DestroyImmediate(piece); reason = e.GetType().Name + ": " + e.Message; return null; }

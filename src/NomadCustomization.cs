@@ -22,9 +22,9 @@ namespace HaldorWagonMod {
             if (net == null || !net.IsValid() || !net.IsOwner() || Time.time < nextChange || (kind != 0 && kind != 1)) return;
             GameObject instance = ZNetScene.instance.FindInstance(id);
             Player player = instance != null ? instance.GetComponent<Player>() : null;
-            ZNetView character = instance != null ? instance.GetComponent<ZNetView>() : null;
+            ZNetView playerNet = instance != null ? instance.GetComponent<ZNetView>() : null;
             Transform control = kind == 1 ? BannerControl : CoverControl;
-            if (player == null || player.IsDead() || character == null || !character.IsValid() || character.GetZDO().GetOwner() != sender || !WagonInteraction.Within(control, player, 0.25f)) return;
+            if (player == null || player.IsDead() || playerNet == null || !playerNet.IsValid() || playerNet.GetZDO().GetOwner() != sender || !WagonInteraction.Within(control, player, 0.25f)) return;
             nextChange = Time.time + .25f;
             if (kind == 0) net.GetZDO().Set(CoverKey, !CoverOn);
             else if (BannerIds != null) { int next = Array.IndexOf(BannerIds, BannerId) + 1; net.GetZDO().Set(BannerKey, next < BannerIds.Length ? BannerIds[next] : ""); }

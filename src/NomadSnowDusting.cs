@@ -243,9 +243,9 @@ namespace HaldorWagonMod
                     if (insideCover || volume == null) geometry.Add(polygon, normal, band, toRoot.inverse);
                     else
                     {
-                        List<List<Vector3>> lifted = new List<List<Vector3>>(), shadowed = new List<List<Vector3>>();
-                        volume.Partition(polygon, lifted, shadowed);
-                        foreach (List<Vector3> part in lifted) geometry.Add(part, normal, band, toRoot.inverse);
+                        List<List<Vector3>> exposedParts = new List<List<Vector3>>(), shadowed = new List<List<Vector3>>();
+                        volume.Partition(polygon, exposedParts, shadowed);
+                        foreach (List<Vector3> part in exposedParts) geometry.Add(part, normal, band, toRoot.inverse);
                         foreach (List<Vector3> part in shadowed) shelteredGeometry.Add(part, normal, band, toRoot.inverse);
                     }
                 }
@@ -273,12 +273,12 @@ namespace HaldorWagonMod
             child.transform.SetParent(source.transform, false);
             child.AddComponent<NomadSnowDusting>();
             child.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer refined = child.AddComponent<MeshRenderer>();
-            refined.sharedMaterials = materials;
-            refined.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            refined.receiveShadows = true;
-            refined.enabled = false;
-            (inside ? sheltered : exposed).Add(refined);
+            MeshRenderer renderer = child.AddComponent<MeshRenderer>();
+            renderer.sharedMaterials = materials;
+            renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            renderer.receiveShadows = true;
+            renderer.enabled = false;
+            (inside ? sheltered : exposed).Add(renderer);
         }
 
         sealed class Geometry

@@ -16,17 +16,17 @@ internal static class NomadSpiceRack
             if (source == null) throw new InvalidOperationException("cauldron_ext1_spice was not found");
             var all = NomadNativeMesh.Read(source, false);
             var bounds = NomadNativeMesh.Bounds(all);
-            int size = bounds.size.x >= bounds.size.z ? 0 : 2;
+            int axis = bounds.size.x >= bounds.size.z ? 0 : 2;
             var islands = NomadNativeMesh.Islands(all);
-            var rail = islands.Where(q => q.Bounds.size[size] > bounds.size[size] * 0.55f && q.Bounds.size.y < bounds.size.y * 0.36f && q.Bounds.center.y > bounds.min.y + bounds.size.y * 0.57f)
-                .OrderByDescending(q => q.Bounds.size[size] * q.Bounds.size.y * q.Bounds.size[2 - size]).FirstOrDefault();
+            var rail = islands.Where(q => q.Bounds.size[axis] > bounds.size[axis] * 0.55f && q.Bounds.size.y < bounds.size.y * 0.36f && q.Bounds.center.y > bounds.min.y + bounds.size.y * 0.57f)
+                .OrderByDescending(q => q.Bounds.size[axis] * q.Bounds.size.y * q.Bounds.size[2 - axis]).FirstOrDefault();
             if (rail == null) throw new InvalidOperationException("native rack support could not be isolated safely (" + islands.Count + " mesh islands)");
             float cut = rail.Bounds.min.y - 0.015f;
-            var strands = NomadSpiceStrands.Split(islands.Where(q => q != rail).SelectMany(q => q.Triangles), cut, size);
+            var strands = NomadSpiceStrands.Split(islands.Where(q => q != rail).SelectMany(q => q.Triangles), cut, axis);
             if (strands.Count == 0) throw new InvalidOperationException("native rack has no isolated hangings");
             var hanging = NomadNativeMesh.Bounds(strands.SelectMany(q => q.Triangles));
             float span = Vector3.Distance(ExpeditionStructure.V(mounts[0].anchor), ExpeditionStructure.V(mounts[mounts.Length - 1].anchor)) + 0.35f;
-            float scale = Mathf.Min(1f, span / Mathf.Max(0.1f, hanging.size[size]), 0.92f / Mathf.Max(0.1f, cut - hanging.min.y));
+            float scale = Mathf.Min(1f, span / Mathf.Max(0.1f, hanging.size[axis]), 0.92f / Mathf.Max(0.1f, cut - hanging.min.y));
             for (int i = 0; i < strands.Count; i++)
             {
                 var strand = strands[i];
@@ -39,11 +39,11 @@ internal static class NomadSpiceRack
                 var group = ExpeditionGeometry.New(parent, "NativeSpiceHanging" + i);
                 group.transform.localPosition = mountPosition;
                 var strandCenter = rail.Bounds.center;
-                strandCenter[size] = hook;
+                strandCenter[axis] = hook;
                 strandCenter.y = cut;
                 var render = NomadNativeMesh.Render(group.transform, "SpiceRackOriginalAssembly" + i, strand.Triangles,
                     point => (point - strandCenter) * scale);
-                render.transform.localRotation = size == 0 ? Quaternion.Euler(0f, -90f, 0f) : Quaternion.identity;
+                render.transform.localRotation = axis == 0 ? Quaternion.Euler(0f, -90f, 0f) : Quaternion.identity;
                 NomadMaterials.RigidProp(render);
                 var motion = group.AddComponent<NomadMotion>();
                 motion.Limit = 27f;
