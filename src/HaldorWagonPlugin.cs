@@ -425,10 +425,10 @@ public sealed class HaldorWagonPlugin : BaseUnityPlugin
             var nested = type.Assembly.GetType("BeastsOfBurden.BeastsOfBurden+" + name, false);
             var original = nested != null ? AccessTools.Method(nested, "Prefix") : null;
             if (original == null) continue;
-            var fallback = original.ReturnType == typeof(bool)
+            var guard = original.ReturnType == typeof(bool)
                 ? AccessTools.Method(typeof(HaldorWagonPlugin), name == "InUse_Vagon_Patch" ? nameof(SkipBeastsInUse) : nameof(SkipBeastsBoolPatch))
                 : AccessTools.Method(typeof(HaldorWagonPlugin), nameof(SkipBeastsPatch));
-            new Harmony("valdelin.loxwagon.beasts").Patch(original, prefix: new HarmonyMethod(fallback));
+            new Harmony("valdelin.loxwagon.beasts").Patch(original, prefix: new HarmonyMethod(guard));
         }
         _beastsPatched = true;
     }

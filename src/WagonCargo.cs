@@ -41,7 +41,7 @@ namespace HaldorWagonMod
 
         internal static void Build(GameObject wagon, GameObject vanillaCart)
         {
-            Vagon component = wagon.GetComponent<Vagon>();
+            Vagon vagon = wagon.GetComponent<Vagon>();
             var source = vanillaCart.GetComponent<Vagon>();
             Func<string, Model> read = name => Read(
                 source.m_loadVis.First(x => x.m_gameobject != null && x.m_gameobject.name == name).m_gameobject);
@@ -53,7 +53,7 @@ namespace HaldorWagonMod
             cargo.transform.SetParent(wagon.transform, false);
             cargo.SetActive(false);
             var loadStages = new
-                List<Vagon.LoadData>(component.m_loadVis);
+                List<Vagon.LoadData>(vagon.m_loadVis);
             Transform[] stages = new Transform[7];
             float[] percentages =
             {
@@ -93,7 +93,7 @@ namespace HaldorWagonMod
                     HaldorWagonPlugin.Log.LogWarning(
                         "Canvas unavailable; cargo retained: " + ex.Message);
                 }
-                component.m_loadVis = loadStages;
+                vagon.m_loadVis = loadStages;
                 cargo.SetActive(true);
                 HaldorWagonPlugin.Log.LogDebug(
                     "Cargo ready: " + placedInFixedSlots + " fixed-size props; full-load cover stage is " +
@@ -182,15 +182,15 @@ namespace HaldorWagonMod
             List<int> triangles = new List<int>();
             for (int u = 0; u <= uSeg; u++)
             {
-                float attach = u / (float)uSeg;
+                float along = u / (float)uSeg;
                 for (int v = 0; v <= vSeg; v++)
                 {
                     float width = v / (float)vSeg;
                     float x = Mathf.Lerp(-1.62f, 1.62f, width);
-                    float z = Mathf.Lerp(-1.73f, 2.86f, attach);
+                    float z = Mathf.Lerp(-1.73f, 2.86f, along);
                     float y = CargoLayout.CoverHeights[u * (vSeg + 1) + v];
                     int index = u * (vSeg + 1) + v; vertices[index] = new Vector3(x, y, z);
-                    uvs[index] = new Vector2(width * 2f, attach * 4f);
+                    uvs[index] = new Vector2(width * 2f, along * 4f);
                     if (v >= vSeg || u >= uSeg) continue;
                     int next = index + vSeg + 1;
                     triangles.AddRange(new[]

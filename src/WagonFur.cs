@@ -144,8 +144,8 @@ namespace HaldorWagonMod
                 return;
             }
 
-            var full2 = new GameObject("FullLoadLoxHides");
-            full2.transform.SetParent(full, false);
+            var fullHides = new GameObject("FullLoadLoxHides");
+            fullHides.transform.SetParent(full, false);
             var nearly = new GameObject("RolledLoxHides");
             nearly.transform.SetParent(nearlyFull, false);
 
@@ -192,7 +192,7 @@ namespace HaldorWagonMod
                             return new Vector3(x, Surface(loads, x, z) + layerLift + rug + y * 0.05f, z);
                         });
                         created.Add(mesh);
-                        AddMesh(full2.transform, "DrapedLoxHide" + layer, mesh, p.Materials);
+                        AddMesh(fullHides.transform, "DrapedLoxHide" + layer, mesh, p.Materials);
                     }
                 }
 
@@ -226,7 +226,7 @@ namespace HaldorWagonMod
                         path.Add(new Vector3(1.75f, 2.47f, rowZ));
                         var mesh = Rope(path, 0.024f);
                         created.Add(mesh);
-                        AddMesh(full2.transform, "CargoLashing", mesh, new[] { lashingMaterial });
+                        AddMesh(fullHides.transform, "CargoLashing", mesh, new[] { lashingMaterial });
 
                         foreach (var side in new[] { -1f, 1f })
                         {
@@ -240,7 +240,7 @@ namespace HaldorWagonMod
                             }
                             var loop = Rope(knot, 0.02f);
                             created.Add(loop);
-                            AddMesh(full2.transform, "LashingKnot", loop, new[] { lashingMaterial });
+                            AddMesh(fullHides.transform, "LashingKnot", loop, new[] { lashingMaterial });
                         }
                     }
                 }
@@ -251,7 +251,7 @@ namespace HaldorWagonMod
             }
             catch (Exception ex)
             {
-                UnityEngine.Object.DestroyImmediate(full2);
+                UnityEngine.Object.DestroyImmediate(fullHides);
                 UnityEngine.Object.DestroyImmediate(nearly);
                 foreach (var mesh in created)
                     UnityEngine.Object.DestroyImmediate(mesh);

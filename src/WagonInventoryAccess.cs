@@ -156,7 +156,7 @@ namespace HaldorWagonMod
             bool writerOk = AcceptWrite(node.GetLong(EditorKey, 0), sender, node.GetString(TokenKey, ""), request, saved, sent);
             // A client can miss the ack after the authority has already written or
             // closed; its repeated write or close is acknowledged as well.
-            bool repeatedClose = node.GetLong(EditorKey, 0) == sender && node.GetString(TokenKey, "") == request && sent < saved;
+            bool repeatedWrite = node.GetLong(EditorKey, 0) == sender && node.GetString(TokenKey, "") == request && sent < saved;
             bool repeatedFinalClose = node.GetLong(EditorKey, 0) == 0 && node.GetString(TokenKey, "") == request && sent == saved;
             if (writerOk)
             {
@@ -176,7 +176,7 @@ namespace HaldorWagonMod
                 ZDOMan.instance.ForceSendZDO(sender, node.m_uid);
             }
             ZPackage ack = new ZPackage(); ack.Write(request); ack.Write(Math.Max(sent, saved));
-            ack.Write(writerOk || repeatedClose || repeatedFinalClose); ack.Write(release && writerOk || repeatedFinalClose);
+            ack.Write(writerOk || repeatedWrite || repeatedFinalClose); ack.Write(release && writerOk || repeatedFinalClose);
             net.InvokeRPC(sender, AckRpc, ack);
         }
         private void OnAck(long sender, ZPackage package)

@@ -84,11 +84,10 @@ namespace HaldorWagonMod
         internal static void PrepareSurface(Vector3[] cv)
         {
             rows = new ArcPath[49];
-            Vector3[] legacy = new Vector3[49];
             for (int row = 0; row < 49; row++)
             {
                 Vector3[] section = new Vector3[25]; Array.Copy(cv, row * 25, section, 0, 25);
-                rows[row] = new ArcPath(section); legacy[row] = section[12];
+                rows[row] = new ArcPath(section);
             }
             longitudes = new ArcPath[161];
             for (int longitude = 0; longitude < 161; longitude++)
@@ -156,7 +155,7 @@ namespace HaldorWagonMod
             {
                 foreach (Part part in parts)
                 {
-                    Mesh m = part.Mesh; Vector3[] v = m.vertices; Vector2[] uvs = m.uv; Color[] overflowColors = m.colors;
+                    Mesh m = part.Mesh; Vector3[] v = m.vertices; Vector2[] uvs = m.uv; Color[] colors = m.colors;
                     if (uvs.Length != v.Length) throw new Exception("Rug has no primary UVs");
                     List<Vector3> P = new List<Vector3>(), N = new List<Vector3>(); List<Vector2> U = new List<Vector2>(); List<Color> C = new List<Color>(); List<int>[] tris = new List<int>[m.subMeshCount];
                     for (int sub = 0; sub < m.subMeshCount; sub++)
@@ -165,8 +164,8 @@ namespace HaldorWagonMod
                         int[] t = m.GetTriangles(sub);
                         for (int i = 0; i < t.Length; i += 3)
                         {
-                            int a = t[i], x = t[i + 1], z = t[i + 2];
-                            Vector3 pa = part.ToRug.MultiplyPoint3x4(v[a]), pb = part.ToRug.MultiplyPoint3x4(v[x]), pc = part.ToRug.MultiplyPoint3x4(v[z]);
+                            int ia = t[i], ib = t[i + 1], ic = t[i + 2];
+                            Vector3 pa = part.ToRug.MultiplyPoint3x4(v[ia]), pb = part.ToRug.MultiplyPoint3x4(v[ib]), pc = part.ToRug.MultiplyPoint3x4(v[ic]);
                             int segments = Mathf.Clamp(Mathf.CeilToInt(new[] { (pa - pb).magnitude, (pa - pc).magnitude, (pb - pc).magnitude }.Max() * scale / 0.13f), 1, 48);
                             var grid = new Dictionary<int, int>();
                             for (int ai = 0; ai <= segments; ai++) for (int bi = 0; bi <= segments - ai; bi++)
@@ -177,8 +176,8 @@ namespace HaldorWagonMod
                                 Vector2 hideUv = new Vector2(rugUv.x * Mathf.Cos(angle) - rugUv.y * Mathf.Sin(angle), rugUv.x * Mathf.Sin(angle) + rugUv.y * Mathf.Cos(angle)) + hideCenter[hide];
                                 Vector3 p, n; Drape(cv, hideUv.x, hideUv.y, out p, out n);
                                 float flatY = Mathf.Clamp(q.y - b.min.y, 0f, 0.3f); float height = WagonRugSurface.CompressedHeight((p.z + 1.73f) / 4.59f, flatY * scale + .014f + hide * .009f);
-                                grid[ai * 100 + bi] = P.Count; P.Add(p + n * height); N.Add(n); U.Add(uvs[a] * alpha + uvs[x] * beta + uvs[z] * gamma);
-                                C.Add(overflowColors.Length == v.Length ? overflowColors[a] * alpha + overflowColors[x] * beta + overflowColors[z] * gamma : Color.white);
+                                grid[ai * 100 + bi] = P.Count; P.Add(p + n * height); N.Add(n); U.Add(uvs[ia] * alpha + uvs[ib] * beta + uvs[ic] * gamma);
+                                C.Add(colors.Length == v.Length ? colors[ia] * alpha + colors[ib] * beta + colors[ic] * gamma : Color.white);
                             }
                             for (int down = 0; down < segments; down++) for (int bi = 0; bi < segments - down; bi++)
                             {
@@ -210,14 +209,14 @@ namespace HaldorWagonMod
         // Fallback: four plain grid hides per rug fur material layer, draped over the cover.
         private static Surface[] MaterialShells(Mesh cover, GameObject[] rugs)
         {
-            Material[] rug = rugs.SelectMany(p => p.GetComponentsInChildren<Renderer>(true)).SelectMany(r => r.sharedMaterials).Concat(Resources.FindObjectsOfTypeAll<Material>()).Where(m => m != null && m.shader != null && m.shader.name == "Custom/Rug").Distinct().ToArray();
-            List<Surface> planned = new List<Surface>(); Vector3[] cv = cover.vertices;
+            Material[] rugMaterials = rugs.SelectMany(p => p.GetComponentsInChildren<Renderer>(true)).SelectMany(r => r.sharedMaterials).Concat(Resources.FindObjectsOfTypeAll<Material>()).Where(m => m != null && m.shader != null && m.shader.name == "Custom/Rug").Distinct().ToArray();
+            List<Surface> surfaces = new List<Surface>(); Vector3[] cv = cover.vertices;
             WagonRugSurface.PrepareSurface(cv);
             float[] angle = { -12f, 15f, 10f, -17f }; Vector2[] centre = { new Vector2(-.72f, -.82f), new Vector2(.73f, -.74f), new Vector2(-.71f, .92f), new Vector2(.74f, .98f) };
             string[] layers = { "rug_fur", "rug_fur_l2" };
             for (int layer = 0; layer < layers.Length; layer++)
             {
-                string wanted = layers[layer]; Material material = rug.FirstOrDefault(m => m.name == wanted || m.name.StartsWith(wanted + " (")); if (material == null) { HaldorWagonPlugin.Log.LogWarning("Lox hide layer not found: " + wanted); continue; }
+                string wanted = layers[layer]; Material material = rugMaterials.FirstOrDefault(m => m.name == wanted || m.name.StartsWith(wanted + " (")); if (material == null) { HaldorWagonPlugin.Log.LogWarning("Lox hide layer not found: " + wanted); continue; }
             for (int hide = 0; hide < 4; hide++)
             {
                 List<Vector3> P = new List<Vector3>(), N = new List<Vector3>(); List<Vector2> U = new List<Vector2>(); List<int> I = new List<int>();
@@ -232,12 +231,12 @@ namespace HaldorWagonMod
                 }
                 Mesh w = new Mesh { name = "LoxWagon_RugMaterial_" + wanted + "_" + hide };
                 w.SetVertices(P); w.SetNormals(N); w.SetUVs(0, U); w.SetTriangles(I, 0); w.colors = Enumerable.Repeat(Color.white, P.Count).ToArray(); w.RecalculateTangents(); w.RecalculateBounds();
-                planned.Add(new Surface { Mesh = w, Materials = new[] { new Material(material) } });
+                surfaces.Add(new Surface { Mesh = w, Materials = new[] { new Material(material) } });
             }
                 HaldorWagonPlugin.Log.LogDebug("Lox hides: GPU-only compatible layer " + wanted + "; four hides; shader=" + material.shader.name);
             }
-            if (planned.Count == 0) throw new Exception("Native rug materials not available yet");
-            return planned.ToArray();
+            if (surfaces.Count == 0) throw new Exception("Native rug materials not available yet");
+            return surfaces.ToArray();
         }
     }
 }

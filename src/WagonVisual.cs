@@ -82,13 +82,13 @@ namespace HaldorWagonMod
                 if(key==5) for(int i=0;i<v.Length;i++){
                     Vector3 world=points[i]; float track=Mathf.InverseLerp(BridgeOuter,BridgeInner,world.z), track2=track*track*(3-2*track); world.x+=Mathf.Sign(world.x)*BridgeOffset*track2; v[i]=filter.transform.InverseTransformPoint(wagon.transform.TransformPoint(world));
                 }
-                mesh.vertices=v; bool first=false; Bounds kb=default;
+                mesh.vertices=v; bool found=false; Bounds kb=default;
                 for(int sub=0; sub<all.Length; sub++){
                     var list=new List<int>();
-                    for(int i=0;i<all[sub].Length;i+=3){ int comp; component.TryGetValue(Find(parents,all[sub][i]),out comp); if(comp==key){ for(int k=0;k<3;k++){ int a=all[sub][i+k]; list.Add(a); Vector3 n=v[a]; if(!first){ kb=new Bounds(n,Vector3.zero); first=true; } else kb.Encapsulate(n);} } }
+                    for(int i=0;i<all[sub].Length;i+=3){ int comp; component.TryGetValue(Find(parents,all[sub][i]),out comp); if(comp==key){ for(int k=0;k<3;k++){ int a=all[sub][i+k]; list.Add(a); Vector3 n=v[a]; if(!found){ kb=new Bounds(n,Vector3.zero); found=true; } else kb.Encapsulate(n);} } }
                     mesh.SetTriangles(list.ToArray(),sub,false);
                 }
-                if(!first) throw new Exception("Empty visual mesh part."); mesh.bounds=kb;
+                if(!found) throw new Exception("Empty visual mesh part."); mesh.bounds=kb;
                 if(key>=1 && key<=4) WidenWheel(mesh,pivots[key],points,parents,bounds,wagon.transform,filter.transform);
                 if(key==5){ mesh.RecalculateNormals(); mesh.RecalculateTangents(); }
             }
@@ -113,11 +113,11 @@ namespace HaldorWagonMod
                 if(baseRotations==null) baseRotations=Wheels.Select(w=>w.localRotation).ToArray();
                 for(int i=0;i<4;i++) previous[i]=Wheels[i].position; return;
             }
-            Vector3 roll=(previousForward+transform.forward).normalized; float diameter=Mathf.Max(.01f,Mathf.Abs(transform.lossyScale.z));
+            Vector3 roll=(previousForward+transform.forward).normalized; float radius=Mathf.Max(.01f,Mathf.Abs(transform.lossyScale.z));
             for(int i=0;i<4;i++){
                 Vector3 position=Wheels[i].position, delta=position-previous[i]; previous[i]=position; if(delta.sqrMagnitude>100f) continue;
                 float along=Vector3.Dot(delta,GetComponent<ArticulatedChassis>()!=null?Wheels[i].parent.forward:roll);
-                angles[i]=Mathf.Repeat(angles[i]+(along/diameter)*Mathf.Rad2Deg,360f); Wheels[i].localRotation=baseRotations[i]*Quaternion.AngleAxis(angles[i],LocalAxis);
+                angles[i]=Mathf.Repeat(angles[i]+(along/radius)*Mathf.Rad2Deg,360f); Wheels[i].localRotation=baseRotations[i]*Quaternion.AngleAxis(angles[i],LocalAxis);
             }
             previousForward=transform.forward;
         }
