@@ -34,7 +34,7 @@ namespace HaldorWagonMod
       if (!isActiveAndEnabled || net == null || !net.IsValid() || transform.up.y < .5f)
         return false;
       var p = transform.InverseTransformPoint(point);
-      return Mathf.Abs(p.x) <= 1.48f && p.z >= -1.94f && p.z <= 3.24f && p.y >= 2.18f && p.y < ExpeditionStructure.Roof(p.x) - .08f;
+      return Mathf.Abs(p.x) <= 1.48f && p.z >= ExpeditionStructure.Front && p.z <= 3.24f && p.y >= 2.18f && p.y < ExpeditionStructure.Roof(p.x) - .08f;
     }
 
     internal bool HasCover { get { var c = GetComponent<NomadCustomization>(); return c == null || c.CoverOn; } }
@@ -82,7 +82,7 @@ namespace HaldorWagonMod
       }
       if (!EnvMan.CanSleep()) return "$msg_cantsleep";
       if (p.IsSensed()) return "$msg_bedenemiesnearby";
-      if (!(bool)EffectArea.IsPointInsideArea(bed.Anchor.position, EffectArea.Type.Heat)) return "$msg_bednofire";
+      if (!EffectArea.IsPointInsideArea(bed.Anchor.position, EffectArea.Type.Heat)) return "$msg_bednofire";
       if (p.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet)) return "$msg_bedwet";
       return null;
     }

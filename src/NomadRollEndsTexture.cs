@@ -14,7 +14,7 @@ namespace HaldorWagonMod
             double f = turns - Math.Floor(turns);
             double turnShadow = Math.Exp(-Math.Pow(Math.Min(f, 1d - f) / .085d, 2d));
             double turnGloss = Math.Exp(-Math.Pow((f - .15d) / .1d, 2d));
-            double grain = Math.Sin(Math.Floor((double)(u * 24f)) * 13.13d + Math.Floor((double)(v * 24f)) * 7.71d) * .012d;
+            double grain = Math.Sin(Math.Floor(u * 24f) * 13.13d + Math.Floor(v * 24f) * 7.71d) * .012d;
             double lip = .84d - .23d * turnShadow + .055d * turnGloss + grain - .21d * Math.Exp(-radius * radius / .003d);
             return new Color((float)(.62d * lip), (float)(.52d * lip), (float)(.39d * lip), 1f);
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Texture2D = UnityEngine.Texture2D;
 
 namespace HaldorWagonMod
 {

@@ -1,7 +1,6 @@
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-#region Mod
 namespace HaldorWagonMod
 {
     internal static class WagonMotionFilter
@@ -12,4 +11,3 @@ namespace HaldorWagonMod
         internal static int Parent(int i) => i is 2 or 3 ? 1 : i is 1 ? 0 : -1;
     }
 }
-#endregion
